@@ -1,0 +1,211 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UI;
+using TMPro;
+using System.IO;
+
+public class AdminInterface : MonoBehaviour
+{
+    public GameObject biosManager;
+    public GameObject apiManager;
+    public GameObject progressPanel;
+
+    public TMP_InputField device;
+    public TMP_InputField deviceID;
+    public TMP_InputField cex;
+
+    public GameObject[] elements;
+
+    private string deviceName;
+    private byte[] dev_id = new byte[8];
+
+    private const int INIT = -1;
+    private int requestState = INIT;
+    private bool isSetupRequest;
+    private bool isDownloading1;
+    private bool isDownloading2;
+    private string path1;
+    private string path2;
+
+    void Start()
+    {
+
+    }
+
+    void Update()
+    {
+        // Once Setup has started a run, it is driven every frame until step 6 clears the flag.
+        if (isSetupRequest)
+        {
+            Setup();
+        }
+    }
+
+    public void OpenDialog(GameObject obj)
+    {
+        DisableElements();
+        obj.GetComponent<Animator>().SetBool("isHidden", false);
+    }
+
+    public void CloseDialog(GameObject obj)
+    {
+        obj.GetComponent<Animator>().SetBool("isHidden", true);
+        EnableElements();
+    }
+
+    /// <summary>
+    /// Dims every listed element and makes it non-interactive while a dialog is open. Each element
+    /// needs a CanvasGroup.
+    /// </summary>
+    public void DisableElements()
+    {
+        foreach (GameObject o in elements)
+        {
+            o.GetComponent<CanvasGroup>().alpha = 0.1f;
+            o.GetComponent<CanvasGroup>().interactable = false;
+        }
+    }
+
+    public void EnableElements()
+    {
+        foreach (GameObject o in elements)
+        {
+            o.GetComponent<CanvasGroup>().alpha = 1f;
+            o.GetComponent<CanvasGroup>().interactable = true;
+        }
+    }
+
+    public void GenerateSetupData()
+    {
+    }
+
+    void UpdateProgressBar(float value, string msg)
+    {
+        progressPanel.GetComponentInChildren<Slider>().value = value;
+        // Text element 1 shows the percentage, truncated toward zero, so 0.6 shows "60%".
+        progressPanel.GetComponentsInChildren<TMP_Text>()[1].text = ((int)(value * 100)).ToString() + "%";
+        // An empty msg leaves the status line (text element 2) unchanged, so the five set-pref
+        // steps keep "Running setup commands...".
+        if (msg != string.Empty)
+        {
+            progressPanel.GetComponentsInChildren<TMP_Text>()[2].text = msg;
+        }
+    }
+
+    /// <summary>
+    /// Runs as a polled state machine: the first call starts both downloads and opens the progress
+    /// dialog, and each later call from Update advances at most one step. A step runs only when
+    /// both downloads have finished and the bios manager reports no request in flight.
+    /// </summary>
+    public void Setup()
+    {
+        if (!isSetupRequest)
+        {
+            isSetupRequest = true;
+            StartCoroutine(DownloadConfig());
+            StartCoroutine(DownloadRecovery());
+
+            OpenDialog(progressPanel);
+            UpdateProgressBar(0f, "Running setup commands...");
+        }
+        else
+        {
+            // Both download flags have to be clear. Setup is called in the same frame the
+            // coroutines start, so a flag that was still false would let the format step run
+            // before the files exist.
+            if (!isDownloading1 && !isDownloading2)
+            {
+
+                bool isBiosRequest = biosManager.GetComponent<BiosManager>().isBiosRequest;
+                bool isUpdateRequest = biosManager.GetComponent<BiosManager>().isUpdateRequest;
+
+                if (!isBiosRequest && !isUpdateRequest)
+                {
+
+                    // Each case sets requestState before issuing its request, so the next frame's
+                    // call moves to the following step once the bios manager is idle again. The
+                    // order is format, then four set-pref writes, then the config update, then the
+                    // recovery save, then online registration.
+                    switch (requestState)
+                    {
+                        case INIT:
+                            requestState = 0;
+                            biosManager.GetComponent<BiosManager>().DoBiosRequest("format", false);
+                            UpdateProgressBar(0.2f, string.Empty);
+                            break;
+                        case 0:
+                            requestState = 1;
+                            biosManager.GetComponent<BiosManager>().DoBiosRequest("set-pref device," + deviceName, false);
+                            UpdateProgressBar(0.4f, string.Empty);
+                            break;
+                        case 1:
+                            requestState = 2;
+                            biosManager.GetComponent<BiosManager>().DoBiosRequest("set-pref cex," + cex.text, false);
+                            UpdateProgressBar(0.6f, string.Empty);
+                            break;
+                        case 2:
+                            requestState = 3;
+                            biosManager.GetComponent<BiosManager>().DoBiosRequest("set-pref log,1", false);
+                            UpdateProgressBar(0.8f, string.Empty);
+                            break;
+                        case 3:
+                            requestState = 4;
+                            biosManager.GetComponent<BiosManager>().DoBiosRequest("set-pref retry,1", false);
+                            UpdateProgressBar(1f, string.Empty);
+                            break;
+                        case 4:
+                            requestState = 5;
+                            UpdateProgressBar(0f, "Updating config ...");
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path1, "update-config", 1024, "ProgressBar_Admin");
+                            break;
+                        case 5:
+                            requestState = 6;
+                            UpdateProgressBar(0f, "Installing Recovery ...");
+                            // Recovery is written with a block size of 5124 against 1024 for the
+                            // config, and both stream progress to the same admin progress bar.
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path2, "save 239,11", 5124, "ProgressBar_Admin");
+                            break;
+                        // Final step: it resets requestState to INIT and clears isSetupRequest, so
+                        // a later Setup call starts a fresh run with new downloads.
+                        case 6:
+                            apiManager.GetComponent<APIManager>().RegisterBitKit(device.text, cex.text);
+                            requestState = INIT;
+                            isSetupRequest = false;
+                            CloseDialog(progressPanel);
+                            break;
+                    }
+                }
+            }
+        }
+    }
+
+    private IEnumerator DownloadConfig()
+    {
+        UnityWebRequest www = new UnityWebRequest("https://updates.example/bkm/updates/K9/config.bin", "GET");
+        path1 = Path.Combine(Application.persistentDataPath, "config.bin");
+
+        www.downloadHandler = new DownloadHandlerFile(path1);
+
+        isDownloading1 = true;
+        // The flag clears whether the request succeeded or failed, so setup can go on to flash
+        // whatever is on disk at path1.
+        yield return www.SendWebRequest();
+        isDownloading1 = false;
+    }
+
+    private IEnumerator DownloadRecovery()
+    {
+        UnityWebRequest www = new UnityWebRequest("https://updates.example/bkm/updates/K9/COBRAZ80_MIN.bin", "GET");
+        // The file is saved under a different name from the remote file, and path2 is what the
+        // recovery step flashes.
+        path2 = Path.Combine(Application.persistentDataPath, "CONFIGZ80_MIN.bin");
+
+        www.downloadHandler = new DownloadHandlerFile(path2);
+
+        isDownloading2 = true;
+        yield return www.SendWebRequest();
+        isDownloading2 = false;
+    }
+}

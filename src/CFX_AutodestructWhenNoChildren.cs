@@ -1,0 +1,13 @@
+using UnityEngine;
+
+public class CFX_AutodestructWhenNoChildren : MonoBehaviour
+{
+
+    // Update is called once per frame
+    void Update()
+    {
+        // Also destroys at once if the object starts with no children.
+        if (transform.childCount == 0)
+            Destroy(gameObject);
+    }
+}
