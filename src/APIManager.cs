@@ -15,8 +15,8 @@ using UnityEngine.Networking;
 public class APIManager : MonoBehaviour
 {
     public GameObject configManager;
-    readonly string prefix = "https://";
-    readonly string restURL = "scores.example";
+    readonly string prefix = BKResources.server.Split("://")[0] + "://";
+    readonly string restURL = BKResources.server.Split("://")[1];
     readonly string restSubmitURI = "/wp-json/cm/v2/submit";
     readonly string restAliasURI = "/wp-json/cm/v2/alias";
     readonly string restAddAliasURI = "/wp-json/cm/v2/add/alias";

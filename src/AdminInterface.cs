@@ -79,6 +79,9 @@ public class AdminInterface : MonoBehaviour
 
     public void GenerateSetupData()
     {
+        deviceName = device.text;
+        new System.Random().NextBytes(dev_id);
+        deviceID.text = System.BitConverter.ToString(dev_id).Replace("-", "");
     }
 
     void UpdateProgressBar(float value, string msg)
@@ -183,7 +186,7 @@ public class AdminInterface : MonoBehaviour
 
     private IEnumerator DownloadConfig()
     {
-        UnityWebRequest www = new UnityWebRequest("https://updates.example/bkm/updates/K9/config.bin", "GET");
+        UnityWebRequest www = new UnityWebRequest(BKResources.configURL, "GET");
         path1 = Path.Combine(Application.persistentDataPath, "config.bin");
 
         www.downloadHandler = new DownloadHandlerFile(path1);
@@ -197,7 +200,7 @@ public class AdminInterface : MonoBehaviour
 
     private IEnumerator DownloadRecovery()
     {
-        UnityWebRequest www = new UnityWebRequest("https://updates.example/bkm/updates/K9/COBRAZ80_MIN.bin", "GET");
+        UnityWebRequest www = new UnityWebRequest(BKResources.recoveryURL, "GET");
         // The file is saved under a different name from the remote file, and path2 is what the
         // recovery step flashes.
         path2 = Path.Combine(Application.persistentDataPath, "CONFIGZ80_MIN.bin");

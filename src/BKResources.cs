@@ -4,27 +4,31 @@
 /// </summary>
 public class BKResources {
 
+    //Server base (BK_SERVER) and the kit's WiFi host:port (BK_WIFI)
+    public static readonly string server = System.Environment.GetEnvironmentVariable("BK_SERVER") ?? "https://dalmeto.com";
+    static readonly string[] wifi = (System.Environment.GetEnvironmentVariable("BK_WIFI") ?? "192.168.4.1:80").Split(':');
+
     //Management URLs
-    public const string manifestURL = "https://dalmeto.com/bkm/updates/K9/manifest.xml";
-    public const string updateURL = "https://dalmeto.com/bkm/updates/K9/update-k9.xml";
+    public static readonly string manifestURL = server + "/bkm/updates/K9/manifest.xml";
+    public static readonly string updateURL = server + "/bkm/updates/K9/update-k9.xml";
 
     //Update URL - beta
-    public const string betaURL = "https://dalmeto.com/bkm/updates/K9/update-beta.xml";
+    public static readonly string betaURL = server + "/bkm/updates/K9/update-beta.xml";
 
     //Expansion module update datafile
-    public const string configURL = "https://dalmeto.com/bkm/updates/K9/config.bin";
+    public static readonly string configURL = server + "/bkm/updates/K9/config.bin";
 
     //Reset binary for flash recovery
-    public const string recoveryURL = "https://dalmeto.com/bkm/updates/K9/COBRAZ80_MIN.bin";
+    public static readonly string recoveryURL = server + "/bkm/updates/K9/COBRAZ80_MIN.bin";
 
     //News
-    public const string newsURL = "https://dalmeto.com/bkm/updates/K9/news.xml";
+    public static readonly string newsURL = server + "/bkm/updates/K9/news.xml";
 
     //Download path
-    public const string binURL = "https://dalmeto.com/bkm/updates/K9/bin/";
+    public static readonly string binURL = server + "/bkm/updates/K9/bin/";
 
     //Remix website
-    public const string remixURL = "https://dalmeto.com/bkm/remix/";
+    public static readonly string remixURL = server + "/bkm/remix/";
 
     //Labels
     public const string version = "BitKit2 Manager v9";
@@ -78,12 +82,12 @@ public class BKResources {
     public const string ComNetwork = "Internet connection not found.\n\nCheck settings and click OK";
 
     //WiFi messages
-    public const int WiFiPort = 80;
+    public static readonly int WiFiPort = int.Parse(wifi[1]);
     /// <summary>
     /// Used as the device name for WiFi, because WiFi skips the scan.
     /// </summary>
     public const string WiFiDeviceName = "BitKit2 WiFi";
-    public const string WiFiAddress = "192.168.4.1";
+    public static readonly string WiFiAddress = wifi[0];
     /// <summary>
     /// Shown joined with WiFiConnect2; the first part ends in a space and the second starts
     /// mid-sentence.

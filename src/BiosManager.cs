@@ -1136,8 +1136,8 @@ public class BiosManager : MonoBehaviour
     this.xmlUpdate.XmlResolver = null;
     if (!isXMLDownloaded)
     {
-      string url = "https://vendor.example/bkm/updates/K9/update-k9.xml";
-      if (isBetaUpdate) url = "https://vendor.example/bkm/updates/K9/update-beta.xml";
+      string url = BKResources.updateURL;
+      if (isBetaUpdate) url = BKResources.betaURL;
 
       try
       {

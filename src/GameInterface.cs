@@ -161,7 +161,7 @@ public class GameInterface : MonoBehaviour
                 OpenDialog(progressPanel);
                 UpdateProgressBar(0f, string.Empty);
                 downloaded = 0;
-                StartCoroutine(DownloadFiles("https://updates.example/bkm/updates/K9/bin/", downloads));
+                StartCoroutine(DownloadFiles(BKResources.binURL, downloads));
             }
             else EnableElements();
 
@@ -730,7 +730,7 @@ public class GameInterface : MonoBehaviour
             // Print path of selected file
             Debug.Log(FileBrowser.Result[0]);
 
-            UnityWebRequest uwr = new UnityWebRequest("https://updates.example/bkm/remix/" + remixName, "GET");
+            UnityWebRequest uwr = new UnityWebRequest(BKResources.remixURL + remixName, "GET");
             uwr.downloadHandler = new DownloadHandlerFile(FileBrowser.Result[0]);
             yield return uwr.SendWebRequest();
             

@@ -39,7 +39,7 @@ public class HSSTable
       manifest = new XmlDocument();
       try{    
         if(Application.internetReachability != NetworkReachability.NotReachable) {
-            manifest.Load("https://updates-host.example/bkm/updates/K9/manifest.xml");
+            manifest.Load(BKResources.manifestURL);
             isManifestValid = true;
         }
         }catch(System.Exception e)

@@ -21,7 +21,7 @@ public class NewsInterface : MonoBehaviour
 			settings.DtdProcessing = DtdProcessing.Ignore;
 			// Loads synchronously; a network or parse failure throws here and leaves the old list
 			// untouched.
-			using (XmlReader reader = XmlReader.Create("https://news.example/bkm/updates/K9/news.xml", settings)) {
+			using (XmlReader reader = XmlReader.Create(BKResources.newsURL, settings)) {
 				news.Load(reader);
 			}
 			UpdateNews();

@@ -113,7 +113,7 @@ public class ScoresInterface : MonoBehaviour
 
         // bkSerialDevice is not null-checked here as it is above, so a missing com instance throws
         // on every frame that the method is WEBSOCKET.
-        if (configManager.GetComponent<ConfigManager>().GetComMethod() == (int)ConfigManager.ComMethod.WEBSOCKET && bkSerialDevice.IsDeviceConnected())
+        if (configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi && bkSerialDevice.IsDeviceConnected())
         {
             refreshButton.GetComponent<Button>().interactable = false;
         }
@@ -262,7 +262,7 @@ public class ScoresInterface : MonoBehaviour
     /* Button selection event */
     public void SelectGame(GameObject obj)
     {
-        if (configManager.GetComponent<ConfigManager>().GetComMethod() == (int)ConfigManager.ComMethod.WEBSOCKET && bkManager.GetComponent<BKManager>().GetComInstance().IsDeviceConnected())
+        if (configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi && bkManager.GetComponent<BKManager>().GetComInstance().IsDeviceConnected())
         {
             wifiPanel.GetComponentInChildren<TMP_Text>().text = "Internet access is not available while\n" +
                                                      "connected to BitKit2 WiFi.\n" +

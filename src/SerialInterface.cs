@@ -71,11 +71,9 @@ public class SerialInterface : MonoBehaviour, IComInterface
         if (comPort == null)
         {
             comPort = UnitySerialPort.Instance;
+            comPort.DataReceived += OnDataReceived;
         }
         
-        // Each scan subscribes again, so after several scans one chunk of data is appended to
-        // buffer that many times.
-        comPort.DataReceived += OnDataReceived;
         comPort.GetComPorts();
 
         foreach (string name in comPort.ComPorts)

@@ -92,17 +92,17 @@ public class TCPInterface : MonoBehaviour, IComInterface
     }
 
     /// <summary>
-    /// The name is ignored: the connection always goes to the kit's fixed access-point address on
-    /// port 80. The result arrives later in ConnectCallback.
+    /// The name is ignored: the connection always goes to the kit's access-point address and port
+    /// in BKResources. The result arrives later in ConnectCallback.
     /// </summary>
     public void ConnectDevice(string name)
     {
-        IPAddress ipAddress = IPAddress.Parse("192.168.4.1");
+        IPAddress ipAddress = IPAddress.Parse(BKResources.WiFiAddress);
 
         Debug.Log("Connecting to TCP server...");
 
         client = new TcpClient();
-        client.BeginConnect(ipAddress, 80, new AsyncCallback(ConnectCallback), client);
+        client.BeginConnect(ipAddress, BKResources.WiFiPort, new AsyncCallback(ConnectCallback), client);
     }
 
     /// <summary>
@@ -132,6 +132,8 @@ public class TCPInterface : MonoBehaviour, IComInterface
             {
                 //process the packets when they come
                 int bytesRead = client.GetStream().EndRead(asyncResult);
+                // No bytes: the kit closed the link.
+                if (bytesRead == 0) { _connected = false; return; }
                 if (bytesRead > 0)
                 {
                     // Copy out only the bytes read, because receiveBuffer is reused by the next
@@ -142,8 +144,9 @@ public class TCPInterface : MonoBehaviour, IComInterface
                     OnDataReceived(bytes);
                 }
 
-                // Start waiting again for data
-                client.GetStream().BeginRead(receiveBuffer, 0, 255, new AsyncCallback(ReceiveCallback), null);
+                // Start waiting again for data, off this callback's stack: a read that completes at once
+                // would otherwise nest one callback in another.
+                System.Threading.ThreadPool.QueueUserWorkItem(_ => client.GetStream().BeginRead(receiveBuffer, 0, 255, new AsyncCallback(ReceiveCallback), null));
             }
             catch (Exception ex)
             {

@@ -69,7 +69,7 @@ public class UploaderInterface : MonoBehaviour
     public void OnEnable()
     {
         // detect when switching from WiFi to Internet WiFi 
-        if (!isWifiDialog && configManager.GetComponent<ConfigManager>().GetComMethod() == AppConfig.COM_WIFI)
+        if (!isWifiDialog && configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi)
         {
             StartCoroutine(biosManager.GetComponent<BiosManager>().ResetConnection());
             wifiPanel.GetComponentInChildren<TMP_Text>().text = "Open your WiFi settings, and switch\nback to Internet WiFi.\n\nClick OK when ready\n";
