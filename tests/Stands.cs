@@ -35,7 +35,7 @@ public static class Stands
     {
         if (Root != null)
             foreach (MonoBehaviour m in Root.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m is IComInterface link) link.Disconnect();
+                if (m is IComInterface link && link.IsDeviceConnected()) link.Disconnect();
         Engine.Reset();
         Data = Directory.CreateTempSubdirectory("bk").FullName;
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Data);
