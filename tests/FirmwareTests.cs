@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class FirmwareTests
+{
+    static BiosManager Bios => Stands.Get<BiosManager>("BiosManager");
+    static bool Open(string dialog) => !Scene.Get(dialog).GetComponent<Animator>().GetBool("isHidden");
+    static object Call(string method, params object[] args) =>
+        typeof(BiosManager).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Bios, args);
+    static int Mark() { lock (Stands.Kit.Commands) return Stands.Kit.Commands.Count; }
+    static int Fetched(string file) { lock (Stands.Web.Requests) return Stands.Web.Requests.Count(r => r.EndsWith(file)); }
+    static byte[] KitFile(string key) { lock (Stands.Kit.Files) return Stands.Kit.Files.GetValueOrDefault(key); }
+    static void Drop(params string[] keys)
+    {
+        lock (Stands.Kit.Prefs) foreach (string k in keys) Stands.Kit.Prefs.Remove(k);
+        lock (Stands.Kit.Files) foreach (string k in keys) Stands.Kit.Files.Remove(k);
+    }
+
+    // Stands.Start, but a serial link never scanned has no port to close.
+    static void Start(params (string, int)[] prefs)
+    {
+        if (Stands.Root != null)
+            foreach (MonoBehaviour m in Stands.Root.GetComponentsInChildren<MonoBehaviour>(true))
+                if (m is IComInterface link) try { link.Disconnect(); } catch (NullReferenceException) { }
+        Stands.Root = null;
+        Stands.Start(prefs);
+    }
+
+    // A fresh start whose firmware files have been fetched.
+    static void StartFetched(params (string, int)[] prefs)
+    {
+        Start(prefs);
+        Assert.True(Stands.Until(() => !Bios.isFetchFirmware));
+    }
+
+    // Job 8: targets fetched and CRC-checked, bundle id cached so a refresh fetches nothing.
+    [Fact]
+    public void DownloadsFirmwareFiles()
+    {
+        StartFetched();
+        foreach (string f in new[] { "sys.bin", "fpga.bin", "core225.bin", "core226.bin", "bios.bin" })
+            Assert.True(File.Exists(Path.Combine(Stands.Data, f)));
+        Assert.Equal("91-3", PlayerPrefs.GetString("PKGCache"));
+        Assert.False(Open("FirmMsgPanel"));
+        Stands.Do("BiosManager.Refresh");
+        Assert.False(Bios.isFetchFirmware);
+    }
+
+    // Job 8: a bad CRC is retried once, then the download error dialog shows.
+    [Fact]
+    public void BadCrcShowsDownloadError()
+    {
+        string sys = Path.Combine(Stands.Www, "bkm/updates/K9/sys.bin");
+        byte[] good = File.ReadAllBytes(sys);
+        try
+        {
+            File.WriteAllBytes(sys, good.Reverse().ToArray());
+            int before = Fetched("/sys.bin");
+            Start();
+            Assert.True(Stands.Until(() => Open("FirmMsgPanel")));
+            Assert.Equal(before + 2, Fetched("/sys.bin"));
+            Assert.Equal("", PlayerPrefs.GetString("PKGCache"));
+        }
+        finally { File.WriteAllBytes(sys, good); }
+    }
+
+    // Job 9: base commands and selected cores sent by XMODEM, CRCs stored; a second run skips matching files.
+    [Fact]
+    public void UpdatesFirmware()
+    {
+        StartFetched();
+        Stands.ConnectWiFi();
+        Drop("sys", "fpga", "core225", "core226", "update-sys", "update-fpga", "225", "226");
+        int mark = Mark();
+        Stands.Do("BiosManager.DoUpdateScript false");
+        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 60));
+        string[] sent = Stands.Sent(mark);
+        foreach (string c in new[] { "get-pref sys", "update-sys", "set-pref sys,114:72", "update-fpga", "save 225,11", "save 226,11", "set-pref core226,0:0", "set-pref pkg,91" })
+            Assert.Contains(c, sent);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Stands.Www, "bkm/updates/K9/sys.bin")), KitFile("update-sys"));
+        Assert.Equal(5124 * 128, KitFile("225").Length);
+        Assert.Equal("Firmware update installed.", Scene.Get("UpdateInfoPanel").GetComponentInChildren<TMP_Text>().text);
+        Stands.Do("BiosManager.CloseDialog UpdateInfoPanel");
+        mark = Mark();
+        Stands.Do("BiosManager.DoUpdateScript false");
+        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 20));
+        sent = Stands.Sent(mark);
+        Assert.Contains("get-pref core225", sent);
+        Assert.DoesNotContain(sent, c => c.StartsWith("update-") || c.StartsWith("save"));
+    }
+
+    // Job 10: the bios file is sent, then the link is dropped.
+    [Fact]
+    public void UpdatesBios()
+    {
+        StartFetched();
+        Stands.ConnectWiFi();
+        Drop("update-bios");
+        int mark = Mark();
+        Stands.Do("BiosManager.DoUpdateScript true");
+        Assert.True(Stands.Until(() => KitFile("update-bios") != null && !Stands.Kit.Connected));
+        Assert.Equal(new[] { "update-bios" }, Stands.Sent(mark));
+        Assert.Equal(1024, KitFile("update-bios").Length);
+        Assert.False(Stands.Get<TCPInterface>("TCPInterface").IsDeviceConnected());
+    }
+
+    // Job 11: a cancelled choice restores the kept cores; wizard off sends files without CRC checks.
+    [Fact]
+    public void CoreOptionsAndWizardMode()
+    {
+        StartFetched();
+        Toggle[] ticks() => Scene.Get("OptionsPanel").GetComponentsInChildren<Toggle>();
+        Stands.Do("BiosManager.OpenDialog OptionsPanel");
+        Assert.True(ticks().All(t => t.isOn));
+        Stands.Do("BiosManager.ToggleOptions false");
+        ticks()[1].isOn = true;
+        Stands.Do("BiosManager.CloseDialog OptionsPanel");
+        Stands.Do("BiosManager.OpenDialog OptionsPanel");
+        Stands.Do("BiosManager.ToggleOptions true");
+        Stands.Do("BiosManager.CancelDialog OptionsPanel");
+        Stands.Do("BiosManager.OpenDialog OptionsPanel");
+        Assert.Equal(new[] { false, true }, ticks().Select(t => t.isOn));
+        Stands.Do("BiosManager.CloseDialog OptionsPanel");
+        Stands.Do("BiosManager.ToggleWizardMode");
+        Assert.Same(Bios.wizardOff, Bios.wizardButton.image.sprite);
+        Stands.ConnectWiFi();
+        lock (Stands.Kit.Prefs) Stands.Kit.Prefs["sys"] = "114:72";
+        int mark = Mark();
+        Stands.Do("BiosManager.DoUpdateScript false");
+        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 60));
+        string[] sent = Stands.Sent(mark);
+        Assert.Contains("update-sys", sent);
+        Assert.Contains("save 226,11", sent);
+        Assert.DoesNotContain("save 225,11", sent);
+        Assert.DoesNotContain(sent, c => c.StartsWith("get-pref"));
+    }
+
+    // Job 12: the dropdown lists the groups and cores; only the chosen core's command runs.
+    [Fact]
+    public void RepairsOneCore()
+    {
+        StartFetched();
+        Stands.ConnectWiFi();
+        Stands.Do("RepairInterface/GameObject.SetActive true");
+        TMP_Dropdown core = Stands.Get<TMP_Dropdown>("Core");
+        Assert.Equal(new[] { "System Data", "System Core", "Galaxian ", "Scramble " }, core.options.Select(o => o.text));
+        Drop("226");
+        int mark = Mark();
+        Stands.Do("Core/TMP_Dropdown.set_value 3");
+        Stands.Do("RepairInterface.DoRepairScript");
+        Assert.True(Stands.Until(() => KitFile("226") != null && !Open("UpdatePanel"), 60));
+        Assert.Equal(new[] { "save 226,11", "set-pref core226,0:0" }, Stands.Sent(mark));
+    }
+
+    // Job 13: config and recovery fetched and written after the setup commands; the kit is registered online.
+    [Fact]
+    public void SetsUpKit()
+    {
+        byte[] fat = (byte[])Stands.Kit.Fat.Clone();
+        Dictionary<string, string> prefs;
+        lock (Stands.Kit.Prefs) prefs = new Dictionary<string, string>(Stands.Kit.Prefs);
+        try
+        {
+            StartFetched();
+            Stands.ConnectWiFi();
+            Stands.Do("type Device BK2-4242");
+            Stands.Do("type Cex ABCD0042");
+            Stands.Do("AdminInterface.GenerateSetupData");
+            Assert.Matches("^[0-9A-F]{16}$", Stands.Get<TMP_InputField>("DeviceID").text);
+            int mark = Mark();
+            Stands.Do("AdminInterface.Setup");
+            Assert.True(Stands.Until(() => !Open("AdminProgressPanel"), 60));
+            Assert.Equal(new[] { "format", "set-pref device,BK2-4242", "set-pref cex,ABCD0042", "set-pref log,1", "set-pref retry,1", "update-config", "save 239,11" },
+                Stands.Sent(mark));
+            Assert.Equal(1024 * 128, KitFile("update-config").Length);
+            Assert.Equal(5124 * 128, KitFile("239").Length);
+            Assert.True(Stands.Until(() => { lock (Stands.Web.Kits) return Stands.Web.Kits.Any(k => k.Serial == "BK2-4242" && k.Cex == "ABCD0042"); }, 5));
+        }
+        finally
+        {
+            Array.Copy(fat, Stands.Kit.Fat, fat.Length);
+            lock (Stands.Kit.Prefs) { Stands.Kit.Prefs.Clear(); foreach (var p in prefs) Stands.Kit.Prefs[p.Key] = p.Value; }
+        }
+    }
+
+    // Rule: a file's CRC-16 ("lo,hi", hashed in 8 KiB chunks) must match; bad text or a missing file fails.
+    [Theory]
+    [InlineData(1024, "200,188", true)]
+    [InlineData(16384, "23,246", true)]
+    [InlineData(1024, "188,200", false)]
+    [InlineData(1024, "200", false)]
+    [InlineData(0, "0,0", false)]
+    public void ChecksFileCrc(int size, string crc, bool ok)
+    {
+        Start();
+        string path = Path.Combine(Stands.Data, "f.bin");
+        if (size > 0) File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)i).ToArray());
+        Assert.Equal(ok, Call("CheckFileCRC", path, crc));
+    }
+
+    // Rule: the bios version is the number before '-'; above 7.5 the link goes whole-line at the chosen speed.
+    [Theory]
+    [InlineData("BitKit Bios 7.5-K9", 7, 1)]
+    [InlineData("BitKit Bios 7.6-K9", 7, 3)]
+    [InlineData("Unknown command: vn", 0, 1)]
+    public void ReadsBiosVersion(string reply, int version, int mode)
+    {
+        Start(("ComSpeed", 2));
+        if (mode == 3) Stands.ConnectWiFi();
+        BKStreamManager stream = Stands.Get<BKStreamManager>("BiosManager");
+        stream.mode = 1;
+        Assert.Equal(version, Call("GetBiosVersion", reply));
+        Assert.Equal(mode, stream.mode);
+        Assert.Equal(mode == 3, typeof(BiosManager).GetField("isBios76", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Bios));
+    }
+
+    // Rule: the kit's bios is current at the package's bios id or one above.
+    [Theory]
+    [InlineData(6, false)]
+    [InlineData(7, true)]
+    [InlineData(8, true)]
+    [InlineData(9, false)]
+    public void ChecksBiosVersion(int version, bool current)
+    {
+        Start();
+        Assert.Equal(current, Call("CheckBiosVersion", version));
+    }
+
+    // Rule: the FAT lists used slots up to the LF CR '>' trailer; 0xFF is empty, later bytes are old.
+    [Fact]
+    public void ReadsFat()
+    {
+        Start();
+        ConfigManager config = Stands.Get<ConfigManager>("ConfigManager");
+        config.SetFat(new byte[] { 9, 9, 0x0A, 0x0D, 0x3E });
+        config.SetFat(new byte[] { 1, 0xFF, 225, 0x0A, 0x0D, 0x3E, 7, 0x0A, 0x0D, 0x3E });
+        Assert.Equal(new[] { "1", "225" }, config.GetFat());
+    }
+
+    // Rule: exclusion keys toggle once each and only saved keys survive a restart.
+    [Fact]
+    public void KeepsExcludes()
+    {
+        Start();
+        ConfigManager config = Stands.Get<ConfigManager>("ConfigManager");
+        config.ToggleExclude("1-500", true);
+        config.ToggleExclude("1-500", true);
+        config.ToggleExcludes(new List<string> { "2-10", "3-20" }, true);
+        config.ToggleExclude("2-10", false);
+        config.SaveExcludes();
+        config.ToggleExclude("4-1", true);
+        Engine.Reset();
+        Stands.Root = Scene.Build();
+        Stands.Root.SetActive(true);
+        config = Stands.Get<ConfigManager>("ConfigManager");
+        Assert.Equal(new[] { "1-500", "3-20" }, config.GetExcludes());
+        Assert.True(config.IsExcluded("3-20"));
+        Assert.False(config.IsExcluded("4-1"));
+    }
+}
