@@ -23,20 +23,10 @@ public class FirmwareTests
         lock (Stands.Kit.Files) foreach (string k in keys) Stands.Kit.Files.Remove(k);
     }
 
-    // Stands.Start, but a serial link never scanned has no port to close.
-    static void Start(params (string, int)[] prefs)
-    {
-        if (Stands.Root != null)
-            foreach (MonoBehaviour m in Stands.Root.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m is IComInterface link) try { link.Disconnect(); } catch (NullReferenceException) { }
-        Stands.Root = null;
-        Stands.Start(prefs);
-    }
-
     // A fresh start whose firmware files have been fetched.
     static void StartFetched(params (string, int)[] prefs)
     {
-        Start(prefs);
+        Stands.Start(prefs);
         Assert.True(Stands.Until(() => !Bios.isFetchFirmware));
     }
 
@@ -63,7 +53,7 @@ public class FirmwareTests
         {
             File.WriteAllBytes(sys, good.Reverse().ToArray());
             int before = Fetched("/sys.bin");
-            Start();
+            Stands.Start();
             Assert.True(Stands.Until(() => Open("FirmMsgPanel")));
             Assert.Equal(before + 2, Fetched("/sys.bin"));
             Assert.Equal("", PlayerPrefs.GetString("PKGCache"));
@@ -199,7 +189,7 @@ public class FirmwareTests
     [InlineData(0, "0,0", false)]
     public void ChecksFileCrc(int size, string crc, bool ok)
     {
-        Start();
+        Stands.Start();
         string path = Path.Combine(Stands.Data, "f.bin");
         if (size > 0) File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)i).ToArray());
         Assert.Equal(ok, Call("CheckFileCRC", path, crc));
@@ -212,7 +202,7 @@ public class FirmwareTests
     [InlineData("Unknown command: vn", 0, 1)]
     public void ReadsBiosVersion(string reply, int version, int mode)
     {
-        Start(("ComSpeed", 2));
+        Stands.Start(("ComSpeed", 2));
         if (mode == 3) Stands.ConnectWiFi();
         BKStreamManager stream = Stands.Get<BKStreamManager>("BiosManager");
         stream.mode = 1;
@@ -229,7 +219,7 @@ public class FirmwareTests
     [InlineData(9, false)]
     public void ChecksBiosVersion(int version, bool current)
     {
-        Start();
+        Stands.Start();
         Assert.Equal(current, Call("CheckBiosVersion", version));
     }
 
@@ -237,7 +227,7 @@ public class FirmwareTests
     [Fact]
     public void ReadsFat()
     {
-        Start();
+        Stands.Start();
         ConfigManager config = Stands.Get<ConfigManager>("ConfigManager");
         config.SetFat(new byte[] { 9, 9, 0x0A, 0x0D, 0x3E });
         config.SetFat(new byte[] { 1, 0xFF, 225, 0x0A, 0x0D, 0x3E, 7, 0x0A, 0x0D, 0x3E });
@@ -248,7 +238,7 @@ public class FirmwareTests
     [Fact]
     public void KeepsExcludes()
     {
-        Start();
+        Stands.Start();
         ConfigManager config = Stands.Get<ConfigManager>("ConfigManager");
         config.ToggleExclude("1-500", true);
         config.ToggleExclude("1-500", true);
