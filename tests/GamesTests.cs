@@ -20,20 +20,10 @@ public class GamesTests
         lock (Stands.Kit.Files) Stands.Kit.Files.Clear();
     }
 
-    // Stands.Start, after closing the last scene's links itself (a never-scanned serial link throws on Disconnect).
-    static void Start()
-    {
-        if (Stands.Root != null)
-            foreach (MonoBehaviour m in Stands.Root.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m is IComInterface link) try { link.Disconnect(); } catch (NullReferenceException) { }
-        Stands.Root = null;
-        Stands.Start();
-    }
-
     static void Connect(params byte[] ids)
     {
         Fat(ids);
-        Start();
+        Stands.Start();
         Stands.ConnectWiFi();
         Assert.True(Stands.Until(() => Rows("InstalledList").Count == ids.Length));
     }
@@ -152,7 +142,7 @@ public class GamesTests
     [Fact] // Job 18
     public void GameInfoAndRemixes()
     {
-        Start();
+        Stands.Start();
         Assert.Equal(new[] { "amidar.zip", "galaxian.zip", "pacman.zip", "pacplus.zip", "scramble.zip", "turtles.zip" },
             Rows("MameList").Select(r => r.Split(' ')[0]));
         Assert.Equal(new[] { "galaxian_remix.zip Galaxian with new colours and a faster attack wave." }, Rows("RemixList"));
