@@ -127,6 +127,8 @@ public class RulesTests
         ScoresTests.Start();
         PlayerPrefs.SetString("Bitkits", "ACE,BOB");
         PlayerPrefs.SetString("ProfileName", "ACE");
+        Alias[] aliases;
+        lock (Stands.Web.Kits) aliases = Stands.Web.Aliases.ToArray();
         try
         {
             Stands.Do("ProfileInterface.OpenDialog AliasesPanel");
@@ -140,7 +142,7 @@ public class RulesTests
         }
         finally
         {
-            lock (Stands.Web.Kits) { Stands.Web.Aliases.Clear(); Stands.Web.Aliases.Add(new Alias { Name = "ARCADE", Nick = "BOB" }); }
+            lock (Stands.Web.Kits) { Stands.Web.Aliases.Clear(); Stands.Web.Aliases.AddRange(aliases); }
         }
     }
 

@@ -15,7 +15,7 @@ public class ScoresTests
         return Enumerable.Range(0, c.childCount).Select(i => c.GetChild(i).gameObject.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray()).ToArray();
     }
 
-    // Stands.Start without disconnecting links that never opened (the serial one throws then), until the start's scores are in.
+    // Stands.Start without disconnecting links that never opened (the serial one throws then), until the start's scores and firmware files are in.
     internal static void Start(params (string, int)[] prefs)
     {
         if (Stands.Root != null)
@@ -23,7 +23,7 @@ public class ScoresTests
                 if (m is IComInterface link && link.IsDeviceConnected()) link.Disconnect();
         Stands.Root = null;
         Stands.Start(prefs);
-        Assert.True(Stands.Until(() => !Stands.Get<APIManager>("APIManager").isScoresRequest));
+        Assert.True(Stands.Until(() => !Stands.Get<APIManager>("APIManager").isScoresRequest && PlayerPrefs.GetString("PKGCache") != ""));
     }
 
     static string[] Col(string list, int i) => Rows(list).Select(r => r[i]).ToArray();
@@ -188,6 +188,8 @@ public class ScoresTests
         Start();
         PlayerPrefs.SetString("Bitkits", "ACE");
         PlayerPrefs.SetString("ProfileName", "ACE");
+        Alias[] aliases;
+        lock (Stands.Web.Kits) aliases = Stands.Web.Aliases.ToArray();
         try
         {
             var filter = Scene.Get("FilterPanel").GetComponent<CanvasGroup>();
@@ -226,7 +228,7 @@ public class ScoresTests
         }
         finally
         {
-            lock (Stands.Web.Kits) { Stands.Web.Aliases.Clear(); Stands.Web.Aliases.Add(new Alias { Name = "ARCADE", Nick = "BOB" }); }
+            lock (Stands.Web.Kits) { Stands.Web.Aliases.Clear(); Stands.Web.Aliases.AddRange(aliases); }
         }
     }
 
