@@ -124,6 +124,7 @@ public class GamesTests
     [InlineData("ToggleInstalledGames false", "format 0", null)]
     public void SyncGames(string uncheck, string remove, string kept)
     {
+        Array.Clear(BKStreamManager.sector);
         Connect(1, 2);
         Pick(Zip("pacman.zip", "pacman.6e", "pacman.6f"));
         Assert.True(Stands.Until(() => Seg("SegmentAdd") == "01"));
@@ -135,7 +136,7 @@ public class GamesTests
         Assert.Equal(new[] { remove, "save 19,1", "spi-close", "get-fat" }, Stands.Sent(mark));
         byte[] snd = File.ReadAllBytes(Path.Combine(Stands.Www, "bkm/updates/K9/bin/pacsnd.bin"));
         byte[] bundle = Rom("pacman.6e").Concat(Rom("pacman.6f")).Concat(snd).ToArray();
-        bundle = bundle.Concat(BKStreamManager.sector.Take(65536 - bundle.Length)).ToArray();
+        bundle = bundle.Concat(new byte[65536 - bundle.Length]).ToArray();
         lock (Stands.Kit.Files) Assert.Equal(bundle, Stands.Kit.Files["19"]);
     }
 

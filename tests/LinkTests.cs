@@ -14,16 +14,6 @@ public class LinkTests
 {
     const string Tty = "/dev/ttyBK2-1";
 
-    // Stands.Start, closing only the open links first (Disconnect of a never-scanned serial link throws).
-    static void Start()
-    {
-        if (Stands.Root != null)
-            foreach (MonoBehaviour m in Stands.Root.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m is IComInterface link && link.IsDeviceConnected()) link.Disconnect();
-        Stands.Root = null;
-        Stands.Start();
-    }
-
     // The handshake's commands since mark ran, and the kit's cex and used slots are in ConfigManager.
     static void Handshaken(int mark)
     {
@@ -77,7 +67,7 @@ public class LinkTests
         lock (Stands.Web.Requests) mark = Stands.Web.Requests.Count;
         string log = Log(() =>
         {
-            Start();
+            Stands.Start();
             Assert.True(Stands.Until(() => Stands.Shown("GamesList").Contains("Amidar") && !Open("GamesProgressPanel")));
         });
         Assert.DoesNotContain("Exception", log);
@@ -94,7 +84,7 @@ public class LinkTests
         Stands.Web.Stop();
         try
         {
-            Start();
+            Stands.Start();
             Assert.True(Stands.Until(() => Open("BiosPanel"), 5));
             Assert.Contains("Internet connection not found", Stands.Shown("BiosPanel"));
         }
@@ -109,7 +99,7 @@ public class LinkTests
     [Fact]
     public void ChoosesTheLink()
     {
-        Start();
+        Stands.Start();
         Stands.Do("ComMethod/TMP_Dropdown.set_value 2");
         Stands.Do("ComSpeed/TMP_Dropdown.set_value 2");
         Assert.IsType<TCPInterface>(Stands.Get<BKManager>("BKManager").GetComInstance());
@@ -132,7 +122,7 @@ public class LinkTests
     public void ConnectsBySerial()
     {
         File.Delete(Tty);
-        Start();
+        Stands.Start();
         Settle();
         Stands.Do("ConfigManager.SetComMethod 1");
         Stands.Do("BKManager.Connect");
@@ -164,7 +154,7 @@ public class LinkTests
     [Fact]
     public void ConnectsByWiFi()
     {
-        Start();
+        Stands.Start();
         Settle();
         int mark = Stands.Sent().Length;
         Stands.Do("ConfigManager.SetComMethod 2");
@@ -180,7 +170,7 @@ public class LinkTests
     [Fact]
     public void ConnectsByBluetooth()
     {
-        Start();
+        Stands.Start();
         Settle();
         int mark = Stands.Sent().Length;
         Stands.Do("ConfigManager.SetComMethod 0");
@@ -205,7 +195,7 @@ public class LinkTests
         try
         {
             Environment.SetEnvironmentVariable("BLE_DEVICES", "BK2-9=127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
-            Start();
+            Stands.Start();
             Settle();
             Stands.Do("ConfigManager.SetComMethod 0");
             Stands.Do("BKManager.Connect");
@@ -249,7 +239,7 @@ public class LinkTests
     [Fact]
     public void Disconnects()
     {
-        Start();
+        Stands.Start();
         Settle();
         Stands.ConnectWiFi();
         int mark = Stands.Sent().Length;
@@ -264,7 +254,7 @@ public class LinkTests
     [Fact]
     public void RunsDebugCommands()
     {
-        Start();
+        Stands.Start();
         Settle();
         Stands.ConnectWiFi();
         Stands.Do("beta true");
@@ -301,7 +291,7 @@ public class LinkTests
     [Fact]
     public void ShowsTheDebugView()
     {
-        Start();
+        Stands.Start();
         Settle();
         Stands.ConnectWiFi();
         int mark = Stands.Sent().Length;
@@ -315,7 +305,7 @@ public class LinkTests
     [Fact]
     public void KeepsTheWindowAndMenu()
     {
-        Start();
+        Stands.Start();
         GameObject number2 = Scene.Get("Number2");
         Screen.SetResolution(1000, 700, false);
         Assert.True(Stands.Until(() => Screen.height == 562 && number2.transform.localScale.x == 2, 4));
@@ -337,7 +327,7 @@ public class LinkTests
     [Fact]
     public void RunsTheEffects()
     {
-        Start();
+        Stands.Start();
         T Fx<T>() where T : Component => Stands.Get<T>(typeof(T).Name);
         float Deg(float a) => a > 180 ? a - 360 : a;
         float t0 = Time.time;

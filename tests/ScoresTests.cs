@@ -15,13 +15,9 @@ public class ScoresTests
         return Enumerable.Range(0, c.childCount).Select(i => c.GetChild(i).gameObject.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray()).ToArray();
     }
 
-    // Stands.Start without disconnecting links that never opened (the serial one throws then), until the start's scores and firmware files are in.
+    // Stands.Start, until the start's scores and firmware files are in.
     internal static void Start(params (string, int)[] prefs)
     {
-        if (Stands.Root != null)
-            foreach (MonoBehaviour m in Stands.Root.GetComponentsInChildren<MonoBehaviour>(true))
-                if (m is IComInterface link && link.IsDeviceConnected()) link.Disconnect();
-        Stands.Root = null;
         Stands.Start(prefs);
         Assert.True(Stands.Until(() => !Stands.Get<APIManager>("APIManager").isScoresRequest && PlayerPrefs.GetString("PKGCache") != ""));
     }

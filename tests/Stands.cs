@@ -46,9 +46,10 @@ public static class Stands
         return Root;
     }
 
-    // Connects by WiFi through the start's handlers and waits for the handshake.
+    // Connects by WiFi through the start's handlers, once the start's downloads are done, and waits for the handshake.
     public static void ConnectWiFi()
     {
+        Until(() => !Get<BiosManager>("BiosManager").isFetchFirmware);
         Do("ConfigManager.SetComMethod 2");
         Do("BKManager.Connect");
         Do("BKManager.PairDevice WiFiButton");
