@@ -172,7 +172,7 @@ public class WebServer
                 List<string> ini = Scores.Where(x => x.Nick == arg && x.Initials != "").Select(x => x.Initials).Distinct().Order().ToList();
                 return ini.Count == 0 ? "OK" : ini;
             case "v1/nick": // cex -> nickname, or nick/cex sets it
-                kit = Kits.Find(k => k.Cex == a[^1]);
+                kit = Kits.Find(k => a.Length > 0 && k.Cex == a[^1]);
                 if (kit == null) return "Bitkit ID not found";
                 if (a.Length == 1) return kit.Nickname == "" ? "OK" : kit.Nickname;
                 if (Kits.Any(k => k != kit && Same(k.Nickname, arg))) return "Nickname already taken";
