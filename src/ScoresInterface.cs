@@ -112,7 +112,7 @@ public class ScoresInterface : MonoBehaviour
         }
 
         // bkSerialDevice is not null-checked here as it is above, so a missing com instance throws
-        // on every frame that the method is WEBSOCKET.
+        // on every frame that the method is WiFi.
         if (configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi && bkSerialDevice.IsDeviceConnected())
         {
             refreshButton.GetComponent<Button>().interactable = false;
