@@ -110,7 +110,15 @@ public class TCPInterface : MonoBehaviour, IComInterface
     /// </summary>
     private void ConnectCallback(IAsyncResult asyncResult)
     {
-        client.EndConnect(asyncResult);
+        try
+        {
+            client.EndConnect(asyncResult);
+        }
+        catch (Exception ex)
+        {
+            Debug.Log("TCP Connect error: " + ex.ToString());
+            return;
+        }
         if (!client.Connected)
             return;
 
@@ -146,7 +154,17 @@ public class TCPInterface : MonoBehaviour, IComInterface
 
                 // Start waiting again for data, off this callback's stack: a read that completes at once
                 // would otherwise nest one callback in another.
-                System.Threading.ThreadPool.QueueUserWorkItem(_ => client.GetStream().BeginRead(receiveBuffer, 0, 255, new AsyncCallback(ReceiveCallback), null));
+                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        client.GetStream().BeginRead(receiveBuffer, 0, 255, new AsyncCallback(ReceiveCallback), null);
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.Log("TCP Receive error: " + ex.ToString());
+                    }
+                });
             }
             catch (Exception ex)
             {

@@ -183,7 +183,8 @@ public class LinkTests
         Assert.Equal(2, Stands.Get<BKStreamManager>("BiosManager").mode);
     }
 
-    // Job 6: a silent peer gets CR/LF after 5 s and fails at 10 s; a link lost after the handshake disables the menu.
+    // Job 6: a silent peer gets CR/LF after 5 s and fails at 10 s; a link lost after the handshake disables the menu;
+    // a refused WiFi connect fails at 10 s too, and the app goes on.
     [Fact]
     public void FailsAndLosesTheLink()
     {
@@ -226,6 +227,20 @@ public class LinkTests
             Assert.True(Stands.Until(() => Played("AudioDisconnected"), 5));
             Assert.False(Enabled("HSSButton"));
             Assert.Equal("CONNECT", Stands.Shown("ConnectButton"));
+
+            int kit = Stands.Kit.Port;
+            Stands.Kit.Stop();
+            try
+            {
+                Stands.Do("ConfigManager.SetComMethod 2");
+                Stands.Do("BKManager.Connect");
+                Stands.Do("BKManager.PairDevice WiFiButton");
+                Assert.True(Stands.Until(() => Stands.Get<Text>("StatusText").text == BKResources.ComFailed, 12));
+            }
+            finally
+            {
+                Stands.Kit.Start(kit);
+            }
         }
         finally
         {
