@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
 
@@ -37,6 +38,7 @@ public static class Program
         {
             if (head == "quit") return false;
             if (head == "type") TypeText(arg);
+            else if (head == "drag") Drag(arg);
             else if (head == "pick") SimpleFileBrowser.FileBrowser.Answer(arg == null ? new string[0] : arg.Split(' ', StringSplitOptions.RemoveEmptyEntries));
             else if (head == "show") { if (Scene.Get(arg) is GameObject o) Show(o); else Console.WriteLine("Unknown object " + arg); }
             else if (head.Contains('.')) Call(head, arg);
@@ -67,7 +69,7 @@ public static class Program
 
     static object Convert(string arg, Type type, GameObject scope)
     {
-        if (type == typeof(GameObject)) return Scene.Get(arg) ?? Label(arg, scope) ?? Label(arg);
+        if (type == typeof(GameObject)) return Scene.Get(arg, scope) ?? Scene.Get(arg) ?? Label(arg, scope) ?? Label(arg);
         if (type == typeof(string)) return arg ?? string.Empty;
         if (type == typeof(bool)) return bool.Parse(arg);
         return System.Convert.ChangeType(arg, type, CultureInfo.InvariantCulture);
@@ -82,6 +84,26 @@ public static class Program
         for (Transform t = text.transform; t != null; t = t.parent)
             if (t.name.EndsWith("(Clone)")) return t.gameObject;
         return text.gameObject;
+    }
+
+    // Drags an object onto a target as the EventSystem does: OnBeginDrag and OnDrag on the object, then, unless
+    // OnBeginDrag cleared pointerDrag, OnDrop on the target.
+    static void Drag(string arg)
+    {
+        string[] names = arg.Split(' ', 2);
+        GameObject obj = Find(names[0]), target = Find(names[1]);
+        var data = new PointerEventData(EventSystem.current) { pointerDrag = obj };
+        foreach (IBeginDragHandler h in obj.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(data);
+        if (data.pointerDrag == null) return;
+        foreach (IDragHandler h in obj.GetComponents<IDragHandler>()) h.OnDrag(data);
+        foreach (IDropHandler h in target.GetComponents<IDropHandler>()) h.OnDrop(data);
+    }
+
+    // An object by name, else by label; "A/label" is a label under A.
+    static GameObject Find(string name)
+    {
+        int slash = name.LastIndexOf('/');
+        return Scene.Get(name) ?? Label(name.Substring(slash + 1), slash < 0 ? null : Scene.Get(name.Substring(0, slash)));
     }
 
     static void TypeText(string arg)

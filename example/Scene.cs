@@ -51,10 +51,10 @@ public static partial class Scene
         ev.AddPersistentListener(target, method, argument);
     }
 
-    // The object named name anywhere under the root, active or not; "A/B" is a B under A.
-    public static GameObject Get(string name)
+    // The object named name anywhere under under (the root when null), active or not; "A/B" is a B under A.
+    public static GameObject Get(string name, GameObject under = null)
     {
-        Transform t = Root.transform;
+        Transform t = (under ?? Root).transform;
         foreach (string part in name.Split('/')) t = t == null ? null : Find(t, part);
         return t?.gameObject;
     }

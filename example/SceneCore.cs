@@ -28,13 +28,13 @@ public static partial class Scene
         bios.serialInterface = bk.serialInterface;
         GameObject prefabs = Make("CorePrefabs", root);
 
-        // Menu
+        // Menu: the intro that testScores hides; the main buttons and the connect button stand outside it
         bk.menu = Group("Menu", root);
-        bk.buttons = Make("Buttons", bk.menu);
+        bk.buttons = Make("Buttons", root);
         bk.hssButton = Btn("HSSButton", bk.buttons, "HIGH SCORES");
         bk.adminButton = Btn("AdminButton", bk.buttons, "ADMIN");
         bk.debugButton = Btn("DebugButton", bk.buttons, "DEBUG");
-        bk.connectButton = Btn("ConnectButton", bk.menu, BKResources.ComConnect);
+        bk.connectButton = Btn("MenuConnectButton", root, BKResources.ComConnect);
         bk.elements = new[] { bk.connectButton };
         bk.versionText = Txt("VersionText", bk.menu, BKResources.version);
         bk.electric = Make("Electric", bk.menu, typeof(ParticleSystem));
@@ -45,8 +45,8 @@ public static partial class Scene
         bk.connectImage = new Sprite();
         bk.disconnectImage = new Sprite();
         GameObject settings = Make("Settings", bk.menu);
-        Choice("ComMethod", settings, config, "SetComMethod", "Bluetooth LE", "Serial", "WiFi");
-        Choice("ComSpeed", settings, config, "SetComSpeed", "SOH", "SOH2", "SOH4");
+        Choice("ComMethod", settings, config, "SetComMethod", config.GetComMethod(), "Bluetooth LE", "Serial", "WiFi");
+        Choice("ComSpeed", settings, config, "SetComSpeed", config.GetComSpeed() - 1, "SOH", "SOH2", "SOH4");
 
         // Connect dialogs
         bk.pairPanel = Dialog("PairPanel", root);
@@ -54,7 +54,7 @@ public static partial class Scene
         Txt("FoundText", pairText, BKResources.ComWinDiscovered);
         Txt("NotFoundText", pairText, "No BitKit found");
         List("DeviceList", bk.pairPanel, "DeviceButtons");
-        Btn("PairButton", bk.pairPanel, "OK");
+        Btn("ConnectButton", bk.pairPanel, "OK");
         Row("DevicePrefab", prefabs, "Name");
         bk.wifiPanel = Dlg("WiFiPanel", root);
         Btn("WiFiButton", bk.wifiPanel, "OK");
@@ -144,11 +144,12 @@ public static partial class Scene
         bios.hssPanel = Get("HSSPanel");
     }
 
-    // A settings dropdown wired to a ConfigManager setter.
-    static void Choice(string name, GameObject parent, ConfigManager config, string method, params string[] options)
+    // A settings dropdown showing the kept choice, wired to a ConfigManager setter.
+    static void Choice(string name, GameObject parent, ConfigManager config, string method, int value, params string[] options)
     {
         TMP_Dropdown d = Add<TMP_Dropdown>(name, parent);
         d.AddOptions(new List<string>(options));
+        d.value = value;
         Wire(d.onValueChanged, config, method);
     }
 

@@ -109,6 +109,8 @@ public class LinkTests
         Stands.Root.SetActive(true);
         Engine.Frame();
         Assert.Equal(2, Config.GetComMethod());
+        Assert.Equal(2, Stands.Get<TMP_Dropdown>("ComMethod").value);
+        Assert.Equal(2, Stands.Get<TMP_Dropdown>("ComSpeed").value);
         Assert.IsType<TCPInterface>(Stands.Get<BKManager>("BKManager").GetComInstance());
         Settle();
         Stands.Do("BKManager.Connect");
@@ -128,6 +130,7 @@ public class LinkTests
         Stands.Do("BKManager.Connect");
         Assert.True(Stands.Until(() => Open("PairPanel"), 5));
         Assert.Equal("SEARCH", Stands.Shown("ConnectButton"));
+        Assert.Equal(BKResources.ComSearch, Stands.Shown("MenuConnectButton"));
         Assert.Equal(1, Stands.Get<TMP_Text>("NotFoundText").alpha);
 
         int mark = Stands.Sent().Length;
@@ -135,10 +138,11 @@ public class LinkTests
         try
         {
             Assert.True(Stands.Until(() => File.Exists(Tty), 5));
-            Stands.Do("BKManager.PairDevice PairButton");
+            Stands.Do("BKManager.PairDevice ConnectButton");
             Assert.True(Stands.Until(() => Stands.Shown("DeviceButtons").Contains(Tty), 5));
+            Assert.True(Enabled("ConnectButton"));
             Stands.Do("BKManager.SelectDevice " + Tty);
-            Stands.Do("BKManager.PairDevice PairButton");
+            Stands.Do("BKManager.PairDevice ConnectButton");
             Assert.True(Stands.Until(() => Bios.isBiosReady));
             Handshaken(mark);
             Assert.True(Enabled("HSSButton"));
@@ -163,7 +167,7 @@ public class LinkTests
         Stands.Do("BKManager.PairDevice WiFiButton");
         Assert.True(Stands.Until(() => Bios.isBiosReady));
         Handshaken(mark);
-        Assert.Equal("DISCONNECT", Stands.Shown("ConnectButton"));
+        Assert.Equal("DISCONNECT", Stands.Shown("MenuConnectButton"));
     }
 
     // Job 5: a scan finds the kit named in BLE_DEVICES; pairing runs the handshake over it.
@@ -177,7 +181,7 @@ public class LinkTests
         Stands.Do("BKManager.Connect");
         Assert.True(Stands.Until(() => Open("PairPanel"), 5));
         Assert.Contains("BK2-1200", Stands.Shown("DeviceButtons"));
-        Stands.Do("BKManager.PairDevice PairButton");
+        Stands.Do("BKManager.PairDevice ConnectButton");
         Assert.True(Stands.Until(() => Bios.isBiosReady));
         Handshaken(mark);
         Assert.Equal(2, Stands.Get<BKStreamManager>("BiosManager").mode);
@@ -201,7 +205,7 @@ public class LinkTests
             Stands.Do("ConfigManager.SetComMethod 0");
             Stands.Do("BKManager.Connect");
             Assert.True(Stands.Until(() => Open("PairPanel"), 5));
-            Stands.Do("BKManager.PairDevice PairButton");
+            Stands.Do("BKManager.PairDevice ConnectButton");
             Assert.True(Stands.Until(() => Bios.isACKRequest, 5));
             var clock = Stopwatch.StartNew();
             using (TcpClient peer = silent.AcceptTcpClient())
@@ -215,18 +219,18 @@ public class LinkTests
                 Assert.Equal(new byte[] { 0x0F, 0x0D, 0x0A }, got.ToArray());
             }
             Assert.Equal(BKResources.ComFailed, Stands.Get<Text>("StatusText").text);
-            Assert.True(Enabled("ConnectButton"));
+            Assert.True(Enabled("MenuConnectButton"));
 
             socat = Socat("tcp-listen:" + relay + ",bind=127.0.0.1,reuseaddr tcp:127.0.0.1:" + Stands.Kit.Port);
             Environment.SetEnvironmentVariable("BLE_DEVICES", "BK2-7=127.0.0.1:" + relay);
             Stands.Do("BKManager.Connect");
             Assert.True(Stands.Until(() => Stands.Shown("DeviceButtons").Contains("BK2-7"), 5));
-            Stands.Do("BKManager.PairDevice PairButton");
+            Stands.Do("BKManager.PairDevice ConnectButton");
             Assert.True(Stands.Until(() => Bios.isBiosReady && Enabled("HSSButton")));
             Stop(socat);
             Assert.True(Stands.Until(() => Played("AudioDisconnected"), 5));
             Assert.False(Enabled("HSSButton"));
-            Assert.Equal("CONNECT", Stands.Shown("ConnectButton"));
+            Assert.Equal("CONNECT", Stands.Shown("MenuConnectButton"));
 
             int kit = Stands.Kit.Port;
             Stands.Kit.Stop();
@@ -262,7 +266,7 @@ public class LinkTests
         Assert.True(Stands.Until(() => !Stands.Get<TCPInterface>("TCPInterface").IsDeviceConnected() && !Enabled("HSSButton"), 5));
         Assert.Equal(new[] { "reset" }, Stands.Sent(mark));
         Assert.True(Stands.Until(() => !Stands.Kit.Connected, 5));
-        Assert.Equal("CONNECT", Stands.Shown("ConnectButton"));
+        Assert.Equal("CONNECT", Stands.Shown("MenuConnectButton"));
     }
 
     // Job 26: beta, path, speed and cmd (a command, an upload of a picked file, a download saved to a picked path).

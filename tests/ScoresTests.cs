@@ -133,12 +133,15 @@ public class ScoresTests
         }
     }
 
-    [Fact] // 29: the sample table shown in the uploader, less the player's online bests
+    [Fact] // 29: the sample table shown in the uploader, less the player's online bests; the uploader's WiFi reset drops the link
     public void ShowsSampleScores()
     {
         Start();
         Stands.ConnectWiFi();
         Stands.Do("BKManager.testScores");
+        Assert.True(Stands.Until(() => Stands.Get<AudioSource>("AudioDisconnected").isPlaying, 5));
+        Assert.Equal("CONNECT", Stands.Shown("MenuConnectButton"));
+        Assert.False(Stands.Get<Button>("HSSButton").interactable);
         Stands.Do("UploaderInterface.CloseDialog WiFiUploadPanel");
         Assert.True(Stands.Until(() => Rows("ScoreButtons").Length > 0));
         Assert.Equal(new[] { "Nibbler (v9)", "Amidar", "Fantasy US", "Hangly-Man", "Eyes", "MR TNT", "Pac-Man Plus" }, Col("ScoreButtons", 0));
@@ -161,6 +164,7 @@ public class ScoresTests
         Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
         Assert.True(Stands.Until(() => confirm.GetComponentInChildren<TMP_Text>().text.Contains("Rank") && !confirm.GetComponent<Animator>().GetBool("isHidden")));
         Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
+        Assert.True(confirm.GetComponent<Animator>().GetBool("isHidden"));
         Assert.True(PlayerPrefs.GetInt("Medal:First Star") == 1 && PlayerPrefs.GetInt("Medal:All Rounder") == 0);
         Stands.Do("ProfileInterface.ToggleScore");
         Assert.Equal(new[] { "Scramble", "Amidar", "Galaxian" }, Col("PlayerGamesList", 0)[..3]);
@@ -208,8 +212,7 @@ public class ScoresTests
             Stands.Do("AliasesPanel/AliasPanel.SubmitAlias AliasNickInput");
             Assert.True(Stands.Until(() => Col("AliasList", 0).Length == 4));
             Assert.Equal(new[] { "ARCADE", "BOB", "TEAM", "ACE" }, Col("AliasList", 0));
-            Transform list = Scene.Get("AliasList").transform;
-            list.GetChild(2).GetComponent<DragDrop>().OnDrop(new UnityEngine.EventSystems.PointerEventData(null) { pointerDrag = list.GetChild(1).gameObject });
+            Stands.Do("drag AliasList/BOB AliasList/TEAM");
             Assert.Equal(new[] { "TEAM", "ACE", "BOB" }, Col("AliasList", 0));
             Stands.Do("AliasesPanel/AliasPanel.SaveAliases");
             Assert.True(Stands.Until(() => filter.interactable && Stands.Get<Animator>("AliasesPanel").GetBool("isHidden")));
@@ -253,7 +256,9 @@ public class ScoresTests
         Assert.Equal("1 0 0 1", File.ReadLines(file).First());
         colors[0].color = new Color(0, 0, 1, 1);
         Stands.Do("ProfilePanel.OpenDialog");
-        Assert.Contains("Red", Rows("ProfileButtons").Select(r => r[0]));
+        string[] listed = Rows("ProfileButtons").Select(r => r[0]).ToArray();
+        Assert.Contains("Red", listed);
+        Assert.DoesNotContain("prefs", listed);
         Stands.Do("ProfilePanel.SelectProfile Red");
         Stands.Do("ProfilePanel.LoadProfile");
         Assert.Equal(new Color(1, 0, 0, 1), colors[0].color);

@@ -599,12 +599,13 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write(exception);
     }
 
-    // Kept in the file "prefs" in persistentDataPath, one "type key value" line each (escaped), written on every change.
+    // Kept beside persistentDataPath (as Unity keeps them outside it) in the file "<folder>.prefs", one "type key value"
+    // line each (escaped), written on every change.
     public static class PlayerPrefs
     {
         static Dictionary<string, object> prefs;
 
-        static string FilePath => Path.Combine(Application.persistentDataPath, "prefs");
+        static string FilePath => Path.TrimEndingDirectorySeparator(Application.persistentDataPath) + ".prefs";
 
         static Dictionary<string, object> Prefs
         {
