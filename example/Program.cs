@@ -111,8 +111,7 @@ public static class Program
         int sp = arg.IndexOf(' ');
         GameObject obj = Scene.Get(sp < 0 ? arg : arg.Substring(0, sp));
         string text = sp < 0 ? string.Empty : arg.Substring(sp + 1);
-        if (obj.GetComponent<TMP_InputField>() is TMP_InputField tmp) tmp.text = text;
-        else obj.GetComponent<InputField>().text = text;
+        obj.GetComponent<TMP_InputField>().text = text;
     }
 
     static void Show(GameObject obj)

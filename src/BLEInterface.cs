@@ -14,21 +14,12 @@ public class BLEInterface : MonoBehaviour, IComInterface
 
     private bool _connected = false;
 
-    private bool _writing = false;
-
     private bool isActiveScan;
 
     private Action OnDataCallback;
 
-    private Action OnWriteCallback;
-
     // Connected peripheral
     BluetoothLE device;
-
-    // Use this for initialization
-    void Start()
-    {
-    }
 
     public BLEInterface GetInstance()
     {
@@ -50,18 +41,6 @@ public class BLEInterface : MonoBehaviour, IComInterface
         else
         {
             OnDataCallback += method;
-        }
-    }
-
-    public void SetOnWriteCallback(Action method)
-    {
-        if(method == null)
-        {
-            OnWriteCallback = null;
-        }
-        else
-        {
-            OnWriteCallback += method;
         }
     }
 
@@ -123,11 +102,6 @@ public class BLEInterface : MonoBehaviour, IComInterface
     public bool Available()
     {
         return buffer.ToArray().Length == 0 ? false : true;
-    }
-
-    public bool IsWriteRequest()
-    {
-        return _writing;
     }
 
     // Read bytes and clear buffer

@@ -4,9 +4,8 @@ using System.Collections.Generic;
 // bytes collect until Read or ReadString drains them.
 public interface IComInterface
 {
-    // Callbacks: null clears, any other method is added
+    // Data callback: null clears, any other method is added
     void SetOnDataCallback(System.Action method);
-    void SetOnWriteCallback(System.Action method);
 
     // Scan and device names
     void ScanDevices();
@@ -20,10 +19,8 @@ public interface IComInterface
 
     // Read
     bool Available();
-    bool IsWriteRequest();
     byte[] Read();
     string ReadString();
-    void OnDataReceived(byte[] bytes);
 
     // Send
     void SendData(byte[] data, int length);

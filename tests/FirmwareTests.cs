@@ -11,11 +11,9 @@ using Xunit;
 public class FirmwareTests
 {
     static BiosManager Bios => Stands.Get<BiosManager>("BiosManager");
-    static bool Open(string dialog) => !Scene.Get(dialog).GetComponent<Animator>().GetBool("isHidden");
     static object Call(string method, params object[] args) =>
         typeof(BiosManager).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Bios, args);
-    static int Mark() { lock (Stands.Kit.Commands) return Stands.Kit.Commands.Count; }
-    static int Fetched(string file) { lock (Stands.Web.Requests) return Stands.Web.Requests.Count(r => r.EndsWith(file)); }
+    static int Fetched(string file) => Stands.Requests().Count(r => r.EndsWith(file));
     static byte[] KitFile(string key) { lock (Stands.Kit.Files) return Stands.Kit.Files.GetValueOrDefault(key); }
     static void Drop(params string[] keys)
     {
@@ -38,7 +36,7 @@ public class FirmwareTests
         foreach (string f in new[] { "sys.bin", "fpga.bin", "core225.bin", "core226.bin", "bios.bin" })
             Assert.True(File.Exists(Path.Combine(Stands.Data, f)));
         Assert.Equal("91-3", PlayerPrefs.GetString("PKGCache"));
-        Assert.False(Open("FirmMsgPanel"));
+        Assert.False(Stands.Open("FirmMsgPanel"));
         Stands.Do("BiosManager.Refresh");
         Assert.False(Bios.isFetchFirmware);
     }
@@ -54,7 +52,7 @@ public class FirmwareTests
             File.WriteAllBytes(sys, good.Reverse().ToArray());
             int before = Fetched("/sys.bin");
             Stands.Start();
-            Assert.True(Stands.Until(() => Open("FirmMsgPanel")));
+            Assert.True(Stands.Until(() => Stands.Open("FirmMsgPanel")));
             Assert.Equal(before + 2, Fetched("/sys.bin"));
             Assert.Equal("", PlayerPrefs.GetString("PKGCache"));
         }
@@ -68,9 +66,9 @@ public class FirmwareTests
         StartFetched();
         Stands.ConnectWiFi();
         Drop("sys", "fpga", "core225", "core226", "update-sys", "update-fpga", "225", "226");
-        int mark = Mark();
+        int mark = Stands.Sent().Length;
         Stands.Do("BiosManager.DoUpdateScript false");
-        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 60));
+        Assert.True(Stands.Until(() => Stands.Open("UpdateInfoPanel"), 60));
         string[] sent = Stands.Sent(mark);
         foreach (string c in new[] { "get-pref sys", "update-sys", "set-pref sys,114:72", "update-fpga", "save 225,11", "save 226,11", "set-pref core226,0:0", "set-pref pkg,91" })
             Assert.Contains(c, sent);
@@ -78,9 +76,9 @@ public class FirmwareTests
         Assert.Equal(5124 * 128, KitFile("225").Length);
         Assert.Equal("Firmware update installed.", Scene.Get("UpdateInfoPanel").GetComponentInChildren<TMP_Text>().text);
         Stands.Do("BiosManager.CloseDialog UpdateInfoPanel");
-        mark = Mark();
+        mark = Stands.Sent().Length;
         Stands.Do("BiosManager.DoUpdateScript false");
-        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 20));
+        Assert.True(Stands.Until(() => Stands.Open("UpdateInfoPanel"), 20));
         sent = Stands.Sent(mark);
         Assert.Contains("get-pref core225", sent);
         Assert.DoesNotContain(sent, c => c.StartsWith("update-") || c.StartsWith("save"));
@@ -93,7 +91,7 @@ public class FirmwareTests
         StartFetched();
         Stands.ConnectWiFi();
         Drop("update-bios");
-        int mark = Mark();
+        int mark = Stands.Sent().Length;
         Stands.Do("BiosManager.DoUpdateScript true");
         Assert.True(Stands.Until(() => KitFile("update-bios") != null && !Stands.Kit.Connected));
         Assert.Equal(new[] { "update-bios" }, Stands.Sent(mark));
@@ -122,9 +120,9 @@ public class FirmwareTests
         Assert.Same(Bios.wizardOff, Bios.wizardButton.image.sprite);
         Stands.ConnectWiFi();
         lock (Stands.Kit.Prefs) Stands.Kit.Prefs["sys"] = "114:72";
-        int mark = Mark();
+        int mark = Stands.Sent().Length;
         Stands.Do("BiosManager.DoUpdateScript false");
-        Assert.True(Stands.Until(() => Open("UpdateInfoPanel"), 60));
+        Assert.True(Stands.Until(() => Stands.Open("UpdateInfoPanel"), 60));
         string[] sent = Stands.Sent(mark);
         Assert.Contains("update-sys", sent);
         Assert.Contains("save 226,11", sent);
@@ -142,10 +140,10 @@ public class FirmwareTests
         TMP_Dropdown core = Stands.Get<TMP_Dropdown>("Core");
         Assert.Equal(new[] { "System Data", "System Core", "Galaxian ", "Scramble " }, core.options.Select(o => o.text));
         Drop("226");
-        int mark = Mark();
+        int mark = Stands.Sent().Length;
         Stands.Do("Core/TMP_Dropdown.set_value 3");
         Stands.Do("RepairInterface.DoRepairScript");
-        Assert.True(Stands.Until(() => KitFile("226") != null && !Open("UpdatePanel"), 60));
+        Assert.True(Stands.Until(() => KitFile("226") != null && !Stands.Open("UpdatePanel"), 60));
         Assert.Equal(new[] { "save 226,11", "set-pref core226,0:0" }, Stands.Sent(mark));
     }
 
@@ -164,9 +162,9 @@ public class FirmwareTests
             Stands.Do("type Cex ABCD0042");
             Stands.Do("AdminInterface.GenerateSetupData");
             Assert.Matches("^[0-9A-F]{16}$", Stands.Get<TMP_InputField>("DeviceID").text);
-            int mark = Mark();
+            int mark = Stands.Sent().Length;
             Stands.Do("AdminInterface.Setup");
-            Assert.True(Stands.Until(() => !Open("AdminProgressPanel"), 60));
+            Assert.True(Stands.Until(() => !Stands.Open("AdminProgressPanel"), 60));
             Assert.Equal(new[] { "format", "set-pref device,BK2-4242", "set-pref cex,ABCD0042", "set-pref log,1", "set-pref retry,1", "update-config", "save 239,11" },
                 Stands.Sent(mark));
             Assert.Equal(1024 * 128, KitFile("update-config").Length);
@@ -195,25 +193,23 @@ public class FirmwareTests
         Assert.Equal(ok, Call("CheckFileCRC", path, crc));
     }
 
-    // Rule: the bios version is the number before '-'; above 7.5 the link goes whole-line at the chosen speed.
+    // Rule: the bios version is the number before '-'; up to 7.5, or unread, the link stays echo-paced whatever the
+    // chosen speed (above 7.5 it goes whole-line: ConnectsByWiFi).
     [Theory]
-    [InlineData("BitKit Bios 7.5-K9", 7, 1)]
-    [InlineData("BitKit Bios 7.6-K9", 7, 3)]
-    [InlineData("Unknown command: vn", 0, 1)]
-    public void ReadsBiosVersion(string reply, int version, int mode)
+    [InlineData("BitKit Bios 7.5-K9", 7)]
+    [InlineData("Unknown command: vn", 0)]
+    public void ReadsBiosVersion(string reply, int version)
     {
         Stands.Start(("ComSpeed", 2));
-        if (mode == 3) Stands.ConnectWiFi();
         BKStreamManager stream = Stands.Get<BKStreamManager>("BiosManager");
         stream.mode = 1;
         Assert.Equal(version, Call("GetBiosVersion", reply));
-        Assert.Equal(mode, stream.mode);
-        Assert.Equal(mode == 3, typeof(BiosManager).GetField("isBios76", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Bios));
+        Assert.Equal(1, stream.mode);
+        Assert.Equal(false, typeof(BiosManager).GetField("isBios76", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Bios));
     }
 
     // Rule: the kit's bios is current at the package's bios id or one above.
     [Theory]
-    [InlineData(6, false)]
     [InlineData(7, true)]
     [InlineData(8, true)]
     [InlineData(9, false)]

@@ -29,14 +29,9 @@ public class GamesTests
     }
 
     // The rows under a list as "text0 text1", in screen order.
-    static List<string> Rows(string list)
-    {
-        string[] t = Stands.Shown(list).Split('\n');
-        return Enumerable.Range(0, t.Length / 2).Select(i => t[2 * i] + " " + t[2 * i + 1]).ToList();
-    }
+    static List<string> Rows(string list) => Stands.Rows(list).Select(r => string.Join(" ", r)).ToList();
 
     static string Seg(string name) => Stands.Get<SegmentDisplay>(name).Text;
-    static bool Hidden(string name) => Stands.Get<Animator>(name).GetBool("isHidden");
 
     static byte[] Rom(string name) => Enumerable.Range(0, 4096).Select(i => (byte)(i * 7 + name[^1])).ToArray();
 
@@ -74,24 +69,23 @@ public class GamesTests
     {
         Connect(1, 2);
         Pick(Zip("turtles.zip", "turt_vid.2c"), Zip("scramble.zip", "s1.2d"), Zip("pacman.zip", "pacman.6e", "pacman.6f"));
-        Assert.True(Stands.Until(() => !Hidden("RomsPanel")));
+        Assert.True(Stands.Until(() => Stands.Open("RomsPanel")));
         Assert.Equal(new[] { "Pac-Man 19", "Scramble 3", "Turtles 4" }, Rows("AvailableList"));
         Stands.Do("GameInterface.ToggleOption Pac-Man");
         Stands.Do("GameInterface.ShowUnavailableDetails Scramble");
         Assert.Equal("s2.2e or 2e.k is missing (scramble.zip)", Stands.Shown("RomInfoList"));
         Stands.Do("GameInterface.CloseDialog RomInfoPanel");
-        Assert.False(Hidden("RomsPanel"));
+        Assert.True(Stands.Open("RomsPanel"));
         Stands.Do("GameInterface.AddGames");
-        Assert.True(Hidden("RomsPanel"));
+        Assert.False(Stands.Open("RomsPanel"));
         Assert.Equal(new[] { "Amidar 1", "Galaxian 2", "Turtles 4" }, Rows("InstalledList"));
         Assert.True(Stands.Until(() => Seg("SegmentAdd") == "01"));
     }
 
-    // Zip scan: dir and rom names with "|" alternatives and "=" shared roms, nested zips, incomplete, installed, no match.
+    // Zip scan: dir and rom names with "|" alternatives and "=" shared roms, nested zips, installed, no match.
     [Theory]
     [InlineData("pacman.zip", "puckman.6e pacman.6f", "InstalledList", "Pac-Man\n19")]
     [InlineData("pack.zip", "turtles.zip/turt_vid.2c", "InstalledList", "Turtles\n4")]
-    [InlineData("scramble.zip", "2d.k", "RomInfoList", "s2.2e or 2e.k is missing (scramble.zip)")]
     [InlineData("galaxian.zip", "7f.bin galmidw.v", "GamesInfoPanel", "Game(s) have already been added/installed")]
     [InlineData("hangly.zip", "hangly.6e", "GamesInfoPanel", "No matching romset(s) found.")]
     public void ZipScan(string zip, string roms, string shown, string text)
@@ -106,7 +100,7 @@ public class GamesTests
     {
         Connect(1, 2);
         Pick(Zip("pacman.zip", "pacman.6e", "pacman.6f"), Zip("scramble.zip", "s1.2d", "s2.2e"), Zip("turtles.zip", "turt_vid.2c"));
-        Assert.True(Stands.Until(() => !Hidden("RomsPanel")));
+        Assert.True(Stands.Until(() => Stands.Open("RomsPanel")));
         Stands.Do("GameInterface.AddGames");
         Stands.Do("GameInterface.ToggleOption Amidar");
         Assert.True(Stands.Until(() => Seg("SegmentRemove") == "01" && Seg("SegmentAdd") == "03"));

@@ -22,7 +22,6 @@ public class LinkTests
         Assert.Equal(Stands.Kit.Fat.Where(b => b != 0xFF).Select(b => b.ToString()), Config.GetFat());
     }
 
-    static bool Open(string dialog) => !Stands.Get<Animator>(dialog).GetBool("isHidden");
     static BiosManager Bios => Stands.Get<BiosManager>("BiosManager");
     static ConfigManager Config => Stands.Get<ConfigManager>("ConfigManager");
     static bool Enabled(string button) => Stands.Get<Button>(button).interactable;
@@ -57,35 +56,33 @@ public class LinkTests
     }
 
     // Waits for the start's downloads, so a connect meets a settled app.
-    static void Settle() => Assert.True(Stands.Until(() => PlayerPrefs.GetString("PKGCache", "") != "" && !Open("GamesProgressPanel")));
+    static void Settle() => Assert.True(Stands.Until(() => PlayerPrefs.GetString("PKGCache", "") != "" && !Stands.Open("GamesProgressPanel")));
 
     // Job 1: start loads the update list, manifest, news and online scores and fetches the shared rom bins; no server, no-internet dialog.
     [Fact]
     public void StartsTheApp()
     {
-        int mark;
-        lock (Stands.Web.Requests) mark = Stands.Web.Requests.Count;
+        int mark = Stands.Requests().Length;
         string log = Log(() =>
         {
             Stands.Start();
-            Assert.True(Stands.Until(() => Stands.Shown("GamesList").Contains("Amidar") && !Open("GamesProgressPanel")));
+            Assert.True(Stands.Until(() => Stands.Shown("GamesList").Contains("Amidar") && !Stands.Open("GamesProgressPanel")));
         });
         Assert.DoesNotContain("Exception", log);
-        string[] asked;
-        lock (Stands.Web.Requests) asked = Stands.Web.Requests.Skip(mark).ToArray();
+        string[] asked = Stands.Requests(mark);
         foreach (string file in new[] { "update-k9.xml", "manifest.xml", "news.xml", "/wp-json/cm/v2/scores", "galsnd.bin", "pacsnd.bin" })
             Assert.Contains(asked, r => r.EndsWith(file));
         Assert.Contains("Online high scores", Stands.Shown("NewsList"));
         Assert.Contains("AAA (ACE)", Stands.Shown("GamesList"));
         Assert.Equal(2048, new FileInfo(Path.Combine(Stands.Data, "galsnd.bin")).Length);
-        Assert.False(Open("BiosPanel"));
+        Assert.False(Stands.Open("BiosPanel"));
 
         int port = new Uri(Stands.Web.BaseUrl).Port;
         Stands.Web.Stop();
         try
         {
             Stands.Start();
-            Assert.True(Stands.Until(() => Open("BiosPanel"), 5));
+            Assert.True(Stands.Until(() => Stands.Open("BiosPanel"), 5));
             Assert.Contains("Internet connection not found", Stands.Shown("BiosPanel"));
         }
         finally
@@ -128,7 +125,7 @@ public class LinkTests
         Settle();
         Stands.Do("ConfigManager.SetComMethod 1");
         Stands.Do("BKManager.Connect");
-        Assert.True(Stands.Until(() => Open("PairPanel"), 5));
+        Assert.True(Stands.Until(() => Stands.Open("PairPanel"), 5));
         Assert.Equal("SEARCH", Stands.Shown("ConnectButton"));
         Assert.Equal(BKResources.ComSearch, Stands.Shown("MenuConnectButton"));
         Assert.Equal(1, Stands.Get<TMP_Text>("NotFoundText").alpha);
@@ -163,7 +160,7 @@ public class LinkTests
         int mark = Stands.Sent().Length;
         Stands.Do("ConfigManager.SetComMethod 2");
         Stands.Do("BKManager.Connect");
-        Assert.True(Open("WiFiPanel"));
+        Assert.True(Stands.Open("WiFiPanel"));
         Stands.Do("BKManager.PairDevice WiFiButton");
         Assert.True(Stands.Until(() => Bios.isBiosReady));
         Handshaken(mark);
@@ -179,7 +176,7 @@ public class LinkTests
         int mark = Stands.Sent().Length;
         Stands.Do("ConfigManager.SetComMethod 0");
         Stands.Do("BKManager.Connect");
-        Assert.True(Stands.Until(() => Open("PairPanel"), 5));
+        Assert.True(Stands.Until(() => Stands.Open("PairPanel"), 5));
         Assert.Contains("BK2-1200", Stands.Shown("DeviceButtons"));
         Stands.Do("BKManager.PairDevice ConnectButton");
         Assert.True(Stands.Until(() => Bios.isBiosReady));
@@ -204,7 +201,7 @@ public class LinkTests
             Settle();
             Stands.Do("ConfigManager.SetComMethod 0");
             Stands.Do("BKManager.Connect");
-            Assert.True(Stands.Until(() => Open("PairPanel"), 5));
+            Assert.True(Stands.Until(() => Stands.Open("PairPanel"), 5));
             Stands.Do("BKManager.PairDevice ConnectButton");
             Assert.True(Stands.Until(() => Bios.isACKRequest, 5));
             var clock = Stopwatch.StartNew();
@@ -278,7 +275,7 @@ public class LinkTests
         Stands.ConnectWiFi();
         Stands.Do("beta true");
         Assert.True(Stands.Until(() => !Bios.isFetchFirmware));
-        lock (Stands.Web.Requests) Assert.EndsWith("update-beta.xml", Stands.Web.Requests.Last(r => r.EndsWith(".xml")));
+        Assert.EndsWith("update-beta.xml", Stands.Requests().Last(r => r.EndsWith(".xml")));
         Assert.Contains(Stands.Data, Log(() => Stands.Do("path")));
         Stands.Do("speed 3");
         Assert.Equal(3, Stands.Get<BKStreamManager>("BiosManager").mode);

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using Services;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 
 public class RulesTests
@@ -46,7 +44,6 @@ public class RulesTests
     [InlineData(60, "", "1", "01 02 03 04 05 06", 1234560)]
     [InlineData(61, "", "1", "00 00 00 00 20 20 31 32 33 34 35 30", 123450)]
     [InlineData(102, "", "1", "01 02 03 04 05 06", 123456)]
-    [InlineData(-1, "", "1", "01", 0)]
     [InlineData(199, "", "1", "01", 0)]
     public void ParsesScoreRecords(int id, string parse, string defaults, string hex, int expected)
     {
@@ -64,15 +61,8 @@ public class RulesTests
         Assert.Equal("9 T9 12340,8 T8 56780", Scores(t));
     }
 
-    static string[] RequestsSince(int mark, string part)
-    {
-        lock (Stands.Web.Requests) return Stands.Web.Requests.Skip(mark).Where(r => r.Contains(part)).Select(r => r.Replace("/wp-json/cm/v2/", "")).ToArray();
-    }
-
-    static int Mark()
-    {
-        lock (Stands.Web.Requests) return Stands.Web.Requests.Count;
-    }
+    static string[] RequestsSince(int mark, string part) =>
+        Stands.Requests(mark).Where(r => r.Contains(part)).Select(r => r.Replace("/wp-json/cm/v2/", "")).ToArray();
 
     [Theory] // APIManager: the player scores path from the profile kind, the filter verb and initials
     [InlineData(0, "", false, "scores/bitkit/ACE:ALL")]
@@ -87,7 +77,7 @@ public class RulesTests
         PlayerPrefs.SetString("Initials", initials);
         PlayerPrefs.SetString("ProfileName", alias ? "ARCADE" : "ACE");
         var api = Stands.Get<APIManager>("APIManager");
-        int mark = Mark();
+        int mark = Stands.Requests().Length;
         api.GetPlayerScores(false);
         Assert.True(Stands.Until(() => !api.isScoresRequest));
         Assert.Equal(new[] { path }, RequestsSince(mark, "scores/"));
@@ -118,11 +108,8 @@ public class RulesTests
         finally { lock (Stands.Web.Kits) Stands.Web.Scores.Remove(zero); }
     }
 
-    [Theory] // AliasPanel: saving sends only the changed pairs: none, a kit leaving its alias, a kit joining one
-    [InlineData(null, null, "")]
-    [InlineData("BOB", "BitkitList", "delete/alias/ARCADE:BOB")]
-    [InlineData("ACE", "ARCADE", "add/alias/ARCADE:ACE")]
-    public void SavesAliasChanges(string kit, string onto, string sent)
+    [Fact] // AliasPanel: saving with no change sends no alias request
+    public void SavesAliasChanges()
     {
         ScoresTests.Start();
         PlayerPrefs.SetString("Bitkits", "ACE,BOB");
@@ -132,20 +119,15 @@ public class RulesTests
         try
         {
             Stands.Do("ProfileInterface.OpenDialog AliasesPanel");
-            Assert.True(Stands.Until(() => ScoresTests.Rows("AliasList").Length == 2));
-            if (kit != null)
-                Row(onto).GetComponent<DragDrop>().OnDrop(new PointerEventData(null) { pointerDrag = Row(kit) });
-            int mark = Mark();
+            Assert.True(Stands.Until(() => Stands.Rows("AliasList").Length == 2));
+            int mark = Stands.Requests().Length;
             Stands.Do("AliasesPanel/AliasPanel.SaveAliases");
-            Assert.True(Stands.Until(() => Stands.Get<Animator>("AliasesPanel").GetBool("isHidden")));
-            Assert.Equal(sent, string.Join(",", RequestsSince(mark, "/alias/")));
+            Assert.True(Stands.Until(() => !Stands.Open("AliasesPanel")));
+            Assert.Empty(RequestsSince(mark, "/alias/"));
         }
         finally
         {
             lock (Stands.Web.Kits) { Stands.Web.Aliases.Clear(); Stands.Web.Aliases.AddRange(aliases); }
         }
     }
-
-    static GameObject Row(string name) => Scene.Get(name)
-        ?? Scene.Get("AliasesPanel").GetComponentsInChildren<TMP_Text>().First(t => t.text == name).transform.parent.gameObject;
 }

@@ -8,13 +8,6 @@ using Xunit;
 
 public class ScoresTests
 {
-    // The texts of each row in a list's content.
-    internal static string[][] Rows(string list)
-    {
-        Transform c = (Scene.Get(list + "/ItemsButtons") ?? Scene.Get(list)).transform;
-        return Enumerable.Range(0, c.childCount).Select(i => c.GetChild(i).gameObject.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray()).ToArray();
-    }
-
     // Stands.Start, until the start's scores and firmware files are in.
     internal static void Start(params (string, int)[] prefs)
     {
@@ -22,23 +15,23 @@ public class ScoresTests
         Assert.True(Stands.Until(() => !Stands.Get<APIManager>("APIManager").isScoresRequest && PlayerPrefs.GetString("PKGCache") != ""));
     }
 
-    static string[] Col(string list, int i) => Rows(list).Select(r => r[i]).ToArray();
+    static string[] Col(string list, int i) => Stands.Rows(list).Select(r => r[i]).ToArray();
 
     [Fact] // 19: best scores of the games (apps only), sorted by title, score and player
     public void ShowsOnlineHighScores()
     {
         Start();
-        Assert.True(Stands.Until(() => Rows("GamesList").Length > 0));
+        Assert.True(Stands.Until(() => Stands.Rows("GamesList").Length > 0));
         var best = new Score { Game = 3, Value = 99000, Nick = "BOB", Date = "2024-06-01" };
         lock (Stands.Web.Kits) Stands.Web.Scores.Add(best);
         try
         {
             Stands.Do("ScoresInterface.RefreshScores");
-            Assert.True(Stands.Until(() => Rows("GamesList")[^1][1] == "99,000"));
+            Assert.True(Stands.Until(() => Stands.Rows("GamesList")[^1][1] == "99,000"));
         }
         finally { lock (Stands.Web.Kits) Stands.Web.Scores.Remove(best); }
         Assert.Equal(new[] { "Amidar", "Galaxian", "Pac-Man", "Pac-Man Plus", "Scramble" }, Col("GamesList", 0));
-        Assert.Equal(new[] { "45,230", "AAA (ACE)" }, Rows("GamesList")[0][1..]);
+        Assert.Equal(new[] { "45,230", "AAA (ACE)" }, Stands.Rows("GamesList")[0][1..]);
         Stands.Do("ScoresInterface.ToggleScore");
         Assert.Equal(new[] { "Pac-Man", "Scramble", "Pac-Man Plus", "Galaxian", "Amidar" }, Col("GamesList", 0));
         Stands.Do("ScoresInterface.ToggleNickname");
@@ -50,16 +43,16 @@ public class ScoresTests
     {
         Start();
         PlayerPrefs.SetString("Nickname", "ACE");
-        Assert.True(Stands.Until(() => Rows("GamesList").Length > 0));
+        Assert.True(Stands.Until(() => Stands.Rows("GamesList").Length > 0));
         Stands.Do("ScoresInterface.SelectGame Pac-Man");
         Stands.Do("ScoresInterface.SelectGame Pac-Man");
-        Assert.True(Stands.Until(() => Rows("GameList").Length == 2));
-        Assert.Equal(new[] { "1", "AAA (ACE)", "234,000", "2024-04-10" }, Rows("GameList")[0]);
-        Assert.Equal(new[] { "2", "BOB", "150,500", "2024-04-12" }, Rows("GameList")[1]);
+        Assert.True(Stands.Until(() => Stands.Rows("GameList").Length == 2));
+        Assert.Equal(new[] { "1", "AAA (ACE)", "234,000", "2024-04-10" }, Stands.Rows("GameList")[0]);
+        Assert.Equal(new[] { "2", "BOB", "150,500", "2024-04-12" }, Stands.Rows("GameList")[1]);
         TMP_Text[] own = Scene.Get("GameList/ItemsButtons").GetComponentsInChildren<TMP_Text>();
         Assert.Equal(Color.yellow, own[0].color);
         Assert.Equal(Color.white, own[5].color);
-        Assert.False(Stands.Get<Animator>("GameView").GetBool("isHidden"));
+        Assert.True(Stands.Open("GameView"));
     }
 
     [Fact] // 21: the kit's score memory downloaded by XMODEM, parsed and shown in the uploader
@@ -97,7 +90,7 @@ public class ScoresTests
             Stands.Do("ScoresInterface/GameObject.SetActive false");
             Stands.Do("UploaderInterface/GameObject.SetActive true");
             Stands.Do("UploaderInterface.CloseDialog WiFiUploadPanel");
-            Assert.True(Stands.Until(() => Rows("ScoreButtons").Length == 3));
+            Assert.True(Stands.Until(() => Stands.Rows("ScoreButtons").Length == 3));
             Stands.Do("ScoresPanel.SelectGame Galaxian");
             Stands.Do("ScoresPanel.ToggleGame");
             Stands.Do("ScoresPanel.SelectGame Amidar");
@@ -108,18 +101,17 @@ public class ScoresTests
             Stands.Do("type InitialsInput ZZ");
             Stands.Do("ScoresPanel.SubmitInitials InitialsInput");
             Stands.Do("UploaderInterface.UploadDialog");
-            var nickPanel = Scene.Get("UploaderInterface/NickPanel").GetComponent<Animator>();
             TMP_Text error = Scene.Get("UploaderInterface/NickErrorText").GetComponent<TMP_Text>();
-            Assert.True(Stands.Until(() => !nickPanel.GetBool("isHidden")));
+            Assert.True(Stands.Until(() => Stands.Open("UploaderInterface/NickPanel")));
             foreach (var (nick, text) in new[] { ("x!", "Only 3-15 alphanumeric chars allowed"), ("BOB", "Nickname is taken, please try again") })
             {
                 Stands.Do("type UploadNickInput " + nick);
                 Stands.Do("UploaderInterface.SubmitNick UploadNickInput");
-                Assert.True(Stands.Until(() => error.text == text && !nickPanel.GetBool("isHidden")));
+                Assert.True(Stands.Until(() => error.text == text && Stands.Open("UploaderInterface/NickPanel")));
             }
             Stands.Do("type UploadNickInput NEWBIE");
             Stands.Do("UploaderInterface.SubmitNick UploadNickInput");
-            Assert.True(Stands.Until(() => !Stands.Get<Animator>("ConfirmPanel").GetBool("isHidden")));
+            Assert.True(Stands.Until(() => Stands.Open("ConfirmPanel")));
             Assert.Equal("100%", Stands.Get<TMP_Text>("ProgressBar/Percent").text);
             Assert.Equal("NEWBIE", Stands.Get<ConfigManager>("ConfigManager").nickname);
             Assert.Equal("2-60000", PlayerPrefs.GetString("Excludes"));
@@ -143,9 +135,9 @@ public class ScoresTests
         Assert.Equal("CONNECT", Stands.Shown("MenuConnectButton"));
         Assert.False(Stands.Get<Button>("HSSButton").interactable);
         Stands.Do("UploaderInterface.CloseDialog WiFiUploadPanel");
-        Assert.True(Stands.Until(() => Rows("ScoreButtons").Length > 0));
+        Assert.True(Stands.Until(() => Stands.Rows("ScoreButtons").Length > 0));
         Assert.Equal(new[] { "Nibbler (v9)", "Amidar", "Fantasy US", "Hangly-Man", "Eyes", "MR TNT", "Pac-Man Plus" }, Col("ScoreButtons", 0));
-        Assert.Equal("130,450", Rows("ScoreButtons")[0][1]);
+        Assert.Equal("130,450", Stands.Rows("ScoreButtons")[0][1]);
     }
 
     [Fact] // 23: the player's best per game (filter all but AAA), gold/silver/bronze, rank, medals awarded once
@@ -156,15 +148,15 @@ public class ScoresTests
         PlayerPrefs.SetString("Initials", "AAA");
         Stands.Do("ProfileInterface.OnEnable");
         var confirm = Scene.Get("ProfileInterface/ConfirmPanel");
-        Assert.True(Stands.Until(() => !confirm.GetComponent<Animator>().GetBool("isHidden")));
+        Assert.True(Stands.Until(() => Stands.Open("ProfileInterface/ConfirmPanel")));
         Assert.Equal("Congratulations!\nYou have earned a new Medal.", confirm.GetComponentInChildren<TMP_Text>().text);
         Assert.Equal(new[] { "Amidar", "Galaxian", "Scramble", "Hangly-Man", "Pac-Man", "Pac-Man Plus" }, Col("PlayerGamesList", 0));
-        Assert.Equal(new[] { "JJJ", "30,110" }, Rows("PlayerGamesList")[0][1..]);
+        Assert.Equal(new[] { "JJJ", "30,110" }, Stands.Rows("PlayerGamesList")[0][1..]);
         Assert.Equal("1 1 1 Pro 3", string.Join(" ", new[] { "GoldText", "SilverText", "BronzeText", "ProfileCard/Rank", "LevelText" }.Select(n => Stands.Get<TMP_Text>(n).text)));
         Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
-        Assert.True(Stands.Until(() => confirm.GetComponentInChildren<TMP_Text>().text.Contains("Rank") && !confirm.GetComponent<Animator>().GetBool("isHidden")));
+        Assert.True(Stands.Until(() => confirm.GetComponentInChildren<TMP_Text>().text.Contains("Rank") && Stands.Open("ProfileInterface/ConfirmPanel")));
         Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
-        Assert.True(confirm.GetComponent<Animator>().GetBool("isHidden"));
+        Assert.False(Stands.Open("ProfileInterface/ConfirmPanel"));
         Assert.True(PlayerPrefs.GetInt("Medal:First Star") == 1 && PlayerPrefs.GetInt("Medal:All Rounder") == 0);
         Stands.Do("ProfileInterface.ToggleScore");
         Assert.Equal(new[] { "Scramble", "Amidar", "Galaxian" }, Col("PlayerGamesList", 0)[..3]);
@@ -215,14 +207,14 @@ public class ScoresTests
             Stands.Do("drag AliasList/BOB AliasList/TEAM");
             Assert.Equal(new[] { "TEAM", "ACE", "BOB" }, Col("AliasList", 0));
             Stands.Do("AliasesPanel/AliasPanel.SaveAliases");
-            Assert.True(Stands.Until(() => filter.interactable && Stands.Get<Animator>("AliasesPanel").GetBool("isHidden")));
+            Assert.True(Stands.Until(() => filter.interactable && !Stands.Open("AliasesPanel")));
             lock (Stands.Web.Kits) Assert.Equal(new[] { "TEAM:BOB", "TEAM:ACE" }, Stands.Web.Aliases.Select(a => a.Name + ":" + a.Nick));
-            lock (Stands.Web.Requests) Assert.Contains("/wp-json/cm/v2/delete/alias/ARCADE:BOB", Stands.Web.Requests);
+            Assert.Contains("/wp-json/cm/v2/delete/alias/ARCADE:BOB", Stands.Requests());
             Stands.Do("SettingsPanel/AliasPanel.SetVerb 2");
             Stands.Do("SettingsPanel/AliasPanel.SetInitials 3");
             Stands.Do("SettingsPanel/AliasPanel.ClickAlias TEAM");
             Stands.Do("SettingsPanel/AliasPanel.SaveDialog");
-            Assert.True(Stands.Until(() => { lock (Stands.Web.Requests) return Stands.Web.Requests.Contains("/wp-json/cm/v2/scores/TEAM:2ZED"); }));
+            Assert.True(Stands.Until(() => Stands.Requests().Contains("/wp-json/cm/v2/scores/TEAM:2ZED")));
             Assert.Equal("TEAM", Stands.Get<TMP_Text>("ProfileCard/Nickname").text);
         }
         finally
@@ -237,7 +229,7 @@ public class ScoresTests
         Start();
         Stands.Do("NewsInterface.OnEnable");
         Assert.Equal(new[] { "2024-06-01", "2024-05-12", "2024-04-20" }, Col("NewsList", 0));
-        Assert.StartsWith("Aliases are here", Rows("NewsList")[2][1]);
+        Assert.StartsWith("Aliases are here", Stands.Rows("NewsList")[2][1]);
         Transform items = Scene.Get("NewsList/ItemsButtons").transform;
         Assert.Equal(new[] { 240f, 360f }, new[] { 0, 2 }.Select(i => items.GetChild(i).GetComponent<RectTransform>().sizeDelta.y));
         Assert.NotEqual(240f, items.GetChild(1).GetComponent<RectTransform>().sizeDelta.y);
@@ -256,7 +248,7 @@ public class ScoresTests
         Assert.Equal("1 0 0 1", File.ReadLines(file).First());
         colors[0].color = new Color(0, 0, 1, 1);
         Stands.Do("ProfilePanel.OpenDialog");
-        string[] listed = Rows("ProfileButtons").Select(r => r[0]).ToArray();
+        string[] listed = Stands.Rows("ProfileButtons").Select(r => r[0]).ToArray();
         Assert.Contains("Red", listed);
         Assert.DoesNotContain("prefs", listed);
         Stands.Do("ProfilePanel.SelectProfile Red");

@@ -72,4 +72,20 @@ public static class Stands
     {
         lock (Kit.Commands) return Kit.Commands.Skip(mark).ToArray();
     }
+
+    // Web requests received since mark.
+    public static string[] Requests(int mark = 0)
+    {
+        lock (Web.Requests) return Web.Requests.Skip(mark).ToArray();
+    }
+
+    // A dialog shows while its isHidden is false.
+    public static bool Open(string dialog) => !Get<Animator>(dialog).GetBool("isHidden");
+
+    // The texts of each row in a list's content.
+    public static string[][] Rows(string list)
+    {
+        Transform c = (Scene.Get(list + "/ItemsButtons") ?? Scene.Get(list)).transform;
+        return Enumerable.Range(0, c.childCount).Select(i => c.GetChild(i).gameObject.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray()).ToArray();
+    }
 }

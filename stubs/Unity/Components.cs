@@ -66,7 +66,6 @@ namespace UnityEngine
 
         public float alpha { get => alphaField; set => alphaField = Math.Clamp(value, 0f, 1f); }
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 
     public class Canvas : Behaviour

@@ -10,14 +10,12 @@ namespace SimpleFileBrowser
         public readonly string Path;
         public readonly string Name;
         public readonly string Extension;
-        public readonly bool IsDirectory;
 
         public FileSystemEntry(string path, bool isDirectory)
         {
             Path = path;
             Name = System.IO.Path.GetFileName(path);
             Extension = isDirectory ? string.Empty : System.IO.Path.GetExtension(path);
-            IsDirectory = isDirectory;
         }
     }
 

@@ -10,9 +10,6 @@ using UnityEngine.UI;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-
     // Persistent listeners are kept as a scene keeps them: target, method name and a static argument.
     public abstract class UnityEventBase
     {
@@ -57,7 +54,7 @@ namespace UnityEngine.Events
 
         static object Convert(object a, Type type) => a == null || type.IsInstanceOfType(a) ? a : System.Convert.ChangeType(a, type);
 
-        // A copy for Instantiate: targets and arguments go through remap; runtime listeners are not copied.
+        // A copy for Instantiate: targets and arguments go through remap.
         internal UnityEventBase Clone(Func<object, object> remap)
         {
             var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
@@ -69,28 +66,12 @@ namespace UnityEngine.Events
 
     public class UnityEvent : UnityEventBase
     {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => listeners.Add(call);
-
-        public void Invoke()
-        {
-            InvokePersistent(new object[0]);
-            foreach (UnityAction call in listeners.ToArray()) call();
-        }
+        public void Invoke() => InvokePersistent(new object[0]);
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-
-        public void Invoke(T0 arg0)
-        {
-            InvokePersistent(new object[] { arg0 });
-            foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0);
-        }
+        public void Invoke(T0 arg0) => InvokePersistent(new object[] { arg0 });
     }
 }
 
@@ -193,20 +174,13 @@ namespace UnityEngine.UI
     {
         float valueField;
 
-        public float minValue { get; set; } = 0f;
-        public float maxValue { get; set; } = 1f;
-        public float value { get => valueField; set => valueField = Math.Clamp(value, minValue, maxValue); }
+        public float value { get => valueField; set => valueField = Math.Clamp(value, 0f, 1f); }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : MonoBehaviour
     {
         public float verticalNormalizedPosition { get; set; }
-    }
-
-    public class InputField : Selectable
-    {
-        public string text { get; set; } = "";
     }
 }
 
@@ -233,14 +207,12 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
 
         string textField = "";
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
-        // A change fires onValueChanged; the host fires onEndEdit when the user leaves the field.
+        // A change fires onValueChanged.
         public string text
         {
             get => textField;
@@ -259,8 +231,6 @@ namespace TMPro
         public class OptionData
         {
             public string text { get; set; }
-            public Sprite image { get; set; }
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
         }
 

@@ -557,7 +557,6 @@ namespace UnityEngine
             }
         }
 
-        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
     }
 
     public static class Screen
@@ -594,7 +593,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(message);
-        public static void LogWarning(object message) => Write(message);
         public static void LogError(object message) => Write(message);
         public static void LogException(Exception exception) => Write(exception);
     }
@@ -619,8 +617,7 @@ namespace UnityEngine
                         string[] p = line.Split(' ');
                         if (p.Length != 3) continue;
                         string value = Uri.UnescapeDataString(p[2]);
-                        prefs[Uri.UnescapeDataString(p[1])] = p[0] == "i" ? int.Parse(value, CultureInfo.InvariantCulture)
-                            : p[0] == "f" ? float.Parse(value, CultureInfo.InvariantCulture) : (object)value;
+                        prefs[Uri.UnescapeDataString(p[1])] = p[0] == "i" ? int.Parse(value, CultureInfo.InvariantCulture) : (object)value;
                     }
                 return prefs;
             }
@@ -638,26 +635,12 @@ namespace UnityEngine
 
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
-        public static bool HasKey(string key) => Prefs.ContainsKey(key);
-
-        public static void DeleteKey(string key)
-        {
-            if (Prefs.Remove(key)) Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Prefs.Clear();
-            Save();
-        }
 
         public static void Save()
         {
-            File.WriteAllLines(FilePath, Prefs.Select(kv => (kv.Value is int ? "i " : kv.Value is float ? "f " : "s ")
+            File.WriteAllLines(FilePath, Prefs.Select(kv => (kv.Value is int ? "i " : "s ")
                 + Uri.EscapeDataString(kv.Key) + " " + Uri.EscapeDataString(Convert.ToString(kv.Value, CultureInfo.InvariantCulture))));
         }
     }
