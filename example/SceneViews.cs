@@ -29,7 +29,7 @@ public static partial class Scene
         si.gameList = List("GameList", si.gameView);
         si.wifiPanel = Dlg("ScoresWiFiPanel", s);
         Bar("ProgressBar_HSS", Dlg("HSSPanel", s, "Downloading high scores"));
-        GameObject uploadError = Dlg("UploadErrorPanel", s);
+        GameObject uploadError = Dlg("UploadErrorPanel", root);
         si.arrowUp = new Sprite();
         si.arrowDown = new Sprite();
         si.elements = new[] { si.gamesView, si.gamesList, sButtons };

@@ -265,7 +265,8 @@ public class APIManager : MonoBehaviour
             // a root element and each array entry in an item element. That is why the paths below
             // use root/item and scores/item.
             XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
-            xmlDoc.Load(jsonReader);
+            try { xmlDoc.Load(jsonReader); }
+            catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             xmlHighScores = new XmlDocument();
             XmlElement newGamesRoot = xmlHighScores.CreateElement("games");
 
@@ -333,7 +334,8 @@ public class APIManager : MonoBehaviour
         {
             XmlDocument xmlDoc = new XmlDocument();
             XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
-            xmlDoc.Load(jsonReader);
+            try { xmlDoc.Load(jsonReader); }
+            catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             XmlNode jsonGame = xmlDoc.SelectSingleNode("//root/item/games/item");
             // This requires GetHighScores to have filled xmlHighScores first and the game to be
             // listed there. Otherwise game is null.
@@ -426,7 +428,8 @@ public class APIManager : MonoBehaviour
         {
             XmlDocument xmlDoc = new XmlDocument();
             XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
-            xmlDoc.Load(jsonReader);
+            try { xmlDoc.Load(jsonReader); }
+            catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             xmlPlayerScores = new XmlDocument();
             XmlElement newGamesRoot = xmlPlayerScores.CreateElement("games");
 

@@ -79,7 +79,6 @@ public class AdminInterface : MonoBehaviour
 
     public void GenerateSetupData()
     {
-        deviceName = device.text;
         new System.Random().NextBytes(dev_id);
         deviceID.text = System.BitConverter.ToString(dev_id).Replace("-", "");
     }
@@ -107,6 +106,7 @@ public class AdminInterface : MonoBehaviour
         if (!isSetupRequest)
         {
             isSetupRequest = true;
+            deviceName = device.text;
             StartCoroutine(DownloadConfig());
             StartCoroutine(DownloadRecovery());
 
@@ -192,10 +192,16 @@ public class AdminInterface : MonoBehaviour
         www.downloadHandler = new DownloadHandlerFile(path1);
 
         isDownloading1 = true;
-        // The flag clears whether the request succeeded or failed, so setup can go on to flash
-        // whatever is on disk at path1.
         yield return www.SendWebRequest();
         isDownloading1 = false;
+        // A failed download ends the setup run, so nothing is flashed from path1.
+        if (www.result != UnityWebRequest.Result.Success)
+        {
+            Debug.Log(www.url + "\n" + www.error);
+            isSetupRequest = false;
+            CloseDialog(progressPanel);
+        }
+        www.Dispose();
     }
 
     private IEnumerator DownloadRecovery()
@@ -210,5 +216,12 @@ public class AdminInterface : MonoBehaviour
         isDownloading2 = true;
         yield return www.SendWebRequest();
         isDownloading2 = false;
+        if (www.result != UnityWebRequest.Result.Success)
+        {
+            Debug.Log(www.url + "\n" + www.error);
+            isSetupRequest = false;
+            CloseDialog(progressPanel);
+        }
+        www.Dispose();
     }
 }

@@ -455,8 +455,8 @@ public class BKManager : MonoBehaviour
     //Device is connected - request bios ack
     private void OnConnected()
     {
-        // Exceptions from the ack request are only logged. isConnecting is already false, so the
-        // connect timeout will not fire either.
+        // isConnecting is already false, so the connect timeout will not fire: an exception from
+        // the ack request fails the connection here.
         try
         {
             Debug.Log("Connection Success");
@@ -468,6 +468,7 @@ public class BKManager : MonoBehaviour
         catch (Exception e)
         {
             Debug.Log(e.Message);
+            OnConnectionFailed();
         }
     }
 

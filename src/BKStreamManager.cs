@@ -46,8 +46,8 @@ public class BKStreamManager : MonoBehaviour
     }
     public void SetFilePath(string path)
     {
-        // On open failure fs stays null. SendData then sends the buffer unchanged and stops on
-        // ACK.
+        // On open failure fs stays null, and SendData flags a send error instead of sending.
+        fs?.Dispose();
         fs = null;
 
         try
@@ -82,7 +82,8 @@ public class BKStreamManager : MonoBehaviour
         if (response[0] == 'C')
         {
             Debug.Log("RECEIVED C");
-            isSendError = false;
+            isSendError = fs == null;
+            if (fs == null) return;
         }
         else if (response[0] == 0x15)
         {
@@ -148,7 +149,7 @@ public class BKStreamManager : MonoBehaviour
         Xmodem.state = 1;
 
         //Dispatch packet (128b) or EOT (0x04)
-        if (rxCnt >= 133 || (rxCnt == 1 && msg[0] == 0x04))
+        if (rxCnt >= 133 || (rxCnt == 1 && buffer[0] == 0x04))
         {
             rxCnt = 0;
             Xmodem.Receive(helper, buffer);
@@ -162,8 +163,8 @@ public class BKStreamManager : MonoBehaviour
                 return;
             }
 
-            //Handle bank0 (sysrom) - copy page to sector
-            if (Xmodem.bank == 0)
+            //Handle bank0 (sysrom) - copy a newly filled page to sector
+            if (Xmodem.bank == 0 && Xmodem.packet == Xmodem.GOOD)
             {
                 // Pages are placed in arrival order at 256-byte steps, e.g. the third page starts
                 // at 512.

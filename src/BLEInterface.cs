@@ -101,29 +101,29 @@ public class BLEInterface : MonoBehaviour, IComInterface
 
     public bool Available()
     {
-        return buffer.ToArray().Length == 0 ? false : true;
+        lock (buffer) return buffer.ToArray().Length == 0 ? false : true;
     }
 
     // Read bytes and clear buffer
     public byte[] Read()
     {
-        byte[] rx = buffer.ToArray();
-        buffer.Clear();
+        byte[] rx;
+        lock (buffer) { rx = buffer.ToArray(); buffer.Clear(); }
         return rx;
     }
 
     // Read string and clear buffer
     public string ReadString()
     {
-        string rx = Encoding.UTF8.GetString(buffer.ToArray());
-        buffer.Clear();
+        string rx;
+        lock (buffer) { rx = Encoding.UTF8.GetString(buffer.ToArray()); buffer.Clear(); }
         return rx;
     }
 
     // Runs on the link's thread, so the data callback also runs there, not on Unity's main thread.
     public void OnDataReceived(byte[] bytes)
     {
-        buffer.AddRange(bytes);
+        lock (buffer) buffer.AddRange(bytes);
         OnDataCallback?.Invoke();
     }
 

@@ -1167,6 +1167,7 @@ public class BiosManager : MonoBehaviour
 
     this._script = this.xmlUpdate.SelectSingleNode("//script[@id=" + updateID.ToString() + "]");
     targets.Clear();
+    crcs.Clear();
     foreach (XmlNode node in _script.SelectNodes("target"))
     {
       string id = string.Empty;
@@ -1407,6 +1408,7 @@ public class BiosManager : MonoBehaviour
         failed.Remove(key);
       }
     }
+    uwr.Dispose();
     downloaded++;
     // The ratio uses fileIndex, the number of downloads started so far, not the total. Because
     // downloads start one per frame, it can briefly reach 1 before all files are done.
@@ -1447,7 +1449,8 @@ public class BiosManager : MonoBehaviour
         total += result;
         if (result != 0)
         {
-          dl_crc = CalcCRC(buffer, dl_crc);
+          // A short chunk, such as the last one of a file, is hashed only as far as it was read.
+          dl_crc = CalcCRC(result < buffer.Length ? buffer[..result] : buffer, dl_crc);
         }
       }
       fs.Close();
@@ -1521,7 +1524,7 @@ public class BiosManager : MonoBehaviour
     Debug.Log("Temp Path: " + Application.persistentDataPath);
   }
   /// <summary>
-  /// The command is routed by keywords: upload words open a file picker, plain "get" commands open
+  /// The command is routed by keywords: upload words open a file picker, other "get" commands open
   /// a save picker, and anything else goes to the device directly. Only "get-debug" and "get-reg"
   /// expect binary replies.
   /// </summary>
@@ -1534,7 +1537,7 @@ public class BiosManager : MonoBehaviour
       isDebugTerminal = true;
       StartCoroutine(ShowLoadDialogCoroutine(cmd));
     }
-    else if (cmd.Contains("get") && !cmd.Contains("pref"))
+    else if (cmd.Contains("get") && !cmd.Contains("pref") && !cmd.Equals("get-debug") && !cmd.Equals("get-reg"))
     {
       StartCoroutine(ShowSaveDialogCoroutine(cmd));
     }

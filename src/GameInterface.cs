@@ -822,9 +822,17 @@ public class GameInterface : MonoBehaviour
             // One folder name can match several manifest games, and each of them is checked
             // separately.
             XmlNodeList list = manifest.GetGamesByDirName(dir);
+            bool complete = false;
             foreach (XmlNode x in list)
             {
-                if (x != null) ParseFileList(dir, x);
+                if (x != null) complete |= ParseFileList(dir, x);
+            }
+            // The extracted folder is deleted when none of its sets is complete, so importing it
+            // again extracts it fresh.
+            string outputDir = Path.Combine(Application.persistentDataPath, Path.Combine("roms", dir));
+            if (!complete && Directory.Exists(outputDir))
+            {
+                Directory.Delete(outputDir, true);
             }
         }
     }
@@ -870,13 +878,7 @@ public class GameInterface : MonoBehaviour
         if (complete) validSets[id] = foundRoms;
         else
         {
-            // The extracted folder of an incomplete set is deleted, so importing it again extracts
-            // it fresh.
             invalidSets[id] = foundRoms;
-            if (Directory.Exists(outputDir))
-            {
-                Directory.Delete(outputDir, true);
-            }
         }
         
         return complete;
@@ -884,7 +886,7 @@ public class GameInterface : MonoBehaviour
 
     /// <summary>
     /// Builds the upload binary for one queued game from the rom paths in activeSets. Returns the
-    /// created file path, or an empty string if creating the file failed.
+    /// created file path, or an empty string if creating or filling the file failed.
     /// </summary>
     private string CreateGameBundle(string id)
     {
@@ -909,6 +911,7 @@ public class GameInterface : MonoBehaviour
         catch (Exception e)
         {
             Debug.Log("Error bundling game binary: " + e.ToString());
+            tempBin = string.Empty;
         }
         return tempBin;
     }
@@ -960,7 +963,9 @@ public class GameInterface : MonoBehaviour
     private void UpdateInstalledGames()
     {
         GameObject container = installedList.transform.Find("Viewport").transform.Find("ItemsButtons").gameObject;
+        // The rows are rebuilt checked, so no installed game stays marked for removal.
         romIDS.Clear();
+        removeIDS.Clear();
 
         foreach (GameObject x in installedButtons)
         {
@@ -1097,9 +1102,13 @@ public class GameInterface : MonoBehaviour
             string filePath = Path.Combine(Application.persistentDataPath, filename);
             uwr.downloadHandler = new DownloadHandlerFile(filePath);
             yield return uwr.SendWebRequest();
-            // A failed download is logged, but it still counts towards progress, so the dialog
-            // always closes.
-            if (uwr.result != UnityWebRequest.Result.Success) Debug.LogError(uwr.error);
+            // A failed download is logged and its file removed, so the next start fetches it again.
+            // It still counts towards progress, so the dialog always closes.
+            if (uwr.result != UnityWebRequest.Result.Success)
+            {
+                Debug.LogError(uwr.error);
+                File.Delete(filePath);
+            }
             downloaded++;
             UpdateProgressBar((float)downloaded / (float)filenames.Count, string.Empty);
         }

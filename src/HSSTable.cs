@@ -11,7 +11,7 @@ public class HSSTable
    public int gameCount;
    public XmlDocument manifest;
    public bool isManifestValid;
-   private XmlDocument xmlScores;
+   private XmlDocument xmlScores = new XmlDocument();
    private int[] highScores = new int[128];
    private int maxRomID;
 

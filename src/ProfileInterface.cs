@@ -683,7 +683,8 @@ public class ProfileInterface : MonoBehaviour
                     int medal = 0;
                     foreach (XmlNode s in scores.SelectNodes("//games/game"))
                     {
-                        if (int.Parse(s.SelectSingleNode("score").InnerText) >= points)
+                        // A game without a parsable score counts as below points.
+                        if (int.TryParse(s.SelectSingleNode("score")?.InnerText, out int score) && score >= points)
                         {
                             medal++;
                         }

@@ -279,10 +279,9 @@ public class ScoresInterface : MonoBehaviour
                 OpenDialog(gameView);
                 string title = obj.GetComponentsInChildren<TMP_Text>()[0].text;
                 xmlHighScores = apiManager.GetComponent<APIManager>().xmlHighScores;
-                // The game is looked up by its displayed title. A title containing an apostrophe
-                // breaks this XPath string, and a title with no matching game leaves null, so the
-                // .Attributes access throws.
-                gameID = int.Parse(xmlHighScores.SelectSingleNode("//games/game[@title='" + title + "']").Attributes["id"].Value);
+                // The game is looked up by its displayed title, compared as text, so any title
+                // matches. A title with no matching game throws.
+                gameID = int.Parse(xmlHighScores.SelectNodes("//games/game").Cast<XmlElement>().First(g => g.GetAttribute("title") == title).GetAttribute("id"));
                 // Clearing this flag sends GetScores down the single-game branch, which asks for
                 // the scores of gameID.
                 isHighScoresRequest = false;
@@ -470,9 +469,8 @@ public class ScoresInterface : MonoBehaviour
 
                 XPathNavigator navi = xmlHighScores.CreateNavigator();
                 XPathExpression querry = navi.Compile($"//games/game[@id='" + gameID + "']/score");
-                // The sort key is a child named score relative to each score node, which is not
-                // the score node's own value.
-                querry.AddSort("score", isScoreASC ? XmlSortOrder.Ascending : XmlSortOrder.Descending, XmlCaseOrder.None, "", XmlDataType.Number);
+                // Ranked by each score node's own value, best first.
+                querry.AddSort(".", XmlSortOrder.Descending, XmlCaseOrder.None, "", XmlDataType.Number);
                 LoadGameList(navi.Select(querry));
             }
 

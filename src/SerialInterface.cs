@@ -134,7 +134,7 @@ public class SerialInterface : MonoBehaviour, IComInterface
     public bool Available()
     {
         // ToArray copies the whole buffer only to test it; Count would give the same answer.
-        return buffer.ToArray().Length != 0;
+        lock (buffer) return buffer.ToArray().Length != 0;
     }
 
     // Is device in the middle of a byes buffer write?
@@ -146,8 +146,8 @@ public class SerialInterface : MonoBehaviour, IComInterface
     // Interface return
     public byte[] Read()
     {
-        byte[] available = buffer.ToArray();
-        buffer.Clear();
+        byte[] available;
+        lock (buffer) { available = buffer.ToArray(); buffer.Clear(); }
 
         return available;
     }
@@ -155,11 +155,11 @@ public class SerialInterface : MonoBehaviour, IComInterface
     // Interface return
     public string ReadString()
     {
-        byte[] utf8bytes = buffer.ToArray();
+        byte[] utf8bytes;
+        lock (buffer) { utf8bytes = buffer.ToArray(); buffer.Clear(); }
         // A multibyte UTF-8 character cut off at the end of the buffer decodes as a replacement
         // character, because the buffer is cleared afterwards.
         string utf8string = Encoding.UTF8.GetString(utf8bytes);
-        buffer.Clear();
 
         return utf8string;
     }
@@ -167,7 +167,7 @@ public class SerialInterface : MonoBehaviour, IComInterface
     // Incoming serial data handler
     public void OnDataReceived(byte[] bytes)
     {
-        buffer.AddRange(bytes);
+        lock (buffer) buffer.AddRange(bytes);
 
         if (OnDataCallback != null)
             OnDataCallback();

@@ -117,6 +117,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
         catch (Exception ex)
         {
             Debug.Log("TCP Connect error: " + ex.ToString());
+            client.Close();
             return;
         }
         if (!client.Connected)
@@ -163,19 +164,21 @@ public class TCPInterface : MonoBehaviour, IComInterface
                     catch (Exception ex)
                     {
                         Debug.Log("TCP Receive error: " + ex.ToString());
+                        _connected = false;
                     }
                 });
             }
             catch (Exception ex)
             {
                 Debug.Log("TCP Receive error: " + ex.ToString());
+                _connected = false;
             }
         }
     }
 
     public void Disconnect()
     {
-        if (client != null && client.Connected)
+        if (client != null)
             client.Close();
         _connected = false;
     }
@@ -187,7 +190,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
 
     public bool Available()
     {
-        return buffer.ToArray().Length == 0 ? false : true;
+        lock (buffer) return buffer.ToArray().Length == 0 ? false : true;
     }
 
     public bool IsWriteRequest()
@@ -198,26 +201,26 @@ public class TCPInterface : MonoBehaviour, IComInterface
     // Read bytes and clear buffer
     public byte[] Read()
     {
-        byte[] rx = buffer.ToArray();
-        buffer.Clear();
+        byte[] rx;
+        lock (buffer) { rx = buffer.ToArray(); buffer.Clear(); }
         return rx;
     }
 
     // Read string and clear buffer
     public string ReadString()
     {
-        string rx = Encoding.UTF8.GetString(buffer.ToArray());
-        buffer.Clear();
+        string rx;
+        lock (buffer) { rx = Encoding.UTF8.GetString(buffer.ToArray()); buffer.Clear(); }
         return rx;
     }
 
     /// <summary>
     /// Runs on the receive thread, so the data callback also runs there, not on Unity's main
-    /// thread.
+    /// thread. The buffer is locked while it is filled or drained.
     /// </summary>
     public void OnDataReceived(byte[] bytes)
     {
-        buffer.AddRange(bytes);
+        lock (buffer) buffer.AddRange(bytes);
         OnDataCallback?.Invoke();
     }
 

@@ -182,7 +182,7 @@ public class UploaderInterface : MonoBehaviour
 
                         if (isValidationError)
                             errorLabel.GetComponentInChildren<TMP_Text>().text = strNickError2;
-                        else if (response.Contains("Nickname already taken"))
+                        else if (response != null && response.Contains("Nickname already taken"))
                             errorLabel.GetComponentInChildren<TMP_Text>().text = strNickError1;
                         else
                             errorLabel.GetComponentInChildren<TMP_Text>().text = strNickError3;
@@ -298,7 +298,11 @@ public class UploaderInterface : MonoBehaviour
                             isValidBitKit = false;
 
                             CancelUpload();
+                            // The screen is closed, so the next open checks the kit again.
+                            scoreState = -1;
+                            break;
                         }
+                        isValidBitKit = true;
                     }
                     else
                     {

@@ -99,11 +99,14 @@ public class Xmodem : MonoBehaviour
         // GOOD - packet, DUP - crc, END - eot
         if (buffer[0] == SOH)
         {
-            // A block numbered one past the last accepted block is new. A repeat of the last
-            // number is a retransmission: it is ACKed but not stored again.
+            // A block numbered one past the last accepted block is new, and is taken only when its
+            // complement and CRC match. A repeat of the last number is a retransmission: it is
+            // ACKed but not stored again.
             if (buffer[1] == ((packet_number + 1) & 0xFF))
             {
-                if (0xFF == (int)(buffer[1] + buffer[2]))
+                Xmodem.buffer = buffer;
+                int crc = CRC(0);
+                if (0xFF == (int)(buffer[1] + buffer[2]) && buffer[SIZE - 2] == (byte)(crc >> 8) && buffer[SIZE - 1] == (byte)crc)
                 {
                     packet_number++;
                     packet = GOOD;

@@ -70,7 +70,7 @@ public class FirmwareTests
         Stands.Do("BiosManager.DoUpdateScript false");
         Assert.True(Stands.Until(() => Stands.Open("UpdateInfoPanel"), 60));
         string[] sent = Stands.Sent(mark);
-        foreach (string c in new[] { "get-pref sys", "update-sys", "set-pref sys,114:72", "update-fpga", "save 225,11", "save 226,11", "set-pref core226,0:0", "set-pref pkg,91" })
+        foreach (string c in new[] { "get-pref sys", "update-sys", "set-pref sys,144:149", "update-fpga", "save 225,11", "save 226,11", "set-pref core226,0:0", "set-pref pkg,91" })
             Assert.Contains(c, sent);
         Assert.Equal(File.ReadAllBytes(Path.Combine(Stands.Www, "bkm/updates/K9/sys.bin")), KitFile("update-sys"));
         Assert.Equal(5124 * 128, KitFile("225").Length);
@@ -119,7 +119,7 @@ public class FirmwareTests
         Stands.Do("BiosManager.ToggleWizardMode");
         Assert.Same(Bios.wizardOff, Bios.wizardButton.image.sprite);
         Stands.ConnectWiFi();
-        lock (Stands.Kit.Prefs) Stands.Kit.Prefs["sys"] = "114:72";
+        lock (Stands.Kit.Prefs) Stands.Kit.Prefs["sys"] = "144:149";
         int mark = Stands.Sent().Length;
         Stands.Do("BiosManager.DoUpdateScript false");
         Assert.True(Stands.Until(() => Stands.Open("UpdateInfoPanel"), 60));
@@ -148,21 +148,29 @@ public class FirmwareTests
     }
 
     // Job 13: config and recovery fetched and written after the setup commands; the kit is registered online.
+    // A failed config download ends the run before any command.
     [Fact]
     public void SetsUpKit()
     {
         byte[] fat = (byte[])Stands.Kit.Fat.Clone();
         Dictionary<string, string> prefs;
         lock (Stands.Kit.Prefs) prefs = new Dictionary<string, string>(Stands.Kit.Prefs);
+        string config = Path.Combine(Stands.Www, "bkm/updates/K9/config.bin");
         try
         {
             StartFetched();
             Stands.ConnectWiFi();
-            Stands.Do("type Device BK2-4242");
-            Stands.Do("type Cex ABCD0042");
             Stands.Do("AdminInterface.GenerateSetupData");
             Assert.Matches("^[0-9A-F]{16}$", Stands.Get<TMP_InputField>("DeviceID").text);
+            Stands.Do("type Device BK2-4242");
+            Stands.Do("type Cex ABCD0042");
             int mark = Stands.Sent().Length;
+            File.Move(config, config + ".x");
+            Stands.Do("AdminInterface.Setup");
+            Assert.True(Stands.Until(() => !Stands.Open("AdminProgressPanel")));
+            Assert.True(Stands.Until(() => new FileInfo(Path.Combine(Stands.Data, "CONFIGZ80_MIN.bin")) is { Exists: true, Length: 655872 }));
+            File.Move(config + ".x", config);
+            Assert.Empty(Stands.Sent(mark));
             Stands.Do("AdminInterface.Setup");
             Assert.True(Stands.Until(() => !Stands.Open("AdminProgressPanel"), 60));
             Assert.Equal(new[] { "format", "set-pref device,BK2-4242", "set-pref cex,ABCD0042", "set-pref log,1", "set-pref retry,1", "update-config", "save 239,11" },
@@ -173,6 +181,7 @@ public class FirmwareTests
         }
         finally
         {
+            if (File.Exists(config + ".x")) File.Move(config + ".x", config);
             Array.Copy(fat, Stands.Kit.Fat, fat.Length);
             lock (Stands.Kit.Prefs) { Stands.Kit.Prefs.Clear(); foreach (var p in prefs) Stands.Kit.Prefs[p.Key] = p.Value; }
         }
@@ -180,9 +189,9 @@ public class FirmwareTests
 
     // Rule: a file's CRC-16 ("lo,hi", hashed in 8 KiB chunks) must match; bad text or a missing file fails.
     [Theory]
-    [InlineData(1024, "200,188", true)]
+    [InlineData(1024, "224,194", true)]
     [InlineData(16384, "23,246", true)]
-    [InlineData(1024, "188,200", false)]
+    [InlineData(1024, "194,224", false)]
     [InlineData(1024, "200", false)]
     [InlineData(0, "0,0", false)]
     public void ChecksFileCrc(int size, string crc, bool ok)

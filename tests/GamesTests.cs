@@ -95,6 +95,21 @@ public class GamesTests
         Assert.True(Stands.Until(() => Stands.Shown(shown).Contains(text)), Stands.Shown(shown));
     }
 
+    // Zip scan: a folder that two games share is kept while one of its sets is complete.
+    [Fact]
+    public void ZipScanKeepsASharedFolder()
+    {
+        Connect(1);
+        System.Xml.XmlDocument manifest = Stands.Get<APIManager>("APIManager").hssTable.manifest;
+        System.Xml.XmlDocumentFragment game = manifest.CreateDocumentFragment();
+        game.InnerXml = "<game id='21' title='Galaxian X' dir='galaxian' active='1'><rom name='galmidw.u'/><rom name='galx.1'/></game>";
+        manifest.DocumentElement.AppendChild(game);
+        Pick(Zip("galaxian.zip", "galmidw.u", "galmidw.v"));
+        Assert.True(Stands.Until(() => Stands.Open("RomsPanel")));
+        Assert.Equal(new[] { "Galaxian 2", "Galaxian X 21" }, Rows("AvailableList"));
+        Assert.True(File.Exists(Path.Combine(Stands.Data, "roms", "galaxian", "galmidw.v")));
+    }
+
     [Fact] // Job 16
     public void EditQueue()
     {
@@ -111,6 +126,10 @@ public class GamesTests
             Stands.Do("GameInterface." + line);
         Assert.True(Stands.Until(() => Seg("SegmentRemove") == "00" && Seg("SegmentAdd") == "02"));
         Assert.Equal(new[] { "Amidar 1", "Galaxian 2", "Turtles 4", "Scramble 3" }, Rows("InstalledList"));
+        Stands.Do("GameInterface.ToggleOption Galaxian");
+        Assert.True(Stands.Until(() => Seg("SegmentRemove") == "01"));
+        Pick(Zip("pacplus.zip", "pacplus.6e", "pacplus.6f", "pacplus.6h", "pacplus.6j"));
+        Assert.True(Stands.Until(() => Seg("SegmentRemove") == "00" && Seg("SegmentAdd") == "03"));
     }
 
     [Theory] // Job 17: one game removed by erase, all by format 0
@@ -132,6 +151,18 @@ public class GamesTests
         byte[] bundle = Rom("pacman.6e").Concat(Rom("pacman.6f")).Concat(snd).ToArray();
         bundle = bundle.Concat(new byte[65536 - bundle.Length]).ToArray();
         lock (Stands.Kit.Files) Assert.Equal(bundle, Stands.Kit.Files["19"]);
+    }
+
+    [Fact] // Job 17: a bundle whose roms can no longer be read is not uploaded, and the upload error shows
+    public void SyncSendsNoFailedBundle()
+    {
+        Connect(1);
+        Pick(Zip("pacman.zip", "pacman.6e", "pacman.6f"));
+        Assert.True(Stands.Until(() => Seg("SegmentAdd") == "01"));
+        File.Delete(Path.Combine(Stands.Data, "roms", "pacman", "pacman.6f"));
+        Stands.Do("GameInterface.SyncGames");
+        Assert.True(Stands.Until(() => Stands.Open("UpdateErrorPanel"), 30));
+        lock (Stands.Kit.Files) Assert.False(Stands.Kit.Files.ContainsKey("19"));
     }
 
     [Fact] // Job 18

@@ -58,7 +58,8 @@ public class LinkTests
     // Waits for the start's downloads, so a connect meets a settled app.
     static void Settle() => Assert.True(Stands.Until(() => PlayerPrefs.GetString("PKGCache", "") != "" && !Stands.Open("GamesProgressPanel")));
 
-    // Job 1: start loads the update list, manifest, news and online scores and fetches the shared rom bins; no server, no-internet dialog.
+    // Job 1: start loads the update list, manifest, news and online scores and fetches the shared rom bins; no server,
+    // no-internet dialog, and the sample scores still load.
     [Fact]
     public void StartsTheApp()
     {
@@ -84,6 +85,8 @@ public class LinkTests
             Stands.Start();
             Assert.True(Stands.Until(() => Stands.Open("BiosPanel"), 5));
             Assert.Contains("Internet connection not found", Stands.Shown("BiosPanel"));
+            Stands.Do("BKManager.testScores");
+            Assert.Equal(10, Stands.Get<APIManager>("APIManager").XmlScores.SelectNodes("//game").Count);
         }
         finally
         {

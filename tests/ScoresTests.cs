@@ -38,14 +38,16 @@ public class ScoresTests
         Assert.Equal(new[] { "Amidar", "Pac-Man", "Galaxian", "Scramble", "Pac-Man Plus" }, Col("GamesList", 0));
     }
 
-    [Fact] // 20: one game's ranked scores, the player's own highlighted
+    [Fact] // 20: one game's ranked scores, the player's own highlighted; a title may hold an apostrophe
     public void ShowsOneGamesScores()
     {
         Start();
         PlayerPrefs.SetString("Nickname", "ACE");
-        Assert.True(Stands.Until(() => Stands.Rows("GamesList").Length > 0));
-        Stands.Do("ScoresInterface.SelectGame Pac-Man");
-        Stands.Do("ScoresInterface.SelectGame Pac-Man");
+        ((System.Xml.XmlElement)Stands.Get<APIManager>("APIManager").hssTable.GetGameByID(19)).SetAttribute("title", "Pac-Man's");
+        Stands.Do("ScoresInterface.RefreshScores");
+        Assert.True(Stands.Until(() => Col("GamesList", 0).Contains("Pac-Man's")));
+        Stands.Do("ScoresInterface.SelectGame Pac-Man's");
+        Stands.Do("ScoresInterface.SelectGame Pac-Man's");
         Assert.True(Stands.Until(() => Stands.Rows("GameList").Length == 2));
         Assert.Equal(new[] { "1", "AAA (ACE)", "234,000", "2024-04-10" }, Stands.Rows("GameList")[0]);
         Assert.Equal(new[] { "2", "BOB", "150,500", "2024-04-12" }, Stands.Rows("GameList")[1]);
@@ -125,6 +127,48 @@ public class ScoresTests
         }
     }
 
+    [Fact] // 22: an unknown kit closes the uploader with the error and is checked again at the next open; a known
+           // kit with no nickname yet goes back to the scores view on cancel
+    public void UploaderChecksTheKit()
+    {
+        void Connect(string cex)
+        {
+            Start();
+            lock (Stands.Kit.Prefs) Stands.Kit.Prefs["cex"] = cex;
+            Stands.ConnectWiFi();
+            APIManager api = Stands.Get<APIManager>("APIManager");
+            api.XmlScores = api.hssTable.GetScoresXml(true);
+        }
+        void Open()
+        {
+            Stands.Do("ScoresInterface/GameObject.SetActive false");
+            Stands.Do("UploaderInterface/GameObject.SetActive true");
+            Stands.Do("UploaderInterface.CloseDialog WiFiUploadPanel");
+        }
+        try
+        {
+            Connect("DEADBEEF");
+            for (int i = 0; i < 2; i++)
+            {
+                int mark = Stands.Requests().Length;
+                Open();
+                Assert.True(Stands.Until(() => Stands.Open("UploadErrorPanel")));
+                Assert.Contains("/wp-json/cm/v1/nick/DEADBEEF", Stands.Requests(mark));
+                Stands.Do("ScoresInterface.CloseDialog UploadErrorPanel");
+            }
+            Connect("BADC0DE1");
+            Open();
+            Assert.True(Stands.Until(() => Stands.Rows("ScoreButtons").Length > 0));
+            Stands.Do("UploaderInterface.CancelUpload");
+            Assert.False(Stands.Open("UploadErrorPanel"));
+            Assert.True(Scene.Get("ScoresInterface").activeSelf);
+        }
+        finally
+        {
+            lock (Stands.Kit.Prefs) Stands.Kit.Prefs["cex"] = "C0FFEE12";
+        }
+    }
+
     [Fact] // 29: the sample table shown in the uploader, less the player's online bests; the uploader's WiFi reset drops the link
     public void ShowsSampleScores()
     {
@@ -144,34 +188,44 @@ public class ScoresTests
     public void ShowsPlayerProfile()
     {
         Start(("FilterVerb", 1));
-        PlayerPrefs.SetString("ProfileName", "ACE");
-        PlayerPrefs.SetString("Initials", "AAA");
-        Stands.Do("ProfileInterface.OnEnable");
-        var confirm = Scene.Get("ProfileInterface/ConfirmPanel");
-        Assert.True(Stands.Until(() => Stands.Open("ProfileInterface/ConfirmPanel")));
-        Assert.Equal("Congratulations!\nYou have earned a new Medal.", confirm.GetComponentInChildren<TMP_Text>().text);
-        Assert.Equal(new[] { "Amidar", "Galaxian", "Scramble", "Hangly-Man", "Pac-Man", "Pac-Man Plus" }, Col("PlayerGamesList", 0));
-        Assert.Equal(new[] { "JJJ", "30,110" }, Stands.Rows("PlayerGamesList")[0][1..]);
-        Assert.Equal("1 1 1 Pro 3", string.Join(" ", new[] { "GoldText", "SilverText", "BronzeText", "ProfileCard/Rank", "LevelText" }.Select(n => Stands.Get<TMP_Text>(n).text)));
-        Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
-        Assert.True(Stands.Until(() => confirm.GetComponentInChildren<TMP_Text>().text.Contains("Rank") && Stands.Open("ProfileInterface/ConfirmPanel")));
-        Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
-        Assert.False(Stands.Open("ProfileInterface/ConfirmPanel"));
-        Assert.True(PlayerPrefs.GetInt("Medal:First Star") == 1 && PlayerPrefs.GetInt("Medal:All Rounder") == 0);
-        Stands.Do("ProfileInterface.ToggleScore");
-        Assert.Equal(new[] { "Scramble", "Amidar", "Galaxian" }, Col("PlayerGamesList", 0)[..3]);
-        Stands.Do("ProfileInterface.SelectGame Scramble");
-        Assert.Equal("30,000\n15,000", Stands.Shown("StarInfo"));
-        Stands.Do("ProfileInterface.MedalInfo First Star");
-        Assert.Equal("Earn a star on any game.", confirm.GetComponentInChildren<TMP_Text>().text);
-        Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
-        Stands.Get<AudioSource>("AudioYeah").Stop();
-        GameObject medal = Scene.Get("MedalsList/ItemsButtons").transform.GetChild(0).gameObject;
-        Stands.Do("ProfileInterface.OnEnable");
-        Assert.True(Stands.Until(() => medal == null));
-        Engine.Frame();
-        Engine.Frame();
-        Assert.False(Stands.Get<AudioSource>("AudioYeah").isPlaying);
+        // A game with no positive score has no best, and counts for no medal.
+        var none = new Score { Game = 21, Value = 0, Nick = "ACE", Date = "2024-06-02" };
+        System.Xml.XmlDocumentFragment game = Stands.Get<APIManager>("APIManager").hssTable.manifest.CreateDocumentFragment();
+        game.InnerXml = "<game id='21' title='Frogs' active='1' app='1'><scores gold='' silver=''/></game>";
+        game.OwnerDocument.DocumentElement.AppendChild(game);
+        lock (Stands.Web.Kits) Stands.Web.Scores.Add(none);
+        try
+        {
+            PlayerPrefs.SetString("ProfileName", "ACE");
+            PlayerPrefs.SetString("Initials", "AAA");
+            Stands.Do("ProfileInterface.OnEnable");
+            var confirm = Scene.Get("ProfileInterface/ConfirmPanel");
+            Assert.True(Stands.Until(() => Stands.Open("ProfileInterface/ConfirmPanel")));
+            Assert.Equal("Congratulations!\nYou have earned a new Medal.", confirm.GetComponentInChildren<TMP_Text>().text);
+            Assert.Equal(new[] { "Amidar", "Galaxian", "Scramble", "Hangly-Man", "Pac-Man", "Pac-Man Plus" }, Col("PlayerGamesList", 0));
+            Assert.Equal(new[] { "JJJ", "30,110" }, Stands.Rows("PlayerGamesList")[0][1..]);
+            Assert.Equal("1 1 1 Pro 3", string.Join(" ", new[] { "GoldText", "SilverText", "BronzeText", "ProfileCard/Rank", "LevelText" }.Select(n => Stands.Get<TMP_Text>(n).text)));
+            Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
+            Assert.True(Stands.Until(() => confirm.GetComponentInChildren<TMP_Text>().text.Contains("Rank") && Stands.Open("ProfileInterface/ConfirmPanel")));
+            Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
+            Assert.False(Stands.Open("ProfileInterface/ConfirmPanel"));
+            Assert.True(PlayerPrefs.GetInt("Medal:First Star") == 1 && PlayerPrefs.GetInt("Medal:All Rounder") == 0);
+            Stands.Do("ProfileInterface.ToggleScore");
+            Assert.Equal(new[] { "Scramble", "Amidar", "Galaxian" }, Col("PlayerGamesList", 0)[..3]);
+            Stands.Do("ProfileInterface.SelectGame Scramble");
+            Assert.Equal("30,000\n15,000", Stands.Shown("StarInfo"));
+            Stands.Do("ProfileInterface.MedalInfo First Star");
+            Assert.Equal("Earn a star on any game.", confirm.GetComponentInChildren<TMP_Text>().text);
+            Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
+            Stands.Get<AudioSource>("AudioYeah").Stop();
+            GameObject medal = Scene.Get("MedalsList/ItemsButtons").transform.GetChild(0).gameObject;
+            Stands.Do("ProfileInterface.OnEnable");
+            Assert.True(Stands.Until(() => medal == null));
+            Engine.Frame();
+            Engine.Frame();
+            Assert.False(Stands.Get<AudioSource>("AudioYeah").isPlaying);
+        }
+        finally { lock (Stands.Web.Kits) Stands.Web.Scores.Remove(none); }
     }
 
     [Fact] // 24: kit added by PIN, alias checked and created, kit dragged onto it, saved online, alias and filter chosen
