@@ -90,8 +90,7 @@ public class APIManager : MonoBehaviour
 
     IEnumerator DoRequestREST(string reqURI)
     {
-        UnityWebRequest req;
-        req = UnityWebRequest.Get(prefix + restURL + reqURI);
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + reqURI);
 
         yield return req.SendWebRequest();
 
@@ -120,8 +119,7 @@ public class APIManager : MonoBehaviour
     {
         string cex = configManager.GetComponent<ConfigManager>().cex;
 
-        UnityWebRequest req;
-        req = UnityWebRequest.Get(prefix + restURL + restNickURI + "/" + cex);
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + restNickURI + "/" + cex);
         yield return req.SendWebRequest();
 
         if (req.result != UnityWebRequest.Result.Success)
@@ -158,10 +156,9 @@ public class APIManager : MonoBehaviour
     {
         string cex = configManager.GetComponent<ConfigManager>().cex;
 
-        UnityWebRequest req;
         // This URI is built with an extra "/" before restNickURI, which already starts with one,
         // so the path differs from the one in CheckNicknameREST.
-        req = UnityWebRequest.Get(prefix + restURL + "/" + restNickURI + "/" + nick + "/" + cex);
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + "/" + restNickURI + "/" + nick + "/" + cex);
         yield return req.SendWebRequest();
 
         if (req.result != UnityWebRequest.Result.Success)
@@ -236,6 +233,7 @@ public class APIManager : MonoBehaviour
                     // of games flagged for upload.
                     uploaded++;
                 }
+                req.Dispose();
             }
         }
         isSubmitRequest = false;
@@ -250,8 +248,7 @@ public class APIManager : MonoBehaviour
 
     IEnumerator GetHighScoresREST()
     {
-        UnityWebRequest req;
-        req = UnityWebRequest.Get(prefix + restURL + restScoresURI);
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + restScoresURI);
         yield return req.SendWebRequest();
 
         if (req.result != UnityWebRequest.Result.Success)
@@ -264,7 +261,7 @@ public class APIManager : MonoBehaviour
             // The JSON reply is read as XML through the JSON reader, which wraps the top level in
             // a root element and each array entry in an item element. That is why the paths below
             // use root/item and scores/item.
-            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
+            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
             try { xmlDoc.Load(jsonReader); }
             catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             xmlHighScores = new XmlDocument();
@@ -322,8 +319,7 @@ public class APIManager : MonoBehaviour
 
     IEnumerator GetGameScoresREST(int romid)
     {
-        UnityWebRequest req;
-        req = UnityWebRequest.Get(prefix + restURL + restScoreURI + "/" + romid.ToString());
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + restScoreURI + "/" + romid.ToString());
         yield return req.SendWebRequest();
 
         if (req.result != UnityWebRequest.Result.Success)
@@ -333,7 +329,7 @@ public class APIManager : MonoBehaviour
         else
         {
             XmlDocument xmlDoc = new XmlDocument();
-            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
+            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
             try { xmlDoc.Load(jsonReader); }
             catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             XmlNode jsonGame = xmlDoc.SelectSingleNode("//root/item/games/item");
@@ -416,8 +412,7 @@ public class APIManager : MonoBehaviour
                 name = name + ":2" + initials;
         }
 
-        UnityWebRequest req;
-        req = UnityWebRequest.Get(prefix + restURL + restScoresURI + playerbk + "/" + name);
+        using UnityWebRequest req = UnityWebRequest.Get(prefix + restURL + restScoresURI + playerbk + "/" + name);
         yield return req.SendWebRequest();
 
         if (req.result != UnityWebRequest.Result.Success)
@@ -427,7 +422,7 @@ public class APIManager : MonoBehaviour
         else
         {
             XmlDocument xmlDoc = new XmlDocument();
-            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.ASCII.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
+            XmlDictionaryReader jsonReader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(req.downloadHandler.text), new XmlDictionaryReaderQuotas());
             try { xmlDoc.Load(jsonReader); }
             catch (System.Exception e) { Debug.Log(req.url + "\n" + e.Message); isScoresRequest = false; yield break; }
             xmlPlayerScores = new XmlDocument();

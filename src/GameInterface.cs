@@ -733,7 +733,7 @@ public class GameInterface : MonoBehaviour
             UnityWebRequest uwr = new UnityWebRequest(BKResources.remixURL + remixName, "GET");
             uwr.downloadHandler = new DownloadHandlerFile(FileBrowser.Result[0]);
             yield return uwr.SendWebRequest();
-            
+            uwr.Dispose();
         }
     }
 
@@ -1016,6 +1016,7 @@ public class GameInterface : MonoBehaviour
             Destroy(x);
         }
         availableButtons.Clear();
+        availIDS.Clear();
 
         foreach (string id in validSets.Keys)
         {
@@ -1109,6 +1110,7 @@ public class GameInterface : MonoBehaviour
                 Debug.LogError(uwr.error);
                 File.Delete(filePath);
             }
+            uwr.Dispose();
             downloaded++;
             UpdateProgressBar((float)downloaded / (float)filenames.Count, string.Empty);
         }

@@ -52,10 +52,9 @@ public class HSSTable
         {  
          // Load last index
          string stringID = manifest.DocumentElement.SelectSingleNode("//manifest/game[last()]").Attributes["id"].Value;
-         // A dashed last id gives its leading number as the count, so "70-2" gives 70; a plain id
-         // counts itself, so "70" gives 71.
+         // A last id counts its leading number, so "70-2" and "70" both give 71.
          if(stringID.Contains("-"))
-             maxRomID = int.Parse(stringID.Split('-')[0]);
+             maxRomID = int.Parse(stringID.Split('-')[0]) + 1;
          else
              maxRomID = int.Parse(stringID) + 1;
          

@@ -279,7 +279,7 @@ public class ProfileInterface : MonoBehaviour
         XmlDocument hss = apiManager.GetComponent<APIManager>().hssTable.manifest;
         string title = obj.GetComponentsInChildren<TMP_Text>()[0].text;
         // The row's first text is the game title, so the lookup is by title, not id.
-        XmlNode scores = hss.SelectSingleNode("//manifest/game[@title='" + title + "']/scores");
+        XmlNode scores = hss.SelectNodes("//manifest/game").Cast<XmlElement>().FirstOrDefault(g => g.GetAttribute("title") == title)?.SelectSingleNode("scores");
         GameObject starInfo = transform.Find("StarInfo").gameObject;
         try
         {
@@ -293,8 +293,9 @@ public class ProfileInterface : MonoBehaviour
         }
         catch (Exception e)
         {
-            // If the game has no numeric thresholds, StarInfo stays at its previous alpha.
+            // If the game has no numeric thresholds, StarInfo is hidden.
             Debug.Log("Star Info parse error: " + e.ToString());
+            starInfo.GetComponent<CanvasGroup>().alpha = 0;
         }
     }
 
@@ -857,7 +858,7 @@ public class ProfileInterface : MonoBehaviour
             if (g.Attributes["app"] != null && !g.Attributes["app"].Value.Equals(string.Empty) && !g.Attributes["app"].Value.Equals("0"))
             {
                 string title = g.Attributes["title"].Value;
-                if (xmlScores.SelectSingleNode("//games/game[@title='" + title + "']") == null)
+                if (!xmlScores.SelectNodes("//games/game").Cast<XmlElement>().Any(x => x.GetAttribute("title") == title))
                 {
                     GameObject row = Instantiate(prefab);
                     row.transform.SetParent(content.transform, false);

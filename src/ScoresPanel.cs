@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Xml;
@@ -146,7 +147,7 @@ public class ScoresPanel : MonoBehaviour
         selected.GetComponentsInChildren<TMP_Text>()[0].alpha = alpha;
         selected.GetComponentsInChildren<TMP_Text>()[1].alpha = alpha;
 
-        XmlNode node = xmlScores.SelectSingleNode("//games/game[@title='" + selected.GetComponentsInChildren<TMP_Text>()[0].text + "']");
+        XmlNode node = xmlScores.SelectNodes("//games/game").Cast<XmlElement>().First(g => g.GetAttribute("title") == selected.GetComponentsInChildren<TMP_Text>()[0].text);
         node.Attributes["upload"].Value = alpha == 1f ? "1" : "0";
 
         string excludeStr = node.Attributes["id"].Value + "-" + node.InnerText;
@@ -199,7 +200,7 @@ public class ScoresPanel : MonoBehaviour
         // Check legit initials
         if (initials.Length > 0 && initials.Length < 4 && System.Text.RegularExpressions.Regex.IsMatch(initials, "^[a-zA-Z]*$"))
             {
-                XmlNode node = xmlScores.SelectSingleNode("//games/game[@title='" + selected.GetComponentsInChildren<TMP_Text>()[0].text + "']");
+                XmlNode node = xmlScores.SelectNodes("//games/game").Cast<XmlElement>().First(g => g.GetAttribute("title") == selected.GetComponentsInChildren<TMP_Text>()[0].text);
                 node.Attributes["initials"].Value = initials;
 
                 gameObject.transform.GetComponent<CanvasGroup>().alpha = 1f;

@@ -86,16 +86,16 @@ public class ScoresTests
         {
             Stands.ConnectWiFi();
             var xml = new System.Xml.XmlDocument();
-            xml.LoadXml("<games><game id='1' title='Amidar' upload='0' initials=''>50000</game><game id='2' title='Galaxian' upload='0' initials=''>60000</game>"
+            xml.LoadXml("<games><game id='1' title=\"Amidar's\" upload='0' initials=''>50000</game><game id='2' title=\"Galaxian's\" upload='0' initials=''>60000</game>"
                 + "<game id='3' title='Scramble' upload='0' initials=''>8000</game></games>");
             Stands.Get<APIManager>("APIManager").XmlScores = xml;
             Stands.Do("ScoresInterface/GameObject.SetActive false");
             Stands.Do("UploaderInterface/GameObject.SetActive true");
             Stands.Do("UploaderInterface.CloseDialog WiFiUploadPanel");
             Assert.True(Stands.Until(() => Stands.Rows("ScoreButtons").Length == 3));
-            Stands.Do("ScoresPanel.SelectGame Galaxian");
+            Stands.Do("ScoresPanel.SelectGame Galaxian's");
             Stands.Do("ScoresPanel.ToggleGame");
-            Stands.Do("ScoresPanel.SelectGame Amidar");
+            Stands.Do("ScoresPanel.SelectGame Amidar's");
             Stands.Do("ScoresPanel.SetIntials Initials");
             Stands.Do("type InitialsInput A1");
             Stands.Do("ScoresPanel.SubmitInitials InitialsInput");
@@ -193,6 +193,7 @@ public class ScoresTests
         System.Xml.XmlDocumentFragment game = Stands.Get<APIManager>("APIManager").hssTable.manifest.CreateDocumentFragment();
         game.InnerXml = "<game id='21' title='Frogs' active='1' app='1'><scores gold='' silver=''/></game>";
         game.OwnerDocument.DocumentElement.AppendChild(game);
+        ((System.Xml.XmlElement)game.OwnerDocument.SelectSingleNode("//game[@id='7']")).SetAttribute("title", "Hangly-Man's");
         lock (Stands.Web.Kits) Stands.Web.Scores.Add(none);
         try
         {
@@ -202,7 +203,7 @@ public class ScoresTests
             var confirm = Scene.Get("ProfileInterface/ConfirmPanel");
             Assert.True(Stands.Until(() => Stands.Open("ProfileInterface/ConfirmPanel")));
             Assert.Equal("Congratulations!\nYou have earned a new Medal.", confirm.GetComponentInChildren<TMP_Text>().text);
-            Assert.Equal(new[] { "Amidar", "Galaxian", "Scramble", "Hangly-Man", "Pac-Man", "Pac-Man Plus" }, Col("PlayerGamesList", 0));
+            Assert.Equal(new[] { "Amidar", "Galaxian", "Scramble", "Hangly-Man's", "Pac-Man", "Pac-Man Plus" }, Col("PlayerGamesList", 0));
             Assert.Equal(new[] { "JJJ", "30,110" }, Stands.Rows("PlayerGamesList")[0][1..]);
             Assert.Equal("1 1 1 Pro 3", string.Join(" ", new[] { "GoldText", "SilverText", "BronzeText", "ProfileCard/Rank", "LevelText" }.Select(n => Stands.Get<TMP_Text>(n).text)));
             Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
@@ -214,6 +215,8 @@ public class ScoresTests
             Assert.Equal(new[] { "Scramble", "Amidar", "Galaxian" }, Col("PlayerGamesList", 0)[..3]);
             Stands.Do("ProfileInterface.SelectGame Scramble");
             Assert.Equal("30,000\n15,000", Stands.Shown("StarInfo"));
+            Stands.Do("ProfileInterface.SelectGame Hangly-Man's");
+            Assert.Equal("100,000\n50,000", Stands.Shown("StarInfo"));
             Stands.Do("ProfileInterface.MedalInfo First Star");
             Assert.Equal("Earn a star on any game.", confirm.GetComponentInChildren<TMP_Text>().text);
             Stands.Do("ProfileInterface.CloseDialog ConfirmPanel");
