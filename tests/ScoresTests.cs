@@ -193,7 +193,7 @@ public class ScoresTests
         System.Xml.XmlDocumentFragment game = Stands.Get<APIManager>("APIManager").hssTable.manifest.CreateDocumentFragment();
         game.InnerXml = "<game id='21' title='Frogs' active='1' app='1'><scores gold='' silver=''/></game>";
         game.OwnerDocument.DocumentElement.AppendChild(game);
-        ((System.Xml.XmlElement)game.OwnerDocument.SelectSingleNode("//game[@id='7']")).SetAttribute("title", "Hangly-Man's");
+        ((System.Xml.XmlElement)Stands.Get<APIManager>("APIManager").hssTable.GetGameByID(7)).SetAttribute("title", "Hangly-Man's");
         lock (Stands.Web.Kits) Stands.Web.Scores.Add(none);
         try
         {
