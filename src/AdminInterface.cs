@@ -111,7 +111,7 @@ public class AdminInterface : MonoBehaviour
             StartCoroutine(DownloadRecovery());
 
             OpenDialog(progressPanel);
-            UpdateProgressBar(0f, "Running setup commands...");
+            UpdateProgressBar(0f, BKResources.AdminSetupMsg);
         }
         else
         {
@@ -161,14 +161,14 @@ public class AdminInterface : MonoBehaviour
                         case 4:
                             requestState = 5;
                             UpdateProgressBar(0f, "Updating config ...");
-                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path1, "update-config", 1024, "ProgressBar_Admin");
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path1, "update-config", BKResources.ConfigSize, "ProgressBar_Admin");
                             break;
                         case 5:
                             requestState = 6;
                             UpdateProgressBar(0f, "Installing Recovery ...");
                             // Recovery is written with a block size of 5124 against 1024 for the
                             // config, and both stream progress to the same admin progress bar.
-                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path2, "save 239,11", 5124, "ProgressBar_Admin");
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path2, "save 239,11", BKResources.CoreSize, "ProgressBar_Admin");
                             break;
                         // Final step: it resets requestState to INIT and clears isSetupRequest, so
                         // a later Setup call starts a fresh run with new downloads.

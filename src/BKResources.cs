@@ -36,7 +36,7 @@ public class BKResources {
 
     public const float AppVersion = 9;
     /// <summary>
-    /// Byte sizes of the device images and blocks.
+    /// Sizes of the device images, in 128-byte XMODEM blocks.
     /// </summary>
     public const int SectorSize = 512;
     public const int ConfigSize = 1024;

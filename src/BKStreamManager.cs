@@ -63,17 +63,17 @@ public class BKStreamManager : MonoBehaviour
     public void SendData(byte[] response)
     {
         //Handle initial handshake ('C'), ACK (0x06) and NAK (0x15)
-        if (!(Xmodem.packet_number == 0 && response[0] == 'C' || response[0] == 0x06 || response[0] == 0x15))
+        if (!(Xmodem.packet_number == 0 && response[0] == 'C' || response[0] == Xmodem.ACK || response[0] == Xmodem.NAK))
         {
             return;
         }
 
         int packets = 1;
-        if (mode == 2)
+        if (mode == Xmodem.SOH2)
         {
             packets = 2;
         }
-        else if (mode == 3)
+        else if (mode == Xmodem.SOH4)
         {
             packets = 4;
         }
@@ -85,12 +85,12 @@ public class BKStreamManager : MonoBehaviour
             isSendError = fs == null;
             if (fs == null) return;
         }
-        else if (response[0] == 0x15)
+        else if (response[0] == Xmodem.NAK)
         {
             Debug.Log("RECEIVED NAK");
             //Resend current packet
         }
-        else if (response[0] == 0x06)
+        else if (response[0] == Xmodem.ACK)
         {
             //Done?
             if (fs == null)
@@ -110,7 +110,7 @@ public class BKStreamManager : MonoBehaviour
         }
 
         //Fill Array with next X bytes (ACK or C packet requested)
-        if (response[0] != 0x15)
+        if (response[0] != Xmodem.NAK)
         {
             int cnt = 0;
             for (int length = 1; fs != null && cnt < (128 * packets) && length != 0; cnt += length)
@@ -146,16 +146,16 @@ public class BKStreamManager : MonoBehaviour
             }
             rxCnt += count;
         }
-        Xmodem.state = 1;
+        Xmodem.state = Xmodem.RECV;
 
         //Dispatch packet (128b) or EOT (0x04)
-        if (rxCnt >= 133 || (rxCnt == 1 && buffer[0] == 0x04))
+        if (rxCnt >= Xmodem.SIZE || (rxCnt == 1 && buffer[0] == Xmodem.EOT))
         {
             rxCnt = 0;
             Xmodem.Receive(helper, buffer);
 
             //Handle EOF
-            if (Xmodem.state == 2)
+            if (Xmodem.state == Xmodem.DONE)
             {
                 // EOT resets the page counter, so the next transfer fills sector from page 0
                 // again.
@@ -197,9 +197,9 @@ public class BKStreamManager : MonoBehaviour
     private void SendEOT()
     {
         // Overwrites the shared command buffer's first byte with EOT before sending it.
-        Xmodem.cmdXmodem[0] = 0x04;
+        Xmodem.cmdXmodem[0] = Xmodem.EOT;
         helper.SendData(Xmodem.cmdXmodem);
-        Xmodem.state = 2;
+        Xmodem.state = Xmodem.DONE;
         fs.Dispose();
         fs = null;
     }

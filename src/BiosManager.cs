@@ -215,14 +215,14 @@ public class BiosManager : MonoBehaviour
       timer += Time.deltaTime;
       // After 5 s without a prompt a CR/LF is sent once to prompt the device. After 10 s the link
       // is dropped and reported as a failed connection.
-      if (ackTime > 5 && !ackTimeout)
+      if (ackTime > BKResources.ComAck1Timeout && !ackTimeout)
       {
         Debug.Log("ACK TIMEOUT.. SENDING CR/LN");
         ackTimeout = true;
-        helper.SendByte((byte)0x0D);
-        helper.SendByte((byte)0x0A);
+        helper.SendByte(0x0D);
+        helper.SendByte(0x0A);
       }
-      else if (ackTime > 10)
+      else if (ackTime > BKResources.ComAck2Timeout)
       {
         Debug.Log("ACK TIMEOUT");
         isACKRequest = false;
@@ -268,7 +268,7 @@ public class BiosManager : MonoBehaviour
 
       // While waiting for an incoming Xmodem transfer to start, the receive request is resent
       // every 2 s until the sender responds.
-      if (requestState == 1 && Xmodem.state == -1)
+      if (requestState == 1 && Xmodem.state == Xmodem.INIT)
       {
         if (timer > 2)
         {
@@ -293,19 +293,19 @@ public class BiosManager : MonoBehaviour
     {
       if (biosPanel.GetComponent<Animator>().GetBool("isHidden"))
       {
-        biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = "Internet connection not found.\n\nCheck settings and restart app";
+        biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = BKResources.ComLoadData;
         bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
       }
     }
-    else if (configManager.GetComponent<ConfigManager>().GetComMethod() != 2 && Application.internetReachability == NetworkReachability.NotReachable && biosPanel.GetComponent<Animator>().GetBool("isHidden"))
+    else if (configManager.GetComponent<ConfigManager>().GetComMethod() != BKResources.ComMethodWiFi && Application.internetReachability == NetworkReachability.NotReachable && biosPanel.GetComponent<Animator>().GetBool("isHidden"))
     {
-      biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = "Internet connection not found.\n\nCheck settings and click OK";
+      biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = BKResources.ComNetwork;
       bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
     }
 
     if (stream != null && stream.isSendError && errorPanel.GetComponent<Animator>().GetBool("isHidden"))
     {
-      errorPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Error uploading data.\n\nReboot BitKit2 and restart app,\nthen try the update again.\n";
+      errorPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.UpdatesSendError;
       OpenDialog(errorPanel);
     }
   }
@@ -335,29 +335,29 @@ public class BiosManager : MonoBehaviour
 
     if (firmID >= updateID)
     {
-      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = "RE-INSTALL";
-      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = "Firmware is up to date.";
+      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = BKResources.UpdatesButtonReinstall;
+      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = BKResources.UpdatesFirmReinstall;
       firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].GetComponentInChildren<Image>().sprite = greenInfo;
       firmInfo.GetComponentInChildren<Button>().image.sprite = greenButton;
     }
     else {
-      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = "UPDATE";
-      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = "New firmware update (%) is available.".Replace("%", updateID.ToString());
+      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = BKResources.UpdatesButtonUpdate;
+      firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = BKResources.UpdatesFirmUpdate.Replace("%", updateID.ToString());
       firmInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].GetComponentInChildren<Image>().sprite = redInfo;
       firmInfo.GetComponentInChildren<Button>().image.sprite = redButton;
     }
 
     if (isBiosUpdated)
     {
-      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = "RE-INSTALL";
-      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = "Bios is up to date.";
+      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = BKResources.UpdatesButtonReinstall;
+      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = BKResources.UpdatesBiosReinstall;
       biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].GetComponentInChildren<Image>().sprite = greenInfo;
       biosInfo.GetComponentInChildren<Button>().image.sprite = greenButton;
     }
     else
     {
-      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = "UPDATE";
-      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = "New Bios update (%) is available.".Replace("%", biosID.ToString());
+      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[3].text = BKResources.UpdatesButtonUpdate;
+      biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].text = BKResources.UpdatesBiosUpdate.Replace("%", biosID.ToString());
       biosInfo.GetComponentsInChildren<TMPro.TMP_Text>()[2].GetComponentInChildren<Image>().sprite = redInfo;
       biosInfo.GetComponentInChildren<Button>().image.sprite = redButton;
     }
@@ -540,7 +540,7 @@ public class BiosManager : MonoBehaviour
   {
     ackTime = 0;
     isACKRequest = true;
-    if (configManager.GetComponent<ConfigManager>().GetComMethod() == 1)
+    if (configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodSerial)
     {
       isBios76 = true;
       helper.SendByte(0x05);
@@ -598,7 +598,7 @@ public class BiosManager : MonoBehaviour
       fileIndex = 0;
       downloaded = 0;
       OpenDialog(updatePanel);
-      UpdateProgressBar(0, "Downloading update files", "Please wait...");
+      UpdateProgressBar(0, BKResources.UpdatesDownloadTitle, BKResources.UpdatesDownloading);
       isDownloading = true;
     }
     else
@@ -729,11 +729,11 @@ public class BiosManager : MonoBehaviour
               }
 
               string count = digit.ToString() + " of " + total.ToString();
-              UpdateProgressBar(0f, "Installing update (keep app open)", "Uploading " + txt + " (" + count + ")");
+              UpdateProgressBar(0f, BKResources.UpdatesUploadTitle, "Uploading " + txt + " (" + count + ")");
             }
             else
             {
-              UpdateProgressBar(0f, "Installing update (keep app open)", "Uploading bios...");
+              UpdateProgressBar(0f, BKResources.UpdatesUploadTitle, BKResources.UpdatesBiosUpload);
             }
 
             string target = cmd.Attributes["target"].Value;
@@ -752,7 +752,7 @@ public class BiosManager : MonoBehaviour
 
             // The block count defaults to 512 when the size attribute is missing or unparsable. It
             // sets the progress denominator and the stream block size.
-            int size = 512;
+            int size = BKResources.SectorSize;
             string blocks = cmd.Attributes["size"] != null ? cmd.Attributes["size"].Value : string.Empty;
             if(blocks != null && blocks != string.Empty)
               int.TryParse(blocks, out size);
@@ -773,12 +773,12 @@ public class BiosManager : MonoBehaviour
           if (!isBiosUpdate)
           {
             pkgVersion = updateID.ToString();
-            infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Firmware update installed.";
+            infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.UpdatesFirmUpdated;
           }
           else
           {
             biosVersion = biosID;
-            infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Bios update installed. Please\nexit and restart app.\n";
+            infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.UpdatesBiosUpdated;
           }
         }
         else if(stream.isSendError)
@@ -858,11 +858,11 @@ public class BiosManager : MonoBehaviour
         ProgressBar_HSS.GetComponent<Slider>().value = Xmodem.packet_number/512f;
         ProgressBar_HSS.GetComponentInChildren<TMPro.TMP_Text>().text = ((int)(Xmodem.packet_number / 512f*100)).ToString() + "%";
 
-        if (Xmodem.state == 2)
+        if (Xmodem.state == Xmodem.DONE)
         {
           stream.isReceiveRequest = false;
           Screen.sleepTimeout = SleepTimeout.SystemSetting;
-          Xmodem.state = -1;
+          Xmodem.state = Xmodem.INIT;
 
           CloseDialog(hssPanel);
           HSSTable hssTable = apiManager.GetComponent<APIManager>().hssTable;
@@ -911,7 +911,7 @@ public class BiosManager : MonoBehaviour
         isBiosUpdated = CheckBiosVersion(biosVersion);
         if (!isBiosUpdated)
         {
-          biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = "Bios % update available".Replace("%", biosID.ToString().TrimStart('0'));
+          biosPanel.GetComponentInChildren<TMPro.TMP_Text>().text = BKResources.ComBiosVersion.Replace("%", biosID.ToString().TrimStart('0'));
           bkManager.GetComponent<BKManager>().OpenDialog(biosPanel);
         }
         break;
@@ -1012,10 +1012,10 @@ public class BiosManager : MonoBehaviour
         }
         else timeout++;
 
-        if (Xmodem.state == 2 || timeout == 1050)
+        if (Xmodem.state == Xmodem.DONE || timeout == BKResources.ComUpdateTimeout)
         {
           requestState = 3;
-          Xmodem.state = -1;
+          Xmodem.state = Xmodem.INIT;
           stream.isSendRequest = false;
           // After a firmware file the device prints a reply that has to be consumed, so a command
           // wait is armed with an empty reply. A bios upload ends the request directly instead.
@@ -1034,7 +1034,7 @@ public class BiosManager : MonoBehaviour
             CloseDialog(updatePanel);
             isDebugTerminal = false;
           }
-          if (timeout == 1050)
+          if (timeout == BKResources.ComUpdateTimeout)
           {
             stream.isSendError = true;
             break;
@@ -1045,7 +1045,7 @@ public class BiosManager : MonoBehaviour
         requestState = 4;
         // The new CRC is stored on the device only after a completed transfer, so the next run can
         // skip the file.
-        if (cmdCRC != string.Empty && timeout != 1050)
+        if (cmdCRC != string.Empty && timeout != BKResources.ComUpdateTimeout)
         {
           SendCommand("set-pref " + cmdTarget + "," + cmdCRC);
         }
@@ -1086,11 +1086,11 @@ public class BiosManager : MonoBehaviour
         ProgressBar_Update.GetComponent<Slider>().value = Xmodem.packet_number/512f;
         ProgressBar_Update.GetComponentInChildren<TMPro.TMP_Text>().text = ((int)(Xmodem.packet_number / 512f*100)).ToString() + "%";
 
-        if (Xmodem.state == 2)
+        if (Xmodem.state == Xmodem.DONE)
         {
           stream.isReceiveRequest = false;
           Screen.sleepTimeout = SleepTimeout.SystemSetting;
-          Xmodem.state = -1;
+          Xmodem.state = Xmodem.INIT;
 
           CloseDialog(updatePanel);
           string filename = Path.GetFileName(downloadPath);
@@ -1550,7 +1550,7 @@ public class BiosManager : MonoBehaviour
 
   IEnumerator ShowLoadDialogCoroutine(string cmd)
   {
-    yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, "Select ZIP file(s)", "Select");
+    yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, BKResources.GamesLoadTitle, BKResources.GamesLoadButton);
     if (FileBrowser.Success)
     {
       string path = FileBrowser.Result[0];
@@ -1558,23 +1558,23 @@ public class BiosManager : MonoBehaviour
       UpdateProgressBar(0f, string.Empty, "Uploading file...");
       // The block count depends on the command: a save with slot 11 and update-fpga use 5124,
       // update-config 1024, update-sys 6656, and everything else 512.
-      int size = 512;
+      int size = BKResources.SectorSize;
       if (cmd.Contains("save"))
       {
         if(cmd.Split(',')[1].Equals("11"))
-          size = 5120 + 4;
+          size = BKResources.CoreSize;
       }
       else if (cmd.Equals("update-config"))
       {
-        size = 512 * 2;
+        size = BKResources.ConfigSize;
       }
       else if (cmd.Equals("update-fpga"))
       {
-        size = 5120 + 4;
+        size = BKResources.CoreSize;
       }
       else if (cmd.Equals("update-sys"))
       {
-        size = 512 * 13;
+        size = BKResources.SysSize;
       }
       DoUpdateRequest(path, cmd, size, "ProgressBar_Update");
     }

@@ -157,7 +157,7 @@ public class GameInterface : MonoBehaviour
             }
             if (downloads.Count > 0)
             {
-                progressPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Preparing game database...";
+                progressPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.GamesInitMsg;
                 OpenDialog(progressPanel);
                 UpdateProgressBar(0f, string.Empty);
                 downloaded = 0;
@@ -204,7 +204,7 @@ public class GameInterface : MonoBehaviour
     {
         zipButton.GetComponent<CanvasGroup>().interactable = enable;
         resetButton.GetComponent<CanvasGroup>().interactable = enable;
-        emptyText.GetComponent<TMPro.TMP_Text>().text = enable ? "No games installed." : "Connect to see installed games.";
+        emptyText.GetComponent<TMPro.TMP_Text>().text = enable ? BKResources.GamesEmpty : BKResources.GamesNoConnect;
         emptyText.GetComponent<CanvasGroup>().alpha = enable ? 0 : 1;
 
         // Reset runs only on the change from enabled to disabled. If it ran on every disabled
@@ -493,7 +493,7 @@ public class GameInterface : MonoBehaviour
 
                 bundled = 0;
                 OpenDialog(progressPanel);
-                progressPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Syncing games (keep app open)";
+                progressPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.GamesSyncMsg;
                 break;
 
             // State 1: builds one bundle per frame, so the progress bar can update between
@@ -564,7 +564,7 @@ public class GameInterface : MonoBehaviour
                     syncState = 3;
                     biosManager.GetComponent<BiosManager>().DoBiosRequest("spi-close", false);
                     CloseDialog(progressPanel);
-                    infoPanel.GetComponentInChildren<TMPro.TMP_Text>().text = "Game list has been synced!";
+                    infoPanel.GetComponentInChildren<TMPro.TMP_Text>().text = BKResources.GamesFinished;
                     OpenDialog(infoPanel);
                 }
                 break;
@@ -588,7 +588,7 @@ public class GameInterface : MonoBehaviour
     }
     IEnumerator ShowLoadDialogCoroutine()
     {
-        yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, "Select ZIP file(s)", "Select");
+        yield return FileBrowser.WaitForLoadDialog(FileBrowser.PickMode.FilesAndFolders, true, null, null, BKResources.GamesLoadTitle, BKResources.GamesLoadButton);
 
         List<string> result = new List<string>();
         validSets.Clear();
@@ -662,12 +662,12 @@ public class GameInterface : MonoBehaviour
             }
             else if (invalid.Count > 0 && validSets.Count == 0 && invalidSets.Count == 0)
             {
-                infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "Game(s) have already been added/installed";
+                infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.GamesDuplicateMsg;
                 OpenDialog(infoPanel);
             }
             else if (validSets.Count == 0 && invalidSets.Count == 0)
             {
-                infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = "No matching romset(s) found.";
+                infoPanel.GetComponentsInChildren<TMPro.TMP_Text>()[0].text = BKResources.GamesNoRomsMsg;
                 OpenDialog(infoPanel);
             }
             else

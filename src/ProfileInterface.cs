@@ -306,10 +306,10 @@ public class ProfileInterface : MonoBehaviour
         DisableElements();
         // NOTE: If user selects Settings while connected to BitKit2 WiFi
         if (obj.name.Equals("SettingsPanel") && 
-            configManager.GetComponent<ConfigManager>().GetComMethod() == 2 &&
+            configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi &&
             bkManager.GetComponent<BKManager>().GetComInstance().IsDeviceConnected())
         {
-            wifiPanel.GetComponentInChildren<TMP_Text>().text = "Internet access is not available while\nconnected to BitKit2 WiFi.\n\nClick Disconnect button on\nthe Menu screen, and try again.";
+            wifiPanel.GetComponentInChildren<TMP_Text>().text = BKResources.WiFiNoInternet1 + BKResources.WiFiNoInternet2;
             wifiPanel.GetComponent<Animator>().SetBool("isHidden", false);
             return;
         }

@@ -72,7 +72,7 @@ public class UploaderInterface : MonoBehaviour
         if (!isWifiDialog && configManager.GetComponent<ConfigManager>().GetComMethod() == BKResources.ComMethodWiFi)
         {
             StartCoroutine(biosManager.GetComponent<BiosManager>().ResetConnection());
-            wifiPanel.GetComponentInChildren<TMP_Text>().text = "Open your WiFi settings, and switch\nback to Internet WiFi.\n\nClick OK when ready\n";
+            wifiPanel.GetComponentInChildren<TMP_Text>().text = BKResources.WiFiUpload1 + BKResources.WiFiUpload2;
             OpenDialog(wifiPanel);
         }
         else
