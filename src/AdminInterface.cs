@@ -24,10 +24,10 @@ public class AdminInterface : MonoBehaviour
     private const int INIT = -1;
     private int requestState = INIT;
     private bool isSetupRequest;
-    private bool isDownloading1;
-    private bool isDownloading2;
-    private string path1;
-    private string path2;
+    private bool isConfigDownloading;
+    private bool isRecoveryDownloading;
+    private string configPath;
+    private string recoveryPath;
 
     void Start()
     {
@@ -118,7 +118,7 @@ public class AdminInterface : MonoBehaviour
             // Both download flags have to be clear. Setup is called in the same frame the
             // coroutines start, so a flag that was still false would let the format step run
             // before the files exist.
-            if (!isDownloading1 && !isDownloading2)
+            if (!isConfigDownloading && !isRecoveryDownloading)
             {
 
                 bool isBiosRequest = biosManager.GetComponent<BiosManager>().isBiosRequest;
@@ -161,14 +161,14 @@ public class AdminInterface : MonoBehaviour
                         case 4:
                             requestState = 5;
                             UpdateProgressBar(0f, "Updating config ...");
-                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path1, "update-config", BKResources.ConfigSize, "ProgressBar_Admin");
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(configPath, "update-config", BKResources.ConfigSize, "ProgressBar_Admin");
                             break;
                         case 5:
                             requestState = 6;
                             UpdateProgressBar(0f, "Installing Recovery ...");
                             // Recovery is written with a block size of 5124 against 1024 for the
                             // config, and both stream progress to the same admin progress bar.
-                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(path2, "save 239,11", BKResources.CoreSize, "ProgressBar_Admin");
+                            biosManager.GetComponent<BiosManager>().DoUpdateRequest(recoveryPath, "save 239,11", BKResources.CoreSize, "ProgressBar_Admin");
                             break;
                         // Final step: it resets requestState to INIT and clears isSetupRequest, so
                         // a later Setup call starts a fresh run with new downloads.
@@ -187,14 +187,14 @@ public class AdminInterface : MonoBehaviour
     private IEnumerator DownloadConfig()
     {
         UnityWebRequest www = new UnityWebRequest(BKResources.configURL, "GET");
-        path1 = Path.Combine(Application.persistentDataPath, "config.bin");
+        configPath = Path.Combine(Application.persistentDataPath, "config.bin");
 
-        www.downloadHandler = new DownloadHandlerFile(path1);
+        www.downloadHandler = new DownloadHandlerFile(configPath);
 
-        isDownloading1 = true;
+        isConfigDownloading = true;
         yield return www.SendWebRequest();
-        isDownloading1 = false;
-        // A failed download ends the setup run, so nothing is flashed from path1.
+        isConfigDownloading = false;
+        // A failed download ends the setup run, so nothing is flashed from configPath.
         if (www.result != UnityWebRequest.Result.Success)
         {
             Debug.Log(www.url + "\n" + www.error);
@@ -207,15 +207,15 @@ public class AdminInterface : MonoBehaviour
     private IEnumerator DownloadRecovery()
     {
         UnityWebRequest www = new UnityWebRequest(BKResources.recoveryURL, "GET");
-        // The file is saved under a different name from the remote file, and path2 is what the
-        // recovery step flashes.
-        path2 = Path.Combine(Application.persistentDataPath, "CONFIGZ80_MIN.bin");
+        // The file is saved under a different name from the remote file, and recoveryPath is what
+        // the recovery step flashes.
+        recoveryPath = Path.Combine(Application.persistentDataPath, "CONFIGZ80_MIN.bin");
 
-        www.downloadHandler = new DownloadHandlerFile(path2);
+        www.downloadHandler = new DownloadHandlerFile(recoveryPath);
 
-        isDownloading2 = true;
+        isRecoveryDownloading = true;
         yield return www.SendWebRequest();
-        isDownloading2 = false;
+        isRecoveryDownloading = false;
         if (www.result != UnityWebRequest.Result.Success)
         {
             Debug.Log(www.url + "\n" + www.error);

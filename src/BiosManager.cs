@@ -1530,7 +1530,7 @@ public class BiosManager : MonoBehaviour
   /// </summary>
   private void TerminalCmd(string cmdString)
   {
-    bool buffer = false;
+    bool binary = false;
     string cmd = cmdString.Replace("\"", "").ToLower();
     if (cmd.Contains("update") || cmd.Contains("write") || cmd.Contains("save"))
     {
@@ -1543,8 +1543,8 @@ public class BiosManager : MonoBehaviour
     }
     else
     {
-      if (cmd.Equals("get-debug") || cmd.Equals("get-reg")) buffer = true;
-      DoBiosRequest(cmd, buffer);
+      if (cmd.Equals("get-debug") || cmd.Equals("get-reg")) binary = true;
+      DoBiosRequest(cmd, binary);
     }
   }
 

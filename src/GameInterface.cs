@@ -537,16 +537,16 @@ public class GameInterface : MonoBehaviour
                     {
                         // targetIdx advances only on save commands, so it stays matched to the
                         // bundle that was built for this save.
-                        string l = targets[targetIdx];
-                        string name = (targetIdx + 1).ToString() + " of " + targets.Count.ToString();
-                        UpdateProgressBar(0f, "Uploading games (" + name + ")");
+                        string path = targets[targetIdx];
+                        string count = (targetIdx + 1).ToString() + " of " + targets.Count.ToString();
+                        UpdateProgressBar(0f, "Uploading games (" + count + ")");
                         // The upload address depends on the block count. For example, "save 12,3"
                         // uses 0x0600.
                         int addr = 0x0200;
                         if (cmd.Contains(",2")) addr = 0x0400;
                         else if (cmd.Contains(",3")) addr = 0x0600;
                         else if (cmd.Contains(",4")) addr = 0x0800;
-                        biosManager.GetComponent<BiosManager>().DoUpdateRequest(l, cmd, addr, "ProgressBar_Games");
+                        biosManager.GetComponent<BiosManager>().DoUpdateRequest(path, cmd, addr, "ProgressBar_Games");
                         targetIdx++;
                     }
                     else

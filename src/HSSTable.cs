@@ -109,13 +109,13 @@ public class HSSTable
                // i.
                e.SetAttribute("title", GetGameByID(id).Attributes["title"].Value);
             
-               XmlAttribute uwa = xmlScores.CreateAttribute("upload");
-               uwa.Value = "0";
-               e.Attributes.Append(uwa);
+               XmlAttribute upload = xmlScores.CreateAttribute("upload");
+               upload.Value = "0";
+               e.Attributes.Append(upload);
             
-               XmlAttribute iwa = xmlScores.CreateAttribute("initials");
-               iwa.Value = string.Empty;
-               e.Attributes.Append(iwa);
+               XmlAttribute initials = xmlScores.CreateAttribute("initials");
+               initials.Value = string.Empty;
+               e.Attributes.Append(initials);
 
                e.InnerText = highScores[i].ToString();
             
@@ -174,7 +174,7 @@ public class HSSTable
       int valuecount = game.SelectSingleNode("scores").InnerText.Split(',').Length;
       int pos = 1;
       int bcdto;
-      bool bIsUnique;
+      bool bIsDefault;
       string gamename;
 
       if(id == 61)
@@ -270,19 +270,19 @@ public class HSSTable
             pos += parameters[6];
          }
 
-         // bIsUnique is set when the value equals a manifest default, so an untouched default
+         // bIsDefault is set when the value equals a manifest default, so an untouched default
          // table never becomes a high score.
-         bIsUnique = false;
+         bIsDefault = false;
          for(int j = 0; j < valuecount; j++)
          {
             try{
             if(bcdto == int.Parse(game.SelectSingleNode("scores").InnerText.Split(',')[j]))
-               bIsUnique = true;
+               bIsDefault = true;
             }catch(System.Exception e){ Debug.Log(e.ToString()); }
          }
 
          // Keeps the maximum across entries and calls until ResetScores.
-         if(!bIsUnique && bcdto > highScores[id])
+         if(!bIsDefault && bcdto > highScores[id])
             highScores[id] = bcdto;
       }
 

@@ -632,15 +632,15 @@ public class ProfileInterface : MonoBehaviour
         }
         // NOTE: Check for Rank up
         bool isAlias = configManager.GetComponent<ConfigManager>().isProfileAlias;
-        int config = configManager.GetComponent<ConfigManager>().GetRank(profileName, isAlias);
-        if (int.Parse(level) > config)
+        int savedRank = configManager.GetComponent<ConfigManager>().GetRank(profileName, isAlias);
+        if (int.Parse(level) > savedRank)
         {
             // The new rank is saved before the event runs, so a later poll does not queue the same
             // rank-up again.
             configManager.GetComponent<ConfigManager>().SetRank(profileName, isAlias, int.Parse(level));
-            // config is the rank stored before this update, so leaving level 5 plays the second,
-            // larger celebration.
-            if (config == 5)
+            // savedRank is the rank stored before this update, so leaving level 5 plays the
+            // second, larger celebration.
+            if (savedRank == 5)
             {
                 events.Add(new Action(() => RankEvent2()));
 
