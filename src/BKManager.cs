@@ -423,7 +423,7 @@ public class BKManager : MonoBehaviour
 
             //Add device to scroll selector
             GameObject deviceButton;
-            deviceButton = Instantiate(prefab) as GameObject;
+            deviceButton = Instantiate(prefab);
             deviceButtons.Add(deviceButton);
             deviceButton.transform.SetParent(deviceContainer.transform, false);
             deviceButton.GetComponentInChildren<TMP_Text>().text = name;

@@ -1486,7 +1486,7 @@ public class BiosManager : MonoBehaviour
     {
       // Shift precedence makes this crc ^ (byte << 8), feeding the byte into the high half of the
       // 16-bit register.
-      crc = (int)(crc ^ (int)buffer[idx++] << 8);
+      crc = crc ^ buffer[idx++] << 8;
       i = 8;
       do
       {

@@ -790,7 +790,6 @@ public class GameInterface : MonoBehaviour
             try
             {
                 //Only uncompress if the file is a zip
-                string zipPath = path;
                 string outputDir = Path.Combine(Application.persistentDataPath, "roms/" + dirname);
                 // A folder that already exists is reused without extracting again. Start empties
                 // this folder on each launch.
@@ -800,7 +799,7 @@ public class GameInterface : MonoBehaviour
                 }
 
                 Directory.CreateDirectory(outputDir);
-                ZipFile.ExtractToDirectory(zipPath, outputDir);
+                ZipFile.ExtractToDirectory(path, outputDir);
 
                 return outputDir;
             }

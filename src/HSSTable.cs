@@ -245,14 +245,14 @@ public class HSSTable
          else if(id == 61 || id == 63)
          {
             // ASCII digits with space read as 0, so "  123450" gives 123450.
-            int d0 = (page[pos    ] != 32 ? (int)(page[pos    ] - 48) : 0);
-            int d1 = (page[pos + 1] != 32 ? (int)(page[pos + 1] - 48) : 0);
-            int d2 = (page[pos + 2] != 32 ? (int)(page[pos + 2] - 48) : 0);
-            int d3 = (page[pos + 3] != 32 ? (int)(page[pos + 3] - 48) : 0);
-            int d4 = (page[pos + 4] != 32 ? (int)(page[pos + 4] - 48) : 0);
-            int d5 = (page[pos + 5] != 32 ? (int)(page[pos + 5] - 48) : 0);
-            int d6 = (page[pos + 6] != 32 ? (int)(page[pos + 6] - 48) : 0);
-            int d7 = (page[pos + 7] != 32 ? (int)(page[pos + 7] - 48) : 0);
+            int d0 = (page[pos    ] != 32 ? page[pos    ] - 48 : 0);
+            int d1 = (page[pos + 1] != 32 ? page[pos + 1] - 48 : 0);
+            int d2 = (page[pos + 2] != 32 ? page[pos + 2] - 48 : 0);
+            int d3 = (page[pos + 3] != 32 ? page[pos + 3] - 48 : 0);
+            int d4 = (page[pos + 4] != 32 ? page[pos + 4] - 48 : 0);
+            int d5 = (page[pos + 5] != 32 ? page[pos + 5] - 48 : 0);
+            int d6 = (page[pos + 6] != 32 ? page[pos + 6] - 48 : 0);
+            int d7 = (page[pos + 7] != 32 ? page[pos + 7] - 48 : 0);
             bcdto = d0 * 10000000 + d1 * 1000000 + d2 * 100000 + d3 * 10000 + d4 * 1000 + d5 * 100 + d6 * 10 + d7;
             pos += 32;
          }
@@ -266,7 +266,7 @@ public class HSSTable
          else
          {
             // The fourth byte is read only when its offset is non-zero.
-            bcdto = (int)(ParseBCD(page[pos + parameters[0]],page[pos + parameters[1]],page[pos + parameters[2]], parameters[3] == 0 ? 0 : page[pos + parameters[3]], parameters[4],parameters[5]));
+            bcdto = ParseBCD(page[pos + parameters[0]],page[pos + parameters[1]],page[pos + parameters[2]], parameters[3] == 0 ? 0 : page[pos + parameters[3]], parameters[4],parameters[5]);
             pos += parameters[6];
          }
 

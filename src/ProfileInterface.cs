@@ -411,7 +411,6 @@ public class ProfileInterface : MonoBehaviour
     public void MedalInfo(GameObject medal)
     {
         XmlDocument hss = apiManager.GetComponent<APIManager>().hssTable.manifest;
-        XmlNodeList x = hss.SelectNodes("//manifest/medals/medal");
         string title = medal.GetComponentInChildren<TMP_Text>().text;
         // Uses the first medal node with this title. Its text becomes the dialog body.
         confirmText = hss.SelectSingleNode("//manifest//medals/medal[@title='" + title + "']").InnerText;

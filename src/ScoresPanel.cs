@@ -121,7 +121,7 @@ public class ScoresPanel : MonoBehaviour
             selected.transform.Find("ButtonClose").gameObject.SetActive(false);
 
             // Hide Initials prompt if available
-            GameObject InitialsLabel = (GameObject)selected.transform.Find("Initials").gameObject;
+            GameObject InitialsLabel = selected.transform.Find("Initials").gameObject;
             
             // Italic marks the placeholder prompt; labels holding real initials stay visible when
             // the row loses selection.

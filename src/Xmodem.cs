@@ -106,7 +106,7 @@ public class Xmodem : MonoBehaviour
             {
                 Xmodem.buffer = buffer;
                 int crc = CRC(0);
-                if (0xFF == (int)(buffer[1] + buffer[2]) && buffer[SIZE - 2] == (byte)(crc >> 8) && buffer[SIZE - 1] == (byte)crc)
+                if (0xFF == buffer[1] + buffer[2] && buffer[SIZE - 2] == (byte)(crc >> 8) && buffer[SIZE - 1] == (byte)crc)
                 {
                     packet_number++;
                     packet = GOOD;
