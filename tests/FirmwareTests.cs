@@ -28,7 +28,7 @@ public class FirmwareTests
         Assert.True(Stands.Until(() => !Bios.isFetchFirmware));
     }
 
-    // Job 8: targets fetched and CRC-checked, bundle id cached so a refresh fetches nothing.
+    // Targets fetched and CRC-checked, bundle id cached so a refresh fetches nothing.
     [Fact]
     public void DownloadsFirmwareFiles()
     {
@@ -41,7 +41,7 @@ public class FirmwareTests
         Assert.False(Bios.isFetchFirmware);
     }
 
-    // Job 8: a bad CRC is retried once, then the download error dialog shows.
+    // A bad CRC is retried once, then the download error dialog shows.
     [Fact]
     public void BadCrcShowsDownloadError()
     {
@@ -59,7 +59,7 @@ public class FirmwareTests
         finally { File.WriteAllBytes(sys, good); }
     }
 
-    // Job 9: base commands and selected cores sent by XMODEM, CRCs stored; a second run skips matching files.
+    // Base commands and selected cores sent by XMODEM, CRCs stored; a second run skips matching files.
     [Fact]
     public void UpdatesFirmware()
     {
@@ -84,7 +84,7 @@ public class FirmwareTests
         Assert.DoesNotContain(sent, c => c.StartsWith("update-") || c.StartsWith("save"));
     }
 
-    // Job 10: the bios file is sent, then the link is dropped.
+    // The bios file is sent, then the link is dropped.
     [Fact]
     public void UpdatesBios()
     {
@@ -99,7 +99,7 @@ public class FirmwareTests
         Assert.False(Stands.Get<TCPInterface>("TCPInterface").IsDeviceConnected());
     }
 
-    // Job 11: a cancelled choice restores the kept cores; wizard off sends files without CRC checks.
+    // A cancelled choice restores the kept cores; wizard off sends files without CRC checks.
     [Fact]
     public void CoreOptionsAndWizardMode()
     {
@@ -130,7 +130,7 @@ public class FirmwareTests
         Assert.DoesNotContain(sent, c => c.StartsWith("get-pref"));
     }
 
-    // Job 12: the dropdown lists the groups and cores; only the chosen core's command runs.
+    // The dropdown lists the groups and cores; only the chosen core's command runs.
     [Fact]
     public void RepairsOneCore()
     {
@@ -147,7 +147,7 @@ public class FirmwareTests
         Assert.Equal(new[] { "save 226,11", "set-pref core226,0:0" }, Stands.Sent(mark));
     }
 
-    // Job 13: config and recovery fetched and written after the setup commands; the kit is registered online.
+    // Config and recovery fetched and written after the setup commands; the kit is registered online.
     // A failed config download ends the run before any command.
     [Fact]
     public void SetsUpKit()

@@ -52,7 +52,7 @@ public class GamesTests
         Stands.Do("pick " + string.Join(" ", zips));
     }
 
-    [Fact] // Job 14
+    [Fact]
     public void InstalledGames()
     {
         Connect(1, 2);
@@ -64,7 +64,7 @@ public class GamesTests
         Assert.Equal("Pac-Man 19", Rows("InstalledList")[2]);
     }
 
-    [Fact] // Job 15
+    [Fact]
     public void AddGamesFromZips()
     {
         Connect(1, 2);
@@ -110,7 +110,7 @@ public class GamesTests
         Assert.True(File.Exists(Path.Combine(Stands.Data, "roms", "galaxian", "galmidw.v")));
     }
 
-    [Fact] // Job 16
+    [Fact]
     public void EditQueue()
     {
         Connect(1, 2);
@@ -132,7 +132,7 @@ public class GamesTests
         Assert.True(Stands.Until(() => Seg("SegmentRemove") == "00" && Seg("SegmentAdd") == "03"));
     }
 
-    [Theory] // Job 17: one game removed by erase, all by format 0
+    [Theory] // One game removed by erase, all by format 0
     [InlineData("ToggleOption Galaxian", "erase 2,1", "Amidar 1")]
     [InlineData("ToggleInstalledGames false", "format 0", null)]
     public void SyncGames(string uncheck, string remove, string kept)
@@ -153,7 +153,7 @@ public class GamesTests
         lock (Stands.Kit.Files) Assert.Equal(bundle, Stands.Kit.Files["19"]);
     }
 
-    [Fact] // Job 17: a bundle whose roms can no longer be read is not uploaded, and the upload error shows
+    [Fact] // A bundle whose roms can no longer be read is not uploaded, and the upload error shows
     public void SyncSendsNoFailedBundle()
     {
         Connect(1);
@@ -165,7 +165,7 @@ public class GamesTests
         lock (Stands.Kit.Files) Assert.False(Stands.Kit.Files.ContainsKey("19"));
     }
 
-    [Fact] // Job 18
+    [Fact]
     public void GameInfoAndRemixes()
     {
         Stands.Start();

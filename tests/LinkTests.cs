@@ -58,7 +58,7 @@ public class LinkTests
     // Waits for the start's downloads, so a connect meets a settled app.
     static void Settle() => Assert.True(Stands.Until(() => PlayerPrefs.GetString("PKGCache", "") != "" && !Stands.Open("GamesProgressPanel")));
 
-    // Job 1: start loads the update list, manifest, news and online scores and fetches the shared rom bins; no server,
+    // Start loads the update list, manifest, news and online scores and fetches the shared rom bins; no server,
     // no-internet dialog, and the sample scores still load.
     [Fact]
     public void StartsTheApp()
@@ -95,7 +95,7 @@ public class LinkTests
         }
     }
 
-    // Job 2: the settings dropdowns keep method and speed in PlayerPrefs; the next start uses them.
+    // The settings dropdowns keep method and speed in PlayerPrefs; the next start uses them.
     [Fact]
     public void ChoosesTheLink()
     {
@@ -119,7 +119,7 @@ public class LinkTests
         Assert.Equal(3, Stands.Get<BKStreamManager>("BiosManager").mode);
     }
 
-    // Job 3: no device gives the search dialog; with the pty the pair dialog lists it and the handshake runs.
+    // No device gives the search dialog; with the pty the pair dialog lists it and the handshake runs.
     [Fact]
     public void ConnectsBySerial()
     {
@@ -154,7 +154,7 @@ public class LinkTests
         }
     }
 
-    // Job 4: the WiFi dialog, then the echo-paced vn and the whole-line rest over TCP to BK_WIFI.
+    // The WiFi dialog, then the echo-paced vn and the whole-line rest over TCP to BK_WIFI.
     [Fact]
     public void ConnectsByWiFi()
     {
@@ -170,7 +170,7 @@ public class LinkTests
         Assert.Equal("DISCONNECT", Stands.Shown("MenuConnectButton"));
     }
 
-    // Job 5: a scan finds the kit named in BLE_DEVICES; pairing runs the handshake over it.
+    // A scan finds the kit named in BLE_DEVICES; pairing runs the handshake over it.
     [Fact]
     public void ConnectsByBluetooth()
     {
@@ -187,7 +187,7 @@ public class LinkTests
         Assert.Equal(2, Stands.Get<BKStreamManager>("BiosManager").mode);
     }
 
-    // Job 6: a silent peer gets CR/LF after 5 s and fails at 10 s; a link lost after the handshake disables the menu;
+    // A silent peer gets CR/LF after 5 s and fails at 10 s; a link lost after the handshake disables the menu;
     // a refused WiFi connect fails at 10 s too, and the app goes on.
     [Fact]
     public void FailsAndLosesTheLink()
@@ -254,7 +254,7 @@ public class LinkTests
         }
     }
 
-    // Job 7: Connect while connected sends reset, closes the link and disables the buttons.
+    // Connect while connected sends reset, closes the link and disables the buttons.
     [Fact]
     public void Disconnects()
     {
@@ -269,7 +269,7 @@ public class LinkTests
         Assert.Equal("CONNECT", Stands.Shown("MenuConnectButton"));
     }
 
-    // Job 26: beta, path, speed and cmd (a command, an upload of a picked file, a download saved to a picked path).
+    // Beta, path, speed and cmd (a command, an upload of a picked file, a download saved to a picked path).
     [Fact]
     public void RunsDebugCommands()
     {
@@ -306,7 +306,7 @@ public class LinkTests
         Assert.DoesNotContain((byte)5, Stands.Kit.Fat);
     }
 
-    // Job 27: the shown debug view asks for gd and shows its reply in hex.
+    // The shown debug view asks for gd and shows its reply in hex.
     [Fact]
     public void ShowsTheDebugView()
     {
@@ -320,7 +320,7 @@ public class LinkTests
         Assert.Equal("gd", Stands.Sent(mark)[0]);
     }
 
-    // Job 30: a resize turns 16:9 after a second, a dialog dims the menu, the 2 shrinks into place.
+    // A resize turns 16:9 after a second, a dialog dims the menu, the 2 shrinks into place.
     [Fact]
     public void KeepsTheWindowAndMenu()
     {
@@ -342,7 +342,7 @@ public class LinkTests
         Assert.True(Scene.Get("Electric").activeSelf);
     }
 
-    // Job 31: each effect script on its stand-in object.
+    // Each effect script on its stand-in object.
     [Fact]
     public void RunsTheEffects()
     {
