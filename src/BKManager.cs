@@ -553,7 +553,7 @@ public class BKManager : MonoBehaviour
         // visible.
         t.GetComponentsInChildren<TMP_Text>()[1].alpha = 0;
 
-        GameObject connect = GameObject.Find("ConnectButton").gameObject;
+        GameObject connect = GameObject.Find("ConnectButton");
         connect.GetComponentInChildren<TMP_Text>().text = BKResources.ComConnect;
         connect.GetComponent<Button>().interactable = true;
         pairPanel.GetComponent<Animator>().SetBool("isHidden", false);
@@ -566,7 +566,7 @@ public class BKManager : MonoBehaviour
         t.GetComponentsInChildren<TMP_Text>()[0].alpha = 0;
         t.GetComponentsInChildren<TMP_Text>()[1].alpha = 1;
 
-        GameObject connect = GameObject.Find("ConnectButton").gameObject;
+        GameObject connect = GameObject.Find("ConnectButton");
         connect.GetComponentInChildren<TMP_Text>().text = "SEARCH";
         connect.GetComponent<Button>().interactable = true;
         pairPanel.GetComponent<Animator>().SetBool("isHidden", false);

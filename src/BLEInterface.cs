@@ -101,7 +101,7 @@ public class BLEInterface : MonoBehaviour, IComInterface
 
     public bool Available()
     {
-        lock (buffer) return buffer.ToArray().Length == 0 ? false : true;
+        lock (buffer) return buffer.Count != 0;
     }
 
     // Read bytes and clear buffer

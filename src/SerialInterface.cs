@@ -133,8 +133,7 @@ public class SerialInterface : MonoBehaviour, IComInterface
     // Check if the buffer has date available to read
     public bool Available()
     {
-        // ToArray copies the whole buffer only to test it; Count would give the same answer.
-        lock (buffer) return buffer.ToArray().Length != 0;
+        lock (buffer) return buffer.Count != 0;
     }
 
     // Is device in the middle of a byes buffer write?

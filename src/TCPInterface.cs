@@ -190,7 +190,7 @@ public class TCPInterface : MonoBehaviour, IComInterface
 
     public bool Available()
     {
-        lock (buffer) return buffer.ToArray().Length == 0 ? false : true;
+        lock (buffer) return buffer.Count != 0;
     }
 
     public bool IsWriteRequest()

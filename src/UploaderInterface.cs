@@ -196,7 +196,7 @@ public class UploaderInterface : MonoBehaviour
                 }
                 break;
             case 2:
-                GameObject progressBar = GameObject.Find("ProgressBar").gameObject;
+                GameObject progressBar = GameObject.Find("ProgressBar");
                 int uploaded = apiManager.GetComponent<APIManager>().uploaded;
 
                 // Example: 3 of 4 uploaded gives 0.75 and "75%". The int cast truncates, so 2 of 3
